@@ -1,0 +1,11 @@
+/*
+ * Portal list states, with Full as the zero default.
+ */
+namespace CyriBex.Travel;
+
+public enum PortalListStatus
+{
+    Full = 0,
+    Same = 1,
+    Busy = 2,
+}
