@@ -9,17 +9,6 @@ using System.Collections.Generic;
 
 namespace CyriBex.Travel
 {
-    public sealed class PortalRecord
-    {
-        public PortalAccess Access;
-        public long? SavedCreator;
-        /// <summary>
-        /// Owner starts as an empty string, which matches how Drifted treats a null owner on the
-        /// other side.
-        /// </summary>
-        public string Owner = "";
-    }
-
     // Owner and access of every known portal, by its key.
     public sealed class PortalBook
     {

@@ -874,7 +874,7 @@ namespace CyriBex.Travel
                 // The order of checks matters. The server itself comes first; an owner of 0 or one
                 // no longer connected counts as no runner; then the requester, then any other
                 // client.
-                sight.Runner = owner == me ? Runner.Server
+                sight.Runner = owner == me ? Runner.Authority
                     : owner == 0L || peer == null ? Runner.None
                     : owner == job.Sender ? Runner.Sender
                     : Runner.Other;

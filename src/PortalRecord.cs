@@ -6,73 +6,13 @@ namespace CyriBex.Travel
 {
     public sealed class PortalRecord
     {
-        public string Owner = "";
         public PortalAccess Access;
         public long? SavedCreator;
-    }
-
-    public sealed class PortalBook
-    {
-        private readonly Dictionary<PortalKey, PortalRecord> _records = new Dictionary<PortalKey, PortalRecord>();
-        public int Count => _records.Count;
-
-        public bool TryGet(PortalKey key, out PortalRecord record) => _records.TryGetValue(key, out record);
-
         /// <summary>
-        /// The first sighting wins. For a known key the stored values and savedCreator are ignored
-        /// and the old record is returned unchanged.
+        /// Owner starts as an empty string, which matches how Drifted treats a null owner on the
+        /// other side.
         /// </summary>
-        public PortalRecord Keep(PortalKey key, string storedOwner, int storedAccess, long? savedCreator = null)
-        {
-            if (_records.TryGetValue(key, out var old)) return old;
-            var record = new PortalRecord
-            {
-                Owner = PortalRules.CleanToken(storedOwner),
-                Access = PortalRules.Access(storedAccess),
-                SavedCreator = savedCreator,
-            };
-            _records[key] = record;
-            return record;
-        }
-
-        public PortalRecord Adopt(PortalKey key, string senderToken)
-        {
-            if (_records.TryGetValue(key, out var old)) return old;
-            // An unknown portal reported by a sender becomes owned by that sender, with public
-            // access.
-            var record = new PortalRecord { Owner = PortalRules.CleanToken(senderToken), Access = PortalAccess.Public };
-            _records[key] = record;
-            return record;
-        }
-
-        public PortalRecord Receive(PortalKey key, bool heldBefore, string ownerBefore, int accessBefore, string senderToken)
-        {
-            // A portal held before keeps its prior owner and access. Otherwise the sender adopts
-            // it.
-            return heldBefore ? Keep(key, ownerBefore, accessBefore) : Adopt(key, senderToken);
-        }
-
-        public static bool Drifted(PortalRecord record, string copyOwner, int copyAccess)
-        {
-            // A null record never counts as drifted. A null copyOwner compares as empty, and the
-            // owner match is ordinal and case-sensitive.
-            return record != null &&
-                (!string.Equals(record.Owner, copyOwner ?? "", StringComparison.Ordinal) ||
-                 (int)record.Access != copyAccess);
-        }
-
-        public void Retain(ICollection<PortalKey> live)
-        {
-            // A null live set removes nothing rather than everything.
-            if (live == null) return;
-            // Keys are collected first because removing from a Dictionary while enumerating it
-            // throws.
-            var remove = new List<PortalKey>();
-            foreach (var key in _records.Keys) if (!live.Contains(key)) remove.Add(key);
-            foreach (var key in remove) _records.Remove(key);
-        }
-
-        public void Clear() => _records.Clear();
+        public string Owner = "";
     }
 
     public sealed class PortalCreatorBindings

@@ -78,12 +78,17 @@ namespace CyriBex.Travel
         /// </summary>
         private static int _stateFrame = -1;
         private static string _token = "";
+        /// <summary>Reply for the go request in flight; PortalNet hands every go answer to one hook.</summary>
+        private static System.Action<PortalVerdict, Vector3, Quaternion> _goReply;
 
         /// <summary>Map owners get the picker. Others keep their normal travel.</summary>
         internal static bool UseMap
         {
             get { return PanelOwners.CanUse(PanelSurface.PortalPicker); }
         }
+
+        /// <summary>Picking is in progress.</summary>
+        public static bool Active => _active;
 
         internal static IList<PortalEntry> List
         {
@@ -120,6 +125,12 @@ namespace CyriBex.Travel
                 return _mode != null && PortalRules.AccessApplies(_mode.Value, Settings.IsLockedOnServer(_mode.Id));
             };
             PortalNet.ListArrived = OnList;
+            PortalNet.GoAnswered = delegate(PortalVerdict verdict, Vector3 position, Quaternion rotation)
+            {
+                System.Action<PortalVerdict, Vector3, Quaternion> reply = _goReply;
+                _goReply = null;
+                if (reply != null) reply(verdict, position, rotation);
+            };
             PortalNet.AccessAnswered = OnAccess;
 
             Harmony harmony = new Harmony("miteren.cyribex.travel.portals");
@@ -151,6 +162,7 @@ namespace CyriBex.Travel
                 _ticker = null;
                 _stateFrame = -1;
                 _token = "";
+                _goReply = null;
                 _guarding = _picking = _admin = false;
             });
         }
@@ -349,7 +361,7 @@ namespace CyriBex.Travel
             // Native teleport is skipped whenever this point is reached, even if RequestGo returns
             // false; the ticker is enabled only when a request was sent, so it can wait for the
             // answer.
-            if (PortalNet.RequestGo(zdo.m_uid, ZDOID.None, true, delegate(PortalVerdict verdict, Vector3 position, Quaternion rotation)
+            if (RequestGo(zdo.m_uid, ZDOID.None, true, delegate(PortalVerdict verdict, Vector3 position, Quaternion rotation)
             {
                 // true marks this as pair travel for OnGo.
                 OnGo(portal, true, verdict, position, rotation);
@@ -457,11 +469,19 @@ namespace CyriBex.Travel
             // The source is captured at request time; OnGo compares it with _source so a reply for
             // a session that was closed or replaced is ignored.
             TeleportWorld origin = _source;
-            PortalNet.RequestGo(_sourceId, new ZDOID(portal.Key.User, portal.Key.Id), false,
+            RequestGo(_sourceId, new ZDOID(portal.Key.User, portal.Key.Id), false,
                 delegate(PortalVerdict verdict, Vector3 position, Quaternion rotation)
             {
                 OnGo(origin, false, verdict, position, rotation);
             });
+        }
+
+        /// <summary>Send one go request; its answer goes to reply.</summary>
+        private static bool RequestGo(ZDOID source, ZDOID target, bool pair, System.Action<PortalVerdict, Vector3, Quaternion> reply)
+        {
+            if (!PortalNet.RequestGo(source, target, pair)) return false;
+            _goReply = reply;
+            return true;
         }
 
         /// <summary>Move the player after the server approves the portal. Return value tells if the map and/or
@@ -477,7 +497,7 @@ namespace CyriBex.Travel
                 feasible && player != null ? Utils.DistanceXZ(player.transform.position, source.transform.position) : float.NaN,
                 feasible ? source.m_activationRange : 0f, feasible && player != null && player.IsTeleportable(source.m_allowAllItems));
             if (departure == PortalDeparture.CannotCarry) Say(player, "$msg_noteleport");
-            if (departure != PortalDeparture.Depart) return departure;
+            if (departure != PortalDeparture.Go) return departure;
             // A ward check at the source runs here only for map picks on a client; pair travel and
             // the host skip it.
             if (_active && ZNet.instance != null && !ZNet.instance.IsServer()
@@ -679,7 +699,7 @@ namespace CyriBex.Travel
         {
             private void LateUpdate()
             {
-                bool pending = PortalNet.GoPending();
+                bool pending = _goReply != null;
                 // The network actions can finish after the picker closes.
                 if (!_waiting && !_active)
                 {
@@ -758,6 +778,7 @@ namespace CyriBex.Travel
                 {
                     MwLog.WarnOnce("travel.portal-stands", "Portal record: noting a portal failed: " + e.Message);
                 }
+                PortalEffects.Watch(__instance);
             }
 
             /// <summary>Show pair targets only where this client believes access is allowed.</summary>

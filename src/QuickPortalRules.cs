@@ -61,4 +61,38 @@ namespace CyriBex.Travel
             return !float.IsNaN(value) && !float.IsInfinity(value);
         }
     }
+
+    /// <summary>Tracks how long the player has stayed in one area.</summary>
+    public sealed class PortalAreaResidence
+    {
+        bool _seen;
+        int _x, _y;
+        float _entered;
+
+        /// <summary>Starts or restarts the residence when the area is entered.</summary>
+        public void Observe(int x, int y, float now)
+        {
+            // Restarts on first sight, on a change of area, or if the clock runs backwards.
+            if (!_seen || x != _x || y != _y || now < _entered)
+            {
+                _seen = true;
+                _x = x;
+                _y = y;
+                _entered = now;
+            }
+        }
+
+        /// <summary>Whether the area has lasted long enough since its last entry.</summary>
+        public bool Settled(int x, int y, float now)
+        {
+            // The area counts as settled after five seconds in the same area.
+            return _seen && x == _x && y == _y && now - _entered >= 5f;
+        }
+
+        /// <summary>Forgets the residence.</summary>
+        public void Clear()
+        {
+            _seen = false;
+        }
+    }
 }

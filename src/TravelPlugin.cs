@@ -58,6 +58,7 @@ public class TravelPlugin : BaseUnityPlugin
         }
         TransportMarkers.Init(page);
         Settings.DropRetired(Config, new[] { "weather_bar" });
+        LegacyConfig.Retire(Config);
         MwLog.Debug("travel ready");
     }
 }
