@@ -1493,7 +1493,7 @@ namespace CyriBex.Travel
             // Go shows for a selected pin only outside editing and naming, and while travel is not
             // Off.
             bool shown = _selectedPin != null && !_editing && _popover == null &&
-                MapPinTravel.Mode(_mapPinTravel) != MapPinTravelMode.Off;
+                MapPinTravel.Mode(_mapPinTravel) != MapPinTravelMode.None;
             SetVisible(_goButton.gameObject, shown);
         }
 

@@ -57,6 +57,7 @@ namespace CyriBex.Travel
         public PortalKey Key;
         public long Token;
         public string Tag = "";
+        public string TagAuthor = "";
         public bool UniqueLocation;
         public float X;
         public float Y;

@@ -5,7 +5,7 @@ namespace CyriBex.Travel;
 
 public enum PortalListStatus
 {
-    Full = 0,
+    Ok = 0,
     Same = 1,
     Busy = 2,
 }

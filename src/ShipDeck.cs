@@ -435,7 +435,7 @@ namespace CyriBex.Travel
         {
             // Each string takes at least one length byte, so stringsPerEntry + trailingBytes is
             // the minimum entry size for the count bound.
-            for (var count = Count(package, stringsPerEntry + trailingBytes), i = 0; i < count; i++)
+            for (int count = Count(package, stringsPerEntry + trailingBytes), i = 0; i < count; i++)
             { for (var j = 0; j < stringsPerEntry; j++) package.ReadString(); Skip(package, trailingBytes); }
         }
         /// <summary>

@@ -216,7 +216,8 @@ public static class ShipGateRules
     {
         Waiting,
         ServerOwned,
-        Cancel
+        Cancel,
+        Lost
     }
 
     /// <summary>Continues only from a connected ZDO whose original owner still holds it, or once that server ZDO wins

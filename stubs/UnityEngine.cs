@@ -176,9 +176,10 @@ namespace UnityEngine
         {
             if (m_destroyed) return;
             base.OnDestroyInternal();
-            foreach (var child in transform.m_children.ToArray()) child.gameObject.OnDestroyInternal();
+            var t = transform;
+            foreach (var child in t.m_children.ToArray()) child.gameObject.OnDestroyInternal();
             foreach (var c in m_components.ToArray()) c.OnDestroyInternal();
-            transform.SetParent(null);
+            t.SetParent(null);
             s_all.Remove(this);
         }
 
@@ -228,6 +229,7 @@ namespace UnityEngine
         {
             if (m_destroyed) return;
             if (this is Transform && m_gameObject != null && !m_gameObject.m_destroyed) { m_gameObject.OnDestroyInternal(); return; }
+            if (this is MonoBehaviour b && b.enabled) GameObject.InvokeMessage(this, "OnDisable");
             GameObject.InvokeMessage(this, "OnDestroy");
             base.OnDestroyInternal();
             m_gameObject?.m_components.Remove(this);
@@ -273,7 +275,7 @@ namespace UnityEngine
     {
         internal readonly List<Transform> m_children = new List<Transform>();
         Transform m_parent;
-        Vector3 m_localPosition;
+        internal Vector3 m_localPosition;
         Quaternion m_localRotation = Quaternion.identity;
         Vector3 m_localScale = Vector3.one;
 
@@ -284,6 +286,7 @@ namespace UnityEngine
             m_localPosition = other.m_localPosition;
             m_localRotation = other.m_localRotation;
             m_localScale = other.m_localScale;
+            if (this is RectTransform r && other is RectTransform o) r.CopyRect(o);
             var p = other.m_parent;
             if (p != null)
             {
@@ -319,6 +322,7 @@ namespace UnityEngine
             m_parent.m_children.Remove(this);
             m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
         }
+        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
         public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
         public Transform Find(string n)
         {
@@ -331,7 +335,7 @@ namespace UnityEngine
             return cur;
         }
 
-        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+        public virtual Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
         public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
@@ -339,8 +343,8 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
-            set => m_localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+            get => m_parent == null ? localPosition : m_parent.TransformPoint(localPosition);
+            set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
@@ -360,13 +364,13 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 r = localRotation * Vector3.Scale(m_localScale, p) + m_localPosition;
+            Vector3 r = localRotation * Vector3.Scale(m_localScale, p) + localPosition;
             return m_parent == null ? r : m_parent.TransformPoint(r);
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (m_parent != null) p = m_parent.InverseTransformPoint(p);
-            Vector3 v = Quaternion.Inverse(m_localRotation) * (p - m_localPosition);
+            Vector3 v = Quaternion.Inverse(m_localRotation) * (p - localPosition);
             return new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
@@ -809,16 +813,319 @@ namespace UnityEngine
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
     }
 
+    // Layout model: the rect follows the parent's rect through the anchors; localPosition follows anchoredPosition.
     public class RectTransform : Transform
     {
         protected internal RectTransform() { }
-        public Vector2 anchorMin { get; set; }
-        public Vector2 anchorMax { get; set; }
+        public enum Axis { Horizontal, Vertical }
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        internal void CopyRect(RectTransform o) { anchorMin = o.anchorMin; anchorMax = o.anchorMax; pivot = o.pivot; anchoredPosition = o.anchoredPosition; sizeDelta = o.sizeDelta; }
+        Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
+        Vector2 AnchorRef { get { var pr = ParentRect; var a = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot); return pr.min + Vector2.Scale(pr.size, a); } }
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size = Vector2.Scale(ParentRect.size, anchorMax - anchorMin) + sizeDelta;
+                return new Rect(-size.x * pivot.x, -size.y * pivot.y, size.x, size.y);
+            }
+        }
+        public override Vector3 localPosition
+        {
+            get { var a = AnchorRef + anchoredPosition; return new Vector3(a.x, a.y, m_localPosition.z); }
+            set { anchoredPosition = new Vector2(value.x, value.y) - AnchorRef; m_localPosition = new Vector3(0f, 0f, value.z); }
+        }
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set { var d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); }
+        }
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
+        }
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            var s = sizeDelta; var ps = ParentRect.size; int i = (int)axis;
+            s[i] = size - ps[i] * (anchorMax[i] - anchorMin[i]);
+            sizeDelta = s;
+        }
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            var r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
+    }
+
+    // UI core: the root canvas is screen space (overlay), so world space equals screen space.
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+        public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
+    }
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+    }
+    [Serializable]
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+    public static class RectTransformUtility
+    {
+        static Vector2 ToScreen(Camera cam, Vector3 world) => new Vector2(world.x, world.y);
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => ToScreen(cam, worldPoint);
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = rect == null ? Vector2.zero : (Vector2)rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
+            return rect != null;
+        }
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p)) return false;
+            var r = rect.rect;
+            return p.x >= r.xMin && p.x <= r.xMax && p.y >= r.yMin && p.y <= r.yMax;
+        }
+    }
+
+    // Physics: scene queries test the axis-aligned world bounds of enabled colliders; nothing is simulated.
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        public override Bounds bounds
+        {
+            get { var e = Vector3.one * radius; e[direction] = Mathf.Max(height * 0.5f, radius); return Physics.Box(transform.TransformPoint, center, e); }
+        }
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - position);
+    }
+
+    public struct RaycastHit
+    {
+        public Collider collider { get; set; }
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+
+    public static class Physics
+    {
+        internal static Bounds Box(Func<Vector3, Vector3> toWorld, Vector3 c, Vector3 e)
+        {
+            var b = new Bounds(toWorld(c), Vector3.zero);
+            for (int i = 0; i < 8; i++) b.Encapsulate(toWorld(c + Vector3.Scale(e, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+            return b;
+        }
+        static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) => Object.FindObjectsOfType<Collider>()
+            .Where(c => c.enabled && (mask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
+        static Collider[] Overlap(Bounds b, int mask, QueryTriggerInteraction q) => Colliders(mask, q).Where(c => c.bounds.Intersects(b)).ToArray();
+        // Hits by distance; a ray starting inside a collider does not hit it.
+        static RaycastHit[] Cast(Vector3 o, Vector3 d, float max, int mask, QueryTriggerInteraction q)
+        {
+            d = d.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var c in Colliders(mask, q))
+            {
+                Bounds b = c.bounds; float near = 0f, far = max; int axis = -1; bool miss = false;
+                for (int i = 0; i < 3 && !miss; i++)
+                {
+                    if (Math.Abs(d[i]) < 1E-9f) { miss = o[i] < b.min[i] || o[i] > b.max[i]; continue; }
+                    float t0 = (b.min[i] - o[i]) / d[i], t1 = (b.max[i] - o[i]) / d[i];
+                    if (t0 > t1) (t0, t1) = (t1, t0);
+                    if (t0 > near) { near = t0; axis = i; }
+                    far = Math.Min(far, t1);
+                    miss = near > far;
+                }
+                if (miss || axis < 0) continue;
+                var n = Vector3.zero; n[axis] = -Math.Sign(d[axis]);
+                hits.Add(new RaycastHit { collider = c, point = o + d * near, normal = n, distance = near });
+            }
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var all = Cast(origin, direction, maxDistance, layerMask, q);
+            hit = all.FirstOrDefault();
+            return all.Length > 0;
+        }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            var all = Cast(origin, direction, maxDistance, layerMask, q);
+            int n = Math.Min(all.Length, results.Length);
+            Array.Copy(all, results, n);
+            return n;
+        }
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) =>
+            Cast(start, end - start, (end - start).magnitude, layerMask, q).Length > 0;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q) =>
+            Overlap(Box(p => center + orientation * p, Vector3.zero, halfExtents), layerMask, q);
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask, QueryTriggerInteraction q)
+        {
+            var all = OverlapBox(center, halfExtents, orientation, layerMask, q);
+            int n = Math.Min(all.Length, results.Length);
+            Array.Copy(all, results, n);
+            return n;
+        }
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction q)
+        {
+            var b = new Bounds(); b.SetMinMax(Vector3.Min(point0, point1) - Vector3.one * radius, Vector3.Max(point0, point1) + Vector3.one * radius);
+            return Overlap(b, layerMask, q);
+        }
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) =>
+            OverlapCapsule(start, end, radius, layerMask, q).Length > 0;
+        public static void SyncTransforms() { }
+    }
+
+    public struct LayerMask
+    {
+        static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null };
+        // Layers past the built-in ones are numbered in the order they are first named.
+        public static int NameToLayer(string name)
+        {
+            int i = s_names.IndexOf(name);
+            if (i < 0 && s_names.Count < 32) { s_names.Add(name); i = s_names.Count - 1; }
+            return i;
+        }
+        public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => NameToLayer(n) is int l && l >= 0 ? m | 1 << l : m);
+    }
+
+    public class Light : Behaviour
+    {
+        public float range { get; set; } = 10f;
+        public float intensity { get; set; } = 1f;
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public float volume { get; set; } = 1f;
+        public bool loop { get; set; }
+    }
+
+    public class ParticleSystem : Component
+    {
+        float m_size = 1f, m_speed = 1f, m_rate = 10f;
+        public bool isPlaying { get; private set; } = true;
+        public MainModule main => new MainModule { m_system = this };
+        public EmissionModule emission => new EmissionModule { m_system = this };
+        public void Play(bool withChildren) { foreach (var p in withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this }) p.isPlaying = true; }
+        public void Clear(bool withChildren) { }
+        public struct MainModule
+        {
+            internal ParticleSystem m_system;
+            public float startSizeMultiplier { get => m_system.m_size; set => m_system.m_size = value; }
+            public float simulationSpeed { get => m_system.m_speed; set => m_system.m_speed = value; }
+        }
+        public struct EmissionModule
+        {
+            internal ParticleSystem m_system;
+            public float rateOverTimeMultiplier { get => m_system.m_rate; set => m_system.m_rate = value; }
+        }
+    }
+
+    public class Texture : Object
+    {
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+    }
+    public class Texture2D : Texture { public Texture2D(int width, int height) { this.width = width; this.height = height; } }
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+    }
+
+    public enum KeyCode { None = 0, Return = 13, Escape = 27, KeypadEnter = 271, RightControl = 305, LeftControl = 306, Mouse2 = 325 }
+    // No devices: nothing is ever held.
+    public static class Input
+    {
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+    }
+
+    public class Camera : Behaviour { }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine(message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
+    }
+
+    // The host sets these; by default a normal run with a graphics device.
+    public static class Application { public static bool isBatchMode { get; set; } }
+    public static class SystemInfo { public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Vulkan; }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    // Listeners run in the order they were added.
+    public class UnityEvent
+    {
+        readonly System.Collections.Generic.List<UnityAction> m_calls = new System.Collections.Generic.List<UnityAction>();
+        public void AddListener(UnityAction call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
+        public void RemoveAllListeners() => m_calls.Clear();
+        public void Invoke() { foreach (var c in m_calls.ToArray()) c(); }
+    }
+    public class UnityEvent<T0>
+    {
+        readonly System.Collections.Generic.List<UnityAction<T0>> m_calls = new System.Collections.Generic.List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
+        public void RemoveAllListeners() => m_calls.Clear();
+        public void Invoke(T0 arg0) { foreach (var c in m_calls.ToArray()) c(arg0); }
     }
 }
