@@ -34,6 +34,7 @@ public class Character : MonoBehaviour
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     { foreach (var c in s_characters) if (c && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c); }
     public virtual bool IsPlayer() => false;
+    public virtual bool IsTeleporting() => false;
     public bool IsTamed() => Zdo != null && Zdo.GetBool(ZDOVars.s_tamed, false);
     public bool IsDead() => Zdo != null && Zdo.GetBool(ZDOVars.s_dead, false);
     public bool IsOnGround() => m_onGround;
@@ -80,7 +81,7 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public long GetPlayerID() => Zdo != null ? Zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
     public string GetPlayerName() => m_playerName;
-    public bool IsTeleporting() => m_teleporting;
+    public override bool IsTeleporting() => m_teleporting;
     public bool InIntro() => m_inIntro;
     public bool InCutscene() => m_inCutscene;
     public bool IsDebugFlying() => m_debugFly;

@@ -1,0 +1,5 @@
+// Hud jobs driven by the example host.
+static class HudJobs
+{
+    public static void Run() { }
+}

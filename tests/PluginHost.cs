@@ -1,0 +1,23 @@
+using System;
+using System.IO;
+using BepInEx;
+using CyriBex.Travel;
+using UnityEngine;
+
+namespace CyriBex.Travel.Tests
+{
+    /// <summary>Loads the plug-in as the host does, over a fresh config folder; Dispose unloads it.</summary>
+    public sealed class PluginHost : IDisposable
+    {
+        public readonly GameObject Host;
+
+        public PluginHost()
+        {
+            Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
+            Host = new GameObject("host");
+            Host.AddComponent<TravelPlugin>();
+        }
+
+        public void Dispose() => UnityEngine.Object.Destroy(Host);
+    }
+}
