@@ -1,8 +1,32 @@
 using CyriBex.Travel;
+using CyriBex.Travel.Tests;
+using UnityEngine;
 using Xunit;
 
 public class RoadTests
 {
+    [Fact]
+    public void LoadedPluginSpeedsTheLocalPlayerOnRoadOnly()
+    {
+        using var host = new PluginHost();
+        var go = new GameObject("player");
+        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
+        Player player = go.AddComponent<Player>();
+        Player.m_localPlayer = player;
+        player.m_lastGroundHeightmap = new GameObject("ground").AddComponent<Heightmap>();
+        player.m_lastGroundHeightmap.m_paint = new Color(0f, 0f, 1f, 1f);
+
+        Assert.Equal(1.1f, player.GetRunSpeedFactor(), 4);
+        Assert.Equal(1.1f, player.GetJogSpeedFactor(), 4);
+        player.m_swimming = true;
+        Assert.Equal(1f, player.GetRunSpeedFactor(), 4);
+        player.m_swimming = false; player.m_attached = true;
+        Assert.Equal(1f, player.GetRunSpeedFactor(), 4);
+        player.m_attached = false; player.m_lastGroundHeightmap.m_paint = Color.black;
+        Assert.Equal(1f, player.GetRunSpeedFactor(), 4);
+        Object.Destroy(go);
+    }
+
     [Fact]
     public void BonusOnlyOnPavedGroundAndClamped()
     {
