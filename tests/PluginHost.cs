@@ -18,6 +18,14 @@ namespace CyriBex.Travel.Tests
             Host.AddComponent<TravelPlugin>();
         }
 
+        /// <summary>Spawns a player as the game does (view, body, collider) and makes it the local one.</summary>
+        public static Player SpawnLocalPlayer()
+        {
+            var go = new GameObject("player");
+            go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
+            return Player.m_localPlayer = go.AddComponent<Player>();
+        }
+
         public void Dispose() => UnityEngine.Object.Destroy(Host);
     }
 }

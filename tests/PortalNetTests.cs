@@ -12,9 +12,7 @@ public class PortalNetTests
         new ZDOMan(1);
         var netGo = new GameObject("net");
         ZNet net = netGo.AddComponent<ZNet>();
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        Player.m_localPlayer = go.AddComponent<Player>();
+        Player player = PluginHost.SpawnLocalPlayer();
         ZDO portal = ZDOMan.instance.CreateNewZDO(new Vector3(10, 0, 10), "portal_wood".GetStableHashCode());
         portal.Set(ZDOVars.s_tag, "home");
 
@@ -26,6 +24,6 @@ public class PortalNetTests
 
         Assert.NotNull(got);
         Assert.Equal(PortalListStatus.Ok, got.Status);
-        Object.Destroy(go); Object.Destroy(netGo);
+        Object.Destroy(player.gameObject); Object.Destroy(netGo);
     }
 }

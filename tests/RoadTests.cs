@@ -9,10 +9,7 @@ public class RoadTests
     public void LoadedPluginSpeedsTheLocalPlayerOnRoadOnly()
     {
         using var host = new PluginHost();
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        Player player = go.AddComponent<Player>();
-        Player.m_localPlayer = player;
+        Player player = PluginHost.SpawnLocalPlayer();
         player.m_lastGroundHeightmap = new GameObject("ground").AddComponent<Heightmap>();
         player.m_lastGroundHeightmap.m_paint = new Color(0f, 0f, 1f, 1f);
 
@@ -24,7 +21,7 @@ public class RoadTests
         Assert.Equal(1f, player.GetRunSpeedFactor(), 4);
         player.m_attached = false; player.m_lastGroundHeightmap.m_paint = Color.black;
         Assert.Equal(1f, player.GetRunSpeedFactor(), 4);
-        Object.Destroy(go);
+        Object.Destroy(player.gameObject);
     }
 
     [Fact]
