@@ -24,6 +24,9 @@ static class Program
             $"patched methods={Harmony.GetAllPatchedMethods().Count()}, weather_bar dropped={!saved.Contains("weather_bar")}, " +
             $"minimap/cluster_radius dropped={!saved.Contains("minimap") && !saved.Contains("cluster_radius")}");
 
+        for (int i = 0; i < 5; i++) Frames.Step();
+        Console.WriteLine($"frames: stepped to frame {Time.frameCount}, time {Time.time:0.00} s");
+
         foreach (Action job in new Action[] { MapJobs.Run, PortalJobs.Run, ShipJobs.Run, HudJobs.Run })
             job();
 

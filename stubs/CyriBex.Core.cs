@@ -111,7 +111,11 @@ namespace CyriBex.Core
         public Setting<string> Choice(string key, string label, string def, string[] options, SettingPolicy policy = SettingPolicy.Personal) =>
             Add(key, label, def, policy, v => options.Contains(v) ? v : def);
         /// <summary>An action button on the page, shown while available answers true.</summary>
-        public void Button(string key, string label, string text, Action press, Func<bool> available = null) { }
+        public void Button(string key, string label, string text, Action press, Func<bool> available = null)
+        {
+            SettingsWindow.Buttons[key] = (press, available);
+            Ledger.Add("button " + key, () => SettingsWindow.Buttons.Remove(key));
+        }
         public void ShowOn(string screen) => _showOn = screen;
         public void Group(string name) => _group = name;
         public void Hide<T>(Setting<T> setting) => setting.Hidden = true;
@@ -145,6 +149,16 @@ namespace CyriBex.Core
     /// <summary>Writes a setting from its text form, as the settings window does.</summary>
     public static class SettingsWindow
     {
+        internal static readonly Dictionary<string, (Action press, Func<bool> available)> Buttons = new Dictionary<string, (Action press, Func<bool> available)>();
+
+        /// <summary>Presses the page button with this key, as a player does, if it is there and available.</summary>
+        public static bool Press(string key)
+        {
+            if (!Buttons.TryGetValue(key, out var b) || b.available != null && !b.available()) return false;
+            b.press();
+            return true;
+        }
+
         public static void Write<T>(Setting<T> setting, string text)
         {
             if (setting != null && ConfigEntryBase.TryRead(text, typeof(T), out object v)) setting.Value = (T)v;
@@ -346,6 +360,8 @@ namespace CyriBex.Core
     {
         public static event Action<ZDOID, Color, double> Appeared;
         public static event Action Cleared;
+        public static void Announce(ZDOID id, Color tint, double expiry) => Appeared?.Invoke(id, tint, expiry);
+        public static void Clear() => Cleared?.Invoke();
     }
 
     /// <summary>Container locks another module may hold; none does here.</summary>

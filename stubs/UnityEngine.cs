@@ -242,31 +242,93 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
-    public class Coroutine { internal IEnumerator m_routine; }
+    // A running coroutine: nested routines stack up; it resumes once its frame has passed and its wait is due.
+    public class Coroutine
+    {
+        internal IEnumerator m_routine;
+        internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
+        internal int m_frame;
+        internal float m_until;
+
+        internal bool Due => Time.frameCount > m_frame && Time.time >= m_until;
+
+        /// <summary>Runs the routine to its next wait; false once it has ended.</summary>
+        internal bool Advance()
+        {
+            while (m_stack.Count > 0)
+            {
+                IEnumerator top = m_stack.Peek();
+                if (!top.MoveNext()) { m_stack.Pop(); continue; }
+                if (top.Current is IEnumerator nested) { m_stack.Push(nested); continue; }
+                m_frame = Time.frameCount;
+                m_until = top.Current is WaitForSeconds w ? Time.time + w.seconds : Time.time;
+                return true;
+            }
+            return false;
+        }
+    }
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { public readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
-        readonly Dictionary<string, DateTime> m_invokes = new Dictionary<string, DateTime>();
+        readonly Dictionary<string, (float due, float repeat)> m_invokes = new Dictionary<string, (float due, float repeat)>();
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
+        internal bool m_started;
 
+        /// <summary>Runs the routine up to its first wait, as the engine does, and keeps it if it goes on.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine { m_routine = routine };
-            m_coroutines.Add(c);
+            c.m_stack.Push(routine);
+            if (c.Advance()) m_coroutines.Add(c);
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) m_coroutines.Remove(routine); }
         public void StopCoroutine(IEnumerator routine) => m_coroutines.RemoveAll(c => c.m_routine == routine);
         public void StopAllCoroutines() => m_coroutines.Clear();
 
-        public void Invoke(string methodName, float time) => m_invokes[methodName] = DateTime.UtcNow;
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes[methodName] = DateTime.UtcNow;
+        public void Invoke(string methodName, float time) => m_invokes[methodName] = (Time.time + time, -1f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes[methodName] = (Time.time + time, repeatRate);
         public void CancelInvoke() => m_invokes.Clear();
         public void CancelInvoke(string methodName) => m_invokes.Remove(methodName);
         public bool IsInvoking(string methodName) => m_invokes.ContainsKey(methodName);
+
+        /// <summary>Runs the invokes that are due and resumes the coroutines whose wait is over.</summary>
+        internal void RunDue()
+        {
+            foreach (var call in m_invokes.ToArray())
+            {
+                if (!this || call.Value.due > Time.time || !m_invokes.TryGetValue(call.Key, out var now) || now != call.Value) continue;
+                if (call.Value.repeat > 0f) m_invokes[call.Key] = (call.Value.due + call.Value.repeat, call.Value.repeat);
+                else m_invokes.Remove(call.Key);
+                GameObject.InvokeMessage(this, call.Key);
+            }
+            foreach (var c in m_coroutines.ToArray())
+                if (this && m_coroutines.Contains(c) && c.Due && !c.Advance()) m_coroutines.Remove(c);
+        }
+    }
+
+    /// <summary>
+    /// The engine's player loop, run by the host once a frame: Step advances Time by the frame's delta,
+    /// calls Start once, then Update, runs due invokes and coroutines, then LateUpdate, on the enabled
+    /// behaviours of active objects.
+    /// </summary>
+    public static class Frames
+    {
+        public static void Step(float deltaTime = 0.02f)
+        {
+            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
+            Time.time += deltaTime; Time.unscaledTime += deltaTime; Time.frameCount++;
+            MonoBehaviour[] live = GameObject.s_all.Where(g => g && g.activeInHierarchy)
+                .SelectMany(g => g.m_components.OfType<MonoBehaviour>()).ToArray();
+            foreach (var b in live)
+                if (b && b.enabled && !b.m_started) { b.m_started = true; GameObject.InvokeMessage(b, "Start"); }
+            foreach (var b in live) if (b && b.enabled && b.m_started) GameObject.InvokeMessage(b, "Update");
+            foreach (var b in live) if (b && b.gameObject.activeInHierarchy) b.RunDue();
+            foreach (var b in live) if (b && b.enabled && b.m_started) GameObject.InvokeMessage(b, "LateUpdate");
+        }
     }
 
     public enum Space { World, Self }
