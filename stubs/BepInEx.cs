@@ -139,6 +139,12 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        {
+            entry = _entries.TryGetValue(new ConfigDefinition(section, key), out var e) ? e as ConfigEntry<T> : null;
+            return entry != null;
+        }
+
         public void Save()
         {
             var lines = new List<(ConfigDefinition def, string desc, string value)>();

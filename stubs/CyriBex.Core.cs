@@ -194,6 +194,8 @@ namespace CyriBex.Core
         static readonly Dictionary<string, KeyValuePair<int, Func<string>>> Lines = new Dictionary<string, KeyValuePair<int, Func<string>>>();
         public static void SetLine(string id, int order, Func<string> read) => Lines[id] = new KeyValuePair<int, Func<string>>(order, read);
         public static void ClearLine(string id) => Lines.Remove(id);
+        /// <summary>The line's text as the HUD shows it now; null when no line has this id.</summary>
+        public static string Read(string id) => Lines.TryGetValue(id, out var line) ? line.Value() : null;
     }
 
     public static class HudParts

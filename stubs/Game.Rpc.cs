@@ -162,6 +162,14 @@ public class ZNet : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
     public ZDO? m_zdo; public Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    // A view waking in a loaded world gets a new ZDO for its prefab at its place and joins the scene's instances.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        if (ZDOMan.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo.SetRotation(transform.rotation); ZNetScene.instance?.m_instances.Add(this);
+    }
     public ZDO? GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();

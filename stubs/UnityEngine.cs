@@ -94,7 +94,16 @@ namespace UnityEngine
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => m_active = value;
+        public void SetActive(bool value) { m_active = value; Wake(); }
+        // As in the engine, a component added to an inactive object wakes when the object becomes active.
+        readonly List<Component> m_sleeping = new List<Component>();
+        void Wake()
+        {
+            if (!activeInHierarchy) return;
+            var due = m_sleeping.ToArray(); m_sleeping.Clear();
+            foreach (var c in due) if (c) InvokeMessage(c, "Awake");
+            foreach (Transform child in transform.m_children.ToArray()) child.gameObject.Wake();
+        }
 
         void Attach(Component c)
         {
@@ -118,7 +127,7 @@ namespace UnityEngine
             }
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
-            InvokeMessage(c, "Awake");
+            if (activeInHierarchy) InvokeMessage(c, "Awake"); else m_sleeping.Add(c);
             return c;
         }
 
