@@ -10,6 +10,72 @@ static class ShipJobs
     public static void Run()
     {
         ShipTuning();
+        TransportMarkers();
+    }
+
+    // The world the later jobs need: objects, network, scene, zones and the minimap.
+    static void World()
+    {
+        if (ZNetScene.instance != null) return;
+        new ZDOMan(1);
+        var world = new GameObject("world");
+        world.AddComponent<ZNet>().m_worldUID = 4242;
+        world.AddComponent<ZNetScene>(); world.AddComponent<ZoneSystem>(); world.AddComponent<Minimap>();
+        Frames.Step();
+    }
+
+    static GameObject Spawn(string prefab, Vector3 at, params Type[] parts)
+    {
+        var go = new GameObject(prefab);
+        go.transform.position = at;
+        go.AddComponent<ZNetView>();
+        foreach (Type part in parts) go.AddComponent(part);
+        return go;
+    }
+
+    static void PrintPins(string when)
+    {
+        Console.WriteLine("transport markers: " + when);
+        foreach (Minimap.PinData pin in Minimap.instance.m_pins)
+            if (CyriBex.Travel.TransportMarkers.IsMarker(pin))
+                Console.WriteLine(FormattableString.Invariant($"  {pin.m_name} at ({pin.m_pos.x:0}, {pin.m_pos.z:0})"));
+    }
+
+    static void TransportMarkers()
+    {
+        World();
+        Player player = Player.m_localPlayer = Spawn("player", new Vector3(100, 30, 100), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Player)).GetComponent<Player>();
+        TeleportWorld home = Spawn("portal_wood", new Vector3(100, 30, 120), typeof(TeleportWorld)).GetComponent<TeleportWorld>();
+        TeleportWorld plain = Spawn("portal_wood", new Vector3(140, 30, 80), typeof(TeleportWorld)).GetComponent<TeleportWorld>();
+        home.m_nview.InvokeRPC("SetTag", "Home");
+        Frames.Step();
+        PrintPins("two portals placed, one tagged Home");
+        home.m_nview.InvokeRPC("SetTag", "Meadows");
+        Frames.Step();
+        PrintPins("Home retagged Meadows");
+
+        GameObject boat = Spawn("Karve", new Vector3(60, 30, 160), typeof(Rigidbody));
+        new GameObject("helm").transform.SetParent(boat.transform, false);
+        boat.transform.GetChild(0).gameObject.AddComponent<ShipControlls>();
+        Ship ship = boat.AddComponent<Ship>();
+        ship.m_nview.GetZDO().Set(TransportRules.LabelKey, "The Long Voyage Home of the Western Fjord Crew");
+        player.m_attached = true; player.m_attachPoint = ship.m_shipControlls.transform;
+        ship.m_shipControlls.OnUseStop(player);
+        Vagon cart = Spawn("Cart", new Vector3(101, 30, 100), typeof(Vagon)).GetComponent<Vagon>();
+        cart.Interact(player, false, false);
+        cart.transform.position = new Vector3(130, 30, 110);
+        cart.Interact(player, false, false);
+        PrintPins("ship left at the helm, cart detached");
+
+        ZNetScene.instance.Destroy(cart.gameObject);
+        ZDOMan.instance.HandleDestroyedZDO(plain.m_nview.GetZDO().m_uid);
+        PrintPins("cart destroyed, untagged portal's object destroyed");
+
+        UnityEngine.Object.FindObjectOfType<TravelPlugin>().Config.TryGetEntry("Travel", "transport_markers", out ConfigEntry<bool> toggle);
+        toggle.Value = false;
+        PrintPins("toggle off");
+        toggle.Value = true;
+        UnityEngine.Object.Destroy(boat); UnityEngine.Object.Destroy(home.gameObject); UnityEngine.Object.Destroy(player.gameObject);
     }
 
     // Loads a ship as the world does: its stock values are in place before it wakes.

@@ -195,7 +195,7 @@ public class ZNetScene : MonoBehaviour
     public bool IsAreaReady(Vector3 point) => true;
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) { Vector2s a = ZoneSystem.GetZone(point), b = ZoneSystem.GetZone(refPoint); return Math.Abs(a.x - b.x) <= 2 && Math.Abs(a.y - b.y) <= 2; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Destroy(GameObject go) { var v = go.GetComponent<ZNetView>(); if (v != null) m_instances.Remove(v); UnityEngine.Object.Destroy(go); }
-    [MethodImpl(MethodImplOptions.NoInlining)] private void OnZDODestroyed(ZDO zdo) { var v = FindInstance(zdo); if (v != null) Destroy(v.gameObject); }
+    [MethodImpl(MethodImplOptions.NoInlining)] internal void OnZDODestroyed(ZDO zdo) { var v = FindInstance(zdo); if (v != null) Destroy(v.gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)] private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects) { }
     [MethodImpl(MethodImplOptions.NoInlining)] private void CreateDestroyObjects() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Shutdown() { m_instances.Clear(); }

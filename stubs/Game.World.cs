@@ -270,7 +270,7 @@ public class TeleportWorld : MonoBehaviour
     public float m_activationRange = 5f, m_exitDistance = 1f;
     public bool m_allowAllItems;
     public EffectFade m_target_found;
-    [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { m_nview = GetComponent<ZNetView>(); m_target_found = GetComponentInChildren<EffectFade>(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { m_nview = GetComponent<ZNetView>(); m_target_found = GetComponentInChildren<EffectFade>(); m_nview?.Register<string>("SetTag", RPC_SetTag); }
     [MethodImpl(MethodImplOptions.NoInlining)] void RPC_SetTag(long sender, string tag) { if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_tag, tag); }
     void Update() => UpdatePortal();
     [MethodImpl(MethodImplOptions.NoInlining)] void UpdatePortal() { if (m_target_found != null) m_target_found.m_intensity = TargetFound() ? 1f : 0f; }
@@ -340,6 +340,8 @@ public class Vagon : MonoBehaviour
     public bool CanAttach(GameObject go) => !IsAttached() && go != null && Vector3.Distance(go.transform.position, m_attachPoint.position) < m_detachDistance;
     public void AttachTo(GameObject go) => m_attachedObject = go;
     [MethodImpl(MethodImplOptions.NoInlining)] void Detach() => m_attachedObject = null;
+    // Using the handle hitches the user to the cart, or lets go when hitched.
+    public bool Interact(Humanoid user, bool hold, bool alt) { if (IsAttached()) Detach(); else if (CanAttach(user.gameObject)) AttachTo(user.gameObject); else return false; return true; }
 }
 
 public class Tameable : MonoBehaviour { }
