@@ -11,6 +11,7 @@ static class ShipJobs
     {
         ShipTuning();
         TransportMarkers();
+        ShipDeck();
     }
 
     // The world the later jobs need: objects, network, scene, zones and the minimap.
@@ -137,5 +138,71 @@ static class ShipJobs
         host.AddComponent<TravelPlugin>();
         Slider("ship_propulsion").Value = 1f; Slider("ship_steering").Value = 1f;
         UnityEngine.Object.Destroy(karve.gameObject); UnityEngine.Object.Destroy(player.gameObject);
+    }
+
+    static string At(Vector3 p) => FormattableString.Invariant($"({p.x:0.00}, {p.y:0.00}, {p.z:0.00})");
+
+    // Stands a new local player on the deck at the ship-local point, facing yaw, and saves the profile as the game does at logout.
+    static PlayerProfile SaveOnDeck(Ship ship, Vector3 local, float yaw)
+    {
+        Player player = Player.m_localPlayer = Spawn("player", ship.transform.TransformPoint(local), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Player)).GetComponent<Player>();
+        player.transform.rotation = ship.transform.rotation * Quaternion.Euler(0, yaw, 0);
+        ship.m_players.Add(player);
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        var profile = new PlayerProfile { m_playerData = pkg.GetArray(), m_haveLogoutPoint = true, m_logoutPoint = player.transform.position };
+        ship.m_players.Remove(player);
+        UnityEngine.Object.Destroy(player.gameObject);
+        return profile;
+    }
+
+    // A new session with the profile: the game asks for the spawn point each frame until it has one; whileWaiting runs after the first wait.
+    static string Login(PlayerProfile profile, Action whileWaiting = null)
+    {
+        Game game = new GameObject("game").AddComponent<Game>();
+        game.m_playerProfile = profile; game.m_respawnLoadDuration = 0.5f;
+        int waits = 0;
+        Vector3 point; bool logout;
+        while (!game.FindSpawnPoint(out point, out logout, 0.05f))
+        {
+            waits++; whileWaiting?.Invoke(); whileWaiting = null;
+            System.Threading.Thread.Sleep(50);
+        }
+        Player player = Player.m_localPlayer = Spawn("player", point, typeof(Rigidbody), typeof(CapsuleCollider), typeof(Player)).GetComponent<Player>();
+        player.Load(new ZPackage(profile.m_playerData));
+        string text = FormattableString.Invariant($"after {waits} waits at {At(point)}, facing {player.transform.eulerAngles.y:0}°, velocity {At(player.m_body.linearVelocity)}");
+        UnityEngine.Object.Destroy(player.gameObject); UnityEngine.Object.Destroy(game.gameObject);
+        return text;
+    }
+
+    static void ShipDeck()
+    {
+        World();
+        var prefab = new GameObject("Karve");
+        prefab.SetActive(false);
+        prefab.AddComponent<Ship>();
+        ZNetScene.instance.m_prefabs.Add(prefab);
+        GameObject boat = Spawn("Karve", new Vector3(200, 30, 200), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Ship));
+        CapsuleCollider hull = boat.GetComponent<CapsuleCollider>();
+        hull.radius = 2f; hull.height = 10f; hull.direction = 2;
+        Ship ship = boat.GetComponent<Ship>();
+        var deck = new Vector3(1f, 2f, 2f);
+
+        PlayerProfile profile = SaveOnDeck(ship, deck, 30f);
+        Console.WriteLine("ship deck: saved on the Karve's deck at " + At(profile.m_logoutPoint) + ", facing 30°");
+        boat.transform.SetPositionAndRotation(new Vector3(240, 30, 230), Quaternion.Euler(0, 90, 0));
+        ship.m_nview.GetZDO().SetPosition(boat.transform.position); ship.m_nview.GetZDO().SetRotation(boat.transform.rotation);
+        ship.m_body.linearVelocity = boat.transform.forward * 3f;
+        Console.WriteLine("ship deck: ship moved to " + At(boat.transform.position) + ", turned 90°, sailing 3 m/s; deck point now " + At(boat.transform.TransformPoint(deck) + boat.transform.up * 0.1f));
+        Console.WriteLine("ship deck: new session restored " + Login(profile));
+
+        profile = SaveOnDeck(ship, deck, 30f);
+        ZNet.instance.m_worldUID = 777;
+        Console.WriteLine("ship deck: snapshot from another world ignored, native spawn " + Login(profile));
+        ZNet.instance.m_worldUID = 4242;
+
+        ZDOID id = ship.m_nview.GetZDO().m_uid;
+        Console.WriteLine("ship deck: ship gone while loading, native spawn " + Login(profile, () => ZDOMan.instance.HandleDestroyedZDO(id)));
+        UnityEngine.Object.Destroy(prefab);
     }
 }
