@@ -162,6 +162,14 @@ public class ZNet : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
     public ZDO? m_zdo; public Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    // A view waking in a loaded world gets a new ZDO for its prefab at its place and joins the scene's instances.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        if (ZDOMan.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo.SetRotation(transform.rotation); ZNetScene.instance?.m_instances.Add(this);
+    }
     public ZDO? GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
@@ -187,7 +195,7 @@ public class ZNetScene : MonoBehaviour
     public bool IsAreaReady(Vector3 point) => true;
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) { Vector2s a = ZoneSystem.GetZone(point), b = ZoneSystem.GetZone(refPoint); return Math.Abs(a.x - b.x) <= 2 && Math.Abs(a.y - b.y) <= 2; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Destroy(GameObject go) { var v = go.GetComponent<ZNetView>(); if (v != null) m_instances.Remove(v); UnityEngine.Object.Destroy(go); }
-    [MethodImpl(MethodImplOptions.NoInlining)] private void OnZDODestroyed(ZDO zdo) { var v = FindInstance(zdo); if (v != null) Destroy(v.gameObject); }
+    [MethodImpl(MethodImplOptions.NoInlining)] internal void OnZDODestroyed(ZDO zdo) { var v = FindInstance(zdo); if (v != null) Destroy(v.gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)] private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects) { }
     [MethodImpl(MethodImplOptions.NoInlining)] private void CreateDestroyObjects() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Shutdown() { m_instances.Clear(); }
