@@ -23,7 +23,7 @@ namespace CyriBex.Travel
         private struct Particle { public ParticleSystem System; public float Size, Speed, Rate; }
         private struct Swirl { public VortexParticles Vortex; public float Pull, Spin; public bool On; }
         private struct Loop { public AudioSource Source; public float Volume; }
-        private struct Glow { public Light Light; public LightLod Lod; public LightFlicker Flicker; public float Range, FlickerBase; }
+        private struct Glow { public Light Light; public LightLod Lod; public LightFlicker Flicker; public float Range, FlickerBase; public bool On; }
         private sealed class Bind : MonoBehaviour
         {
             public bool Captured;
@@ -127,6 +127,7 @@ namespace CyriBex.Travel
                     Light = light, Lod = lod, Flicker = flicker,
                     Range = lod != null ? lod.m_baseRange : light.range,
                     FlickerBase = flicker != null ? flicker.m_baseIntensity : 0f,
+                    On = light.enabled,
                 });
             }
             return record;
@@ -192,7 +193,9 @@ namespace CyriBex.Travel
                 var range = item.Range * unit;
                 if (item.Lod != null) item.Lod.m_baseRange = range;
                 item.Light.range = range;
+                // A light hidden at zero comes back if it was on at capture; the fade decides its own.
                 if (unit <= 0f) item.Light.enabled = false;
+                else if (item.On && (fade == null || item.Light != fade.m_light)) item.Light.enabled = true;
                 if (item.Flicker != null) item.Flicker.m_baseIntensity = item.FlickerBase * unit;
             }
             for (int i = 0; i < record.Loops.Count; i++)
