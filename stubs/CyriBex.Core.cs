@@ -194,6 +194,8 @@ namespace CyriBex.Core
         static readonly Dictionary<string, KeyValuePair<int, Func<string>>> Lines = new Dictionary<string, KeyValuePair<int, Func<string>>>();
         public static void SetLine(string id, int order, Func<string> read) => Lines[id] = new KeyValuePair<int, Func<string>>(order, read);
         public static void ClearLine(string id) => Lines.Remove(id);
+        /// <summary>The text the line with this id shows now, or null when there is no such line.</summary>
+        public static string Text(string id) => Lines.TryGetValue(id, out var line) ? line.Value() : null;
     }
 
     public static class HudParts
@@ -218,8 +220,8 @@ namespace CyriBex.Core
     public static class WeatherDisplay
     {
         public static event Action Changed;
-        /// <summary>No weather module here: the name stays blank and there is no cyribex weather id.</summary>
-        public static WeatherDisplayData Read() => new WeatherDisplayData();
+        /// <summary>The game's current weather, localized; no weather module here, so there is no cyribex weather id.</summary>
+        public static WeatherDisplayData Read() => new WeatherDisplayData { Name = Localization.instance?.Localize(EnvMan.instance?.m_weather) };
         public static string FormatClock(float dayFraction, bool clock24)
         {
             int minutes = (int)(Mathf.Repeat(dayFraction, 1f) * 1440f);
