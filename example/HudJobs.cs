@@ -22,6 +22,65 @@ static class HudJobs
         Console.WriteLine($"roads: run factor on road={onRoad:0.00}, swimming={swimming:0.00}, off road={player.GetRunSpeedFactor():0.00}");
         UnityEngine.Object.Destroy(go);
         WeatherBar();
+        BedBook();
+    }
+
+    // Bed book: owned beds stay listed with pins after unloading, a destroyed one is forgotten, the book survives a save and reload.
+    static void BedBook()
+    {
+        new ZDOMan(1);
+        var world = new GameObject("world");
+        world.AddComponent<ZNet>(); world.AddComponent<ZNetScene>();
+        Minimap map = world.AddComponent<Minimap>();
+        Player player = SpawnPlayer(1001);
+        player.OnSpawned(); map.Start();
+        Bed[] beds = { PlaceBed(new Vector3(10, 0, 0), 1001), PlaceBed(new Vector3(20, 0, 5), 1001), PlaceBed(new Vector3(300, 0, 0), 1001), PlaceBed(new Vector3(30, 0, 0), 2002) };
+        Console.WriteLine($"bed book: placed 4 (3 own); {Listed(player)}");
+        UnityEngine.Object.Destroy(beds[2].gameObject);
+        Console.WriteLine($"bed book: far bed unloaded; {Listed(player)}");
+        ZDOMan.instance.HandleDestroyedZDO(beds[1].m_nview.GetZDO().m_uid);
+        Console.WriteLine($"bed book: bed at (20,0,5) destroyed; {Listed(player)}");
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        UnityEngine.Object.Destroy(player.gameObject);
+        player = SpawnPlayer(1001);
+        player.Load(new ZPackage(pkg.GetArray()));
+        player.OnSpawned();
+        Console.WriteLine($"bed book: saved and reloaded; {Listed(player)}");
+        UnityEngine.Object.Destroy(player.gameObject);
+        foreach (Bed bed in beds) if (bed) UnityEngine.Object.Destroy(bed.gameObject);
+        UnityEngine.Object.Destroy(world);
+    }
+
+    static Player SpawnPlayer(long id)
+    {
+        var go = new GameObject("player");
+        go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
+        go.GetComponent<ZNetView>().m_zdo.Set(ZDOVars.s_playerID, id);
+        go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
+        return Player.m_localPlayer = go.AddComponent<Player>();
+    }
+
+    // Places a bed as the scene does (ZDO, registered view) and gives it an owner.
+    static Bed PlaceBed(Vector3 pos, long owner)
+    {
+        var go = new GameObject("bed");
+        go.transform.position = pos;
+        ZNetView view = go.AddComponent<ZNetView>();
+        view.m_zdo = ZDOMan.instance.CreateNewZDO(pos, "bed".GetStableHashCode());
+        ZNetScene.instance.m_instances.Add(view);
+        Bed bed = go.AddComponent<Bed>();
+        bed.RPC_SetOwner(0L, owner, owner == 1001 ? "me" : "other");
+        return bed;
+    }
+
+    // The beds saved in the player's data and the bed pins on the map.
+    static string Listed(Player player)
+    {
+        string saved = string.Join(" ", player.m_customData.Values);
+        int count = saved.Split("\"Id\"").Length - 1;
+        var pins = Minimap.instance.m_pins.FindAll(p => p.m_type == Minimap.PinType.Bed).ConvertAll(p => $"{p.m_name} ({p.m_pos.x:0},{p.m_pos.y:0.0},{p.m_pos.z:0})");
+        return $"listed={count}, pins: {string.Join(", ", pins)}";
     }
 
     // Weather bar: day, clock and weather in the HUD dock, 24- and 12-hour, without a weather, and gone after unload.

@@ -177,7 +177,9 @@ public class ZDOMan
     public void SetDirtyPortals() { } public void SetDirtySector(ZDO zdo) => zdo.SetSector(ZoneSystem.GetSectorIndex(zdo.GetPosition()), zdo.GetSectorIndex());
     [MethodImpl(MethodImplOptions.NoInlining)] void AddToSector(ZDO zdo, Vector2s sector) { int i = (int)zdo.GetSectorIndex().Sector; (m_objectsBySector[i] ?? (m_objectsBySector[i] = new List<ZDO>())).Add(zdo); }
     [MethodImpl(MethodImplOptions.NoInlining)] void InitialAddToSector(ZDO zdo) => AddToSector(zdo, zdo.GetSector());
-    [MethodImpl(MethodImplOptions.NoInlining)] public void HandleDestroyedZDO(ZDOID uid) => m_objectsByID.Remove(uid);
+    // Told of each ZDO that is destroyed (ZNetScene listens), before the ZDO is dropped.
+    public Action<ZDO> m_onZDODestroyed;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void HandleDestroyedZDO(ZDOID uid) { ZDO z = GetZDO(uid); if (z != null) m_onZDODestroyed?.Invoke(z); m_objectsByID.Remove(uid); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ResetBeforeLoad() { m_objectsByID.Clear(); m_destroySendList.Clear(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)

@@ -176,7 +176,8 @@ public class ZNetView : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene? instance; public List<ZNetView> m_instances = new List<ZNetView>(); public List<GameObject> m_prefabs = new List<GameObject>();
-    private void Awake() => instance = this;
+    private void Awake() { instance = this; if (ZDOMan.instance != null) ZDOMan.instance.m_onZDODestroyed += OnZDODestroyed; }
+    private void OnDestroy() { if (ZDOMan.instance != null) ZDOMan.instance.m_onZDODestroyed -= OnZDODestroyed; }
     public GameObject? FindInstance(ZDOID id) => m_instances.FirstOrDefault(v => v.m_zdo != null && v.m_zdo.m_uid == id)?.gameObject;
     public ZNetView? FindInstance(ZDO zdo) => m_instances.FirstOrDefault(v => v.m_zdo == zdo);
     public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
