@@ -220,8 +220,8 @@ namespace CyriBex.Core
     public static class WeatherDisplay
     {
         public static event Action Changed;
-        /// <summary>No weather module here: the name stays blank and there is no cyribex weather id.</summary>
-        public static WeatherDisplayData Read() => new WeatherDisplayData();
+        /// <summary>The game's current weather, localized; no weather module here, so there is no cyribex weather id.</summary>
+        public static WeatherDisplayData Read() => new WeatherDisplayData { Name = Localization.instance?.Localize(EnvMan.instance?.m_weather) };
         public static string FormatClock(float dayFraction, bool clock24)
         {
             int minutes = (int)(Mathf.Repeat(dayFraction, 1f) * 1440f);
