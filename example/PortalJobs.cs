@@ -1,5 +1,118 @@
 // Portal jobs driven by the example host.
+using System;
+using System.Collections.Generic;
+using CyriBex.Travel;
+using UnityEngine;
+
 static class PortalJobs
 {
-    public static void Run() { }
+    public static void Run()
+    {
+        Companions();
+    }
+
+    // A playing server: its player steps through a portal with two tamed followers and a hitched cart;
+    // a wolf that follows another player and a horse that player rides stand beside them.
+    static void Companions()
+    {
+        var made = new List<GameObject>();
+        GameObject Make(string name) { var go = new GameObject(name); made.Add(go); return go; }
+        new ZDOMan(1);
+        GameObject world = Make("world");
+        ZNet net = world.AddComponent<ZNet>();
+        ZNetScene scene = world.AddComponent<ZNetScene>();
+        ZoneSystem zones = world.AddComponent<ZoneSystem>();
+        int character = LayerMask.NameToLayer("character"), vehicle = LayerMask.NameToLayer("vehicle");
+
+        // Prefabs, kept inactive as the scene keeps them.
+        GameObject Prefab(string name) { GameObject p = Make(name); p.SetActive(false); scene.m_prefabs.Add(p); return p; }
+        GameObject wolf = Prefab("Wolf"); wolf.AddComponent<Tameable>(); wolf.AddComponent<CapsuleCollider>();
+        GameObject horse = Prefab("Horse"); horse.AddComponent<Tameable>(); horse.AddComponent<CapsuleCollider>().radius = 0.8f;
+        Make("saddle").transform.SetParent(horse.transform); horse.transform.GetChild(0).gameObject.AddComponent<Sadle>();
+        GameObject cartKind = Prefab("Cart"); Make("hitch").transform.SetParent(cartKind.transform, false);
+        cartKind.transform.GetChild(0).localPosition = new Vector3(0f, 0.6f, 2f);
+        cartKind.AddComponent<Vagon>().m_attachPoint = cartKind.transform.GetChild(0);
+
+        // Ground at both ends, top at 0.5; the exit zone is loaded.
+        foreach (float x in new[] { 0f, 200f })
+        {
+            GameObject ground = Make("ground"); ground.layer = LayerMask.NameToLayer("terrain");
+            ground.transform.position = new Vector3(x, 0f, 0f); ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
+        }
+        ZDO exitPortal = ZDOMan.instance.CreateNewZDO(new Vector3(200f, 0f, 0f), "portal_wood".GetStableHashCode());
+        zones.m_zones[ZoneSystem.GetZone(exitPortal.GetPosition())] = new ZoneSystem.ZoneData();
+
+        ZNetView View(GameObject go, string prefab, Vector3 at)
+        {
+            go.transform.position = at;
+            ZNetView v = go.AddComponent<ZNetView>();
+            v.m_zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
+            scene.m_instances.Add(v);
+            return v;
+        }
+        GameObject playerGo = Make("player"); playerGo.layer = character;
+        View(playerGo, "Player", new Vector3(0f, 1f, 0f)); playerGo.AddComponent<Rigidbody>(); playerGo.AddComponent<CapsuleCollider>();
+        Player player = Player.m_localPlayer = playerGo.AddComponent<Player>();
+        player.m_playerName = "Eira";
+
+        // Another player online, standing by her horse.
+        var other = new ZNetPeer(7) { m_playerName = "Brynja" };
+        other.m_characterID = ZDOMan.instance.CreateNewZDO(new ZDOID(7, 1), new Vector3(4f, 1f, 4f)).m_uid;
+        net.m_peers.Add(other);
+
+        Character Animal(string name, string prefab, Vector3 at, string owner, GameObject follows)
+        {
+            GameObject go = Make(name); go.layer = character;
+            ZNetView v = View(go, prefab, at);
+            v.m_zdo.Set(ZDOVars.s_tamed, true); v.m_zdo.Set(ZDOVars.s_follow, owner);
+            go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>(); go.AddComponent<Tameable>();
+            go.AddComponent<MonsterAI>().m_follow = follows;
+            if (prefab == "Horse") Make("saddle").transform.SetParent(go.transform);
+            if (prefab == "Horse") go.transform.GetChild(0).gameObject.AddComponent<Sadle>();
+            return go.AddComponent<Character>();
+        }
+        Character fenrir = Animal("Fenrir", "Wolf", new Vector3(2f, 1f, -1f), "Eira", playerGo);
+        Character skadi = Animal("Skadi", "Wolf", new Vector3(-2f, 1f, 1f), "Eira", playerGo);
+        Character stray = Animal("Grim", "Wolf", new Vector3(3f, 1f, 2f), "Brynja", null);
+        Character ridden = Animal("Sleipnir", "Horse", new Vector3(4f, 1f, 4f), "Eira", playerGo);
+        ridden.m_nview.GetZDO().Set(ZDOVars.s_user, 7L);
+
+        GameObject cartGo = Make("cart"); cartGo.layer = vehicle;
+        View(cartGo, "Cart", new Vector3(0f, 0.4f, -2f)); cartGo.AddComponent<Rigidbody>();
+        Make("chest").transform.SetParent(cartGo.transform, false); cartGo.transform.GetChild(0).gameObject.AddComponent<Container>();
+        Make("hitch").transform.SetParent(cartGo.transform, false); cartGo.transform.GetChild(1).localPosition = new Vector3(0f, 0.6f, 2f);
+        Vagon cart = cartGo.AddComponent<Vagon>();
+        cart.m_attachPoint = cartGo.transform.GetChild(1);
+        cart.AttachTo(playerGo);
+
+        GameObject portalGo = Make("portal");
+        ZNetView portalView = View(portalGo, "portal_wood", Vector3.zero);
+        ZDOExtraData.SetConnection(portalView.m_zdo.m_uid, ZDOExtraData.ConnectionType.Portal, exitPortal.m_uid);
+        TeleportWorld portal = portalGo.AddComponent<TeleportWorld>();
+
+        Frames.Step(0.1f);                                      // the plug-in's ticker registers its calls on this world
+        portal.Teleport(player);
+        Console.WriteLine($"companions: {player.GetPlayerName()} steps through the portal with the cart hitched={cart.IsAttached(player)}, teleporting={player.IsTeleporting()}");
+        for (int i = 0; i < 300 && !(!player.IsTeleporting() && cart.IsAttached(player) && Vector3.Distance(cartGo.transform.position, player.transform.position) < 5f); i++)
+            Frames.Step(0.1f);
+
+        Vector3 exit = player.transform.position;
+        Console.WriteLine($"companions: {player.GetPlayerName()} came out at {exit} (time {Time.time:0.0} s)");
+        foreach (Character c in new[] { fenrir, skadi })
+            Console.WriteLine($"companions: {c.name} now at {c.m_nview.GetZDO().GetPosition()}, {Vector3.Distance(c.transform.position, exit):0.00} m from {player.GetPlayerName()}");
+        Console.WriteLine($"companions: cart now at {cart.m_nview.GetZDO().GetPosition()}, {Vector3.Distance(cartGo.transform.position, exit):0.00} m away, re-hitched={cart.IsAttached(player)}");
+
+        // Why the other two stayed: the rule the plug-in applies to each animal at the entrance.
+        foreach (Character c in new[] { stray, ridden })
+        {
+            ZDO zdo = c.m_nview.GetZDO();
+            bool follows = PortalCompanionRules.Follows(zdo.IsOwner(), c.GetComponent<MonsterAI>().GetFollowTarget() == playerGo, zdo.GetString(ZDOVars.s_follow, ""), player.GetPlayerName(), 1);
+            bool riding = PortalCompanionRules.Ridden(zdo.GetLong(ZDOVars.s_user, 0L), Vector3.Distance(ZDOMan.instance.GetZDO(other.m_characterID).GetPosition(), zdo.GetPosition()), c.GetComponentInChildren<Sadle>(true)?.m_maxUseRange ?? 0f);
+            Console.WriteLine($"companions: {c.name} stayed at {zdo.GetPosition()}: {PortalCompanionRules.Animal(true, zdo.Persistent, c.IsTamed(), follows, riding)}");
+        }
+
+        foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
+        ZNet.instance = null; ZRoutedRpc.instance = null; ZNetScene.instance = null; ZoneSystem.instance = null; ZDOMan.instance = null;
+        Frames.Step();
+    }
 }

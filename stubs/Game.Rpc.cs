@@ -147,7 +147,10 @@ public class ZNet : MonoBehaviour
     public ZRpc? GetServerRPC() => GetServerPeer()?.m_rpc;
     public Vector3 GetReferencePosition() => m_referencePosition;
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-    public List<PlayerInfo> GetPlayerList() => m_peers.Select(p => new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID, m_position = p.m_refPos }).ToList();
+    // A server that plays lists its own player too.
+    public List<PlayerInfo> GetPlayerList() => (IsServer() && !m_isDedicated && Player.m_localPlayer != null ? new[] { Player.m_localPlayer } : new Player[0])
+        .Select(p => new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = p.GetZDOID(), m_position = p.transform.position })
+        .Concat(m_peers.Select(p => new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID, m_position = p.m_refPos })).ToList();
     public List<ZDO> GetAllCharacterZDOS() => m_peers.Select(p => ZDOMan.instance?.GetZDO(p.m_characterID)).Where(z => z != null).Select(z => z!).ToList();
     // Runs action as the given peer: as the server when uid is the server's id, then restores the local view.
     public static void AsPeer(long uid, Action action)

@@ -334,6 +334,8 @@ public class Vagon : MonoBehaviour
     public float m_detachDistance = 2f;
     void Awake() { m_nview = GetComponent<ZNetView>(); m_container = GetComponentInChildren<Container>(); m_attachPoint = m_attachPoint ?? transform; m_instances.Add(this); }
     void OnDestroy() => m_instances.Remove(this);
+    // Lets go once the puller is further than the detach distance from the hitch, as when it is teleported away.
+    void Update() { if (IsAttached() && Vector3.Distance(m_attachedObject.transform.position, m_attachPoint.position) > m_detachDistance) Detach(); }
     public string GetHoverName() => gameObject.name;
     public bool IsAttached() => m_attachedObject != null;
     public bool IsAttached(Character character) => character != null && m_attachedObject == character.gameObject;

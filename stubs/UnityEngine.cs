@@ -995,6 +995,13 @@ namespace UnityEngine
         }
     }
 
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public override Bounds bounds => Physics.Box(transform.TransformPoint, center, size * 0.5f);
+    }
+
     public class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
