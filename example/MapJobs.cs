@@ -1,5 +1,99 @@
 // Map jobs driven by the example host.
+using System;
+using System.Linq;
+using CyriBex.Travel;
+using CyriBex.UI;
+using UnityEngine;
+using UnityEngine.UI;
+
 static class MapJobs
 {
-    public static void Run() { }
+    public static void Run()
+    {
+        FullMapOverlay();
+    }
+
+    // A stand-in map with a large view: root 1920x1080, map image and pin roots inside it.
+    static Minimap MakeMap()
+    {
+        var go = new GameObject("minimap");
+        go.SetActive(false);
+        Minimap mm = go.AddComponent<Minimap>();
+        var large = new GameObject("large", typeof(RectTransform));
+        ((RectTransform)large.transform).sizeDelta = new Vector2(1920f, 1080f);
+        mm.m_largeRoot = large;
+        mm.m_smallRoot = new GameObject("small", typeof(RectTransform));
+        mm.m_mapImageLarge = new GameObject("map", typeof(RectTransform)).AddComponent<RawImage>();
+        mm.m_mapImageLarge.transform.SetParent(large.transform, false);
+        mm.m_mapImageSmall = new GameObject("small map", typeof(RectTransform)).AddComponent<RawImage>();
+        mm.m_mapImageSmall.transform.SetParent(mm.m_smallRoot.transform, false);
+        mm.m_pinRootSmall = (RectTransform)mm.m_mapImageSmall.transform;
+        mm.m_pinRootLarge = (RectTransform)mm.m_mapImageLarge.transform;
+        mm.m_pinNameRootLarge = (RectTransform)new GameObject("names", typeof(RectTransform)).transform;
+        mm.m_pinNameRootLarge.SetParent(mm.m_mapImageLarge.transform, false);
+        go.SetActive(true);
+        return mm;
+    }
+
+    static string Badges(Minimap mm) =>
+        string.Join(",", mm.m_mapImageLarge.GetComponentsInChildren<KitButton>(false)
+            .Where(b => b.gameObject.name == "CyriBex.ClusterBadge").Select(b => b.transform.Find("CountTag").GetComponentInChildren<TMPro.TextMeshProUGUI>().text));
+
+    static string PanelRows(Minimap mm) =>
+        string.Join(" | ", mm.m_largeRoot.GetComponentsInChildren<KitList>(true).First().Rows.Where(r => r)
+            .Select(r => r.Faint && !r.Hairline && r.Slot.parent != null && r.Lead.childCount == 0 ? $"[{r.Label} {r.Meta}]" : r.Label));
+
+    static bool Shown(Minimap.PinData p) => p.m_uiElement != null && p.m_uiElement.gameObject.activeInHierarchy;
+    static string Flags(Minimap mm) => string.Concat(mm.m_visibleIconTypes.Select(f => f ? '1' : '0'));
+
+    static void FullMapOverlay()
+    {
+        Player player = SpawnPlayer();
+        Minimap mm = MakeMap();
+        Frames.Step();
+        var pins = new (float x, float z, Minimap.PinType type, string name)[] {
+            (10, 10, Minimap.PinType.Icon0, "Camp A"), (25, 12, Minimap.PinType.Icon0, "Camp B"),
+            (-200, 100, Minimap.PinType.Icon1, "Hall"), (-190, 110, Minimap.PinType.Icon1, "Shed"), (-180, 95, Minimap.PinType.Icon1, "Barn"),
+            (300, -200, Minimap.PinType.Icon2, "Copper"), (315, -205, Minimap.PinType.Icon2, "Tin"),
+            (-400, -300, Minimap.PinType.Bed, "Bed"), (400, 300, Minimap.PinType.Icon3, "Marker"),
+            (150, 250, Minimap.PinType.Icon2, "Silver"), (-300, 350, Minimap.PinType.Icon0, "Ruin"), (500, -50, Minimap.PinType.Icon3, "Far"),
+        };
+        foreach (var p in pins) mm.AddPin(new Vector3(p.x, 0f, p.z), p.type, p.name, true, false, 0L, default);
+        string native = Flags(mm);
+        mm.SetMapMode(Minimap.MapMode.Large);
+        for (int i = 0; i < 3; i++) Frames.Step();
+        Console.WriteLine($"full map: open={FullMap.Active}, clusters (members)={Badges(mm)}, rows={FullMap.ListCount}");
+        Console.WriteLine($"full map panel: {PanelRows(mm)}");
+
+        var shown = mm.m_pins.Where(Shown).ToList();
+        FullMap.SetFilter(MapKindRules.Kind.Home, false);
+        Frames.Step();
+        Console.WriteLine($"full map filter Home off: pins hidden={string.Join(",", shown.Where(p => !Shown(p)).Select(p => p.m_name))}, " +
+            $"clusters={Badges(mm)}, native flags {native} -> {Flags(mm)}");
+
+        ZInput.s_scroll = 1f;
+        for (int step = 0; step < 3; step++) {
+            for (int i = 0; i < 4; i++) Frames.Step();
+            Console.WriteLine($"full map wheel in: zoom={mm.m_largeZoom:0.000}, clusters={Badges(mm)}");
+        }
+        ZInput.s_scroll = 0f;
+
+        mm.SetMapMode(Minimap.MapMode.Small);
+        Frames.Step();
+        Console.WriteLine($"full map closed: overlay shown={mm.m_largeRoot.GetComponentsInChildren<KitList>(false).Any()}, native flags={Flags(mm)}");
+        var restyle = UnityEngine.Object.FindObjectOfType<TravelPlugin>().Config.Bind("Travel", "map_restyle", true);
+        restyle.Value = false;
+        Console.WriteLine($"full map restyle off: active={FullMap.Active}, native flags restored={Flags(mm)}");
+        restyle.Value = true;
+        FullMap.SetFilter(MapKindRules.Kind.Home, true);
+        UnityEngine.Object.Destroy(mm.gameObject);
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+
+    static Player SpawnPlayer()
+    {
+        var go = new GameObject("player");
+        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
+        return Player.m_localPlayer = go.AddComponent<Player>();
+    }
 }
