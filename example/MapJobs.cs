@@ -11,6 +11,7 @@ static class MapJobs
     public static void Run()
     {
         FullMapOverlay();
+        PinCard();
     }
 
     // A stand-in map with a large view: root 1920x1080, map image and pin roots inside it.
@@ -88,6 +89,89 @@ static class MapJobs
         FullMap.SetFilter(MapKindRules.Kind.Home, true);
         UnityEngine.Object.Destroy(mm.gameObject);
         UnityEngine.Object.Destroy(player.gameObject);
+    }
+
+    static KitPanel Card(Minimap mm) => mm.m_largeRoot.GetComponentsInChildren<KitButton>(true).First(b => b.Label == "Go here").GetComponentInParent<KitPanel>(true);
+    static void Press(Minimap mm, string label) => Card(mm).GetComponentsInChildren<KitButton>(true).First(b => b.Label == label).Click();
+    static string CardText(Minimap mm)
+    {
+        KitPanel card = Card(mm);
+        if (!card.gameObject.activeSelf) return "(closed)";
+        var head = card.Content.Find("Head").GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text;
+        var buttons = card.GetComponentsInChildren<KitButton>(false).Select(b => b.Label);
+        var coords = card.Content.Find("Coords").GetComponent<TMPro.TextMeshProUGUI>();
+        return $"{head}{(coords.gameObject.activeSelf ? " / " + coords.text : "")} [{string.Join(", ", buttons)}]";
+    }
+    static void Click(Minimap mm, Minimap.PinData pin)
+    {
+        ZInput.pointerPosition = pin.m_uiElement.position;
+        mm.OnMapLeftUp();
+        Frames.Step();
+    }
+
+    static void PinCard()
+    {
+        new ZDOMan(1);
+        var zones = new GameObject("zones").AddComponent<ZoneSystem>();
+        Player player = SpawnPlayer();
+        player.m_nview.m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
+        var chat = new GameObject("chat").AddComponent<Chat>();
+        Minimap mm = MakeMap();
+        Frames.Step();
+        Minimap.PinData camp = mm.AddPin(new Vector3(120f, 0f, 80f), Minimap.PinType.Icon0, "Camp", true, false, 0L, default);
+        Minimap.PinData mine = mm.AddPin(new Vector3(-150f, 0f, -60f), Minimap.PinType.Icon2, "Copper", true, false, 0L, default);
+        mm.SetMapMode(Minimap.MapMode.Large);
+        for (int i = 0; i < 3; i++) Frames.Step();
+
+        Click(mm, camp);
+        Console.WriteLine($"pin card: {CardText(mm)}");
+        Press(mm, "Edit");
+        Card(mm).GetComponentInChildren<KitTextField>(true).Type("Camp by the lake");
+        Press(mm, "Save");
+        Frames.Step();
+        Console.WriteLine($"pin card renamed: pin name={camp.m_name}, card={CardText(mm)}");
+        Press(mm, "Track");
+        Frames.Step();
+        Console.WriteLine($"pin card tracked: compass={CyriBex.Core.CompassPins.Tracked?.m_name}, button={Card(mm).GetComponentsInChildren<KitButton>(false).Any(b => b.Label == "Stop tracking")}");
+        Press(mm, "Ping");
+        Console.WriteLine($"pin card ping: sent at {chat.m_pings.Last()}");
+
+        Click(mm, mine);
+        Press(mm, "Remove");
+        Frames.Step();
+        Console.WriteLine($"pin card removed: pins={mm.m_pins.Count}, card={CardText(mm)}");
+        for (int i = 0; i < 100; i++) Frames.Step();   // 2 s, inside the undo window
+        Press(mm, "Undo");
+        Frames.Step();
+        Console.WriteLine($"pin card undo after 2 s (window {PinCardRules.UndoSeconds} s): pins={string.Join(",", mm.m_pins.Select(p => p.m_name))}, card={CardText(mm)}");
+
+        Click(mm, camp);
+        Press(mm, "Go here");
+        Console.WriteLine($"go here, travel off: Go shown={Card(mm).GetComponentsInChildren<KitButton>(false).Any(b => b.Label == "Go here")}, teleporting={player.IsTeleporting()}, map={mm.m_mode}");
+        var travel = UnityEngine.Object.FindObjectOfType<TravelPlugin>().Config.Bind("Travel", "map_pin_travel", false);
+        travel.Value = true;
+        zones.m_globalKeys[GlobalKeys.NoPortals] = 0f;
+        Frames.Step();
+        Press(mm, "Go here");
+        Console.WriteLine($"go here, travel on, portals off in world: refused with message {player.m_lastMessage}, map={mm.m_mode}");
+        zones.m_globalKeys.Remove(GlobalKeys.NoPortals);
+        Press(mm, "Go here");
+        for (int i = 0; i < 6; i++) Frames.Step(0.5f);
+        Console.WriteLine($"go here, travel on: player at {player.transform.position}, map={mm.m_mode}");
+
+        mm.SetMapMode(Minimap.MapMode.Large);
+        Frames.Step();
+        Click(mm, camp);
+        Press(mm, "Edit");
+        Card(mm).GetComponentInChildren<KitTextField>(true).Type("");
+        Press(mm, "Save");
+        Frames.Step();
+        Console.WriteLine($"pin card empty name edit: saved (PinCardRules.Apply keeps an empty name), pin name=\"{camp.m_name}\", card shows the type's name: {CardText(mm)}");
+
+        travel.Value = false;
+        mm.SetMapMode(Minimap.MapMode.Small);
+        Frames.Step();
+        foreach (var c in new Component[] { mm, zones, chat, player }) UnityEngine.Object.Destroy(c.gameObject);
     }
 
     static Player SpawnPlayer()

@@ -70,6 +70,139 @@ public class FullMapTests
         Drop(mm, player);
     }
 
+    static KitPanel Card(Minimap mm) => mm.m_largeRoot.GetComponentsInChildren<KitButton>(true).First(b => b.Label == "Go here").GetComponentInParent<KitPanel>(true);
+    static KitButton Button(Minimap mm, string label) => Card(mm).GetComponentsInChildren<KitButton>(false).FirstOrDefault(b => b.Label == label);
+    static string CardName(Minimap mm) => Card(mm).Content.Find("Head").GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text;
+
+    /// <summary>Loads the plug-in with a player, a chat and an open large map holding a camp and a mine pin.</summary>
+    static (PluginHost host, Player player, Minimap mm) OpenMap()
+    {
+        var host = new PluginHost();
+        new ZDOMan(1);
+        Player player = PluginHost.SpawnLocalPlayer();
+        player.m_nview.m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
+        player.gameObject.AddComponent<Chat>();
+        player.gameObject.AddComponent<ZoneSystem>();
+        Minimap mm = MakeMap((120, 80, Minimap.PinType.Icon0, "Camp"), (-150, -60, Minimap.PinType.Icon2, "Copper"));
+        mm.SetMapMode(Minimap.MapMode.Large);
+        for (int i = 0; i < 3; i++) Frames.Step();
+        return (host, player, mm);
+    }
+
+    static void Click(Minimap mm, Minimap.PinData pin)
+    {
+        ZInput.pointerPosition = pin.m_uiElement.position;
+        mm.OnMapLeftUp();
+        Frames.Step();
+    }
+
+    [Fact]
+    public void PinCardRenamesTracksAndPings()
+    {
+        var (host, player, mm) = OpenMap();
+        Minimap.PinData camp = mm.m_pins[0];
+        Click(mm, camp);
+        Assert.Equal("Camp", CardName(mm));
+        Button(mm, "Edit").Click();
+        Card(mm).GetComponentInChildren<KitTextField>(true).Type("Lake <b>");
+        Button(mm, "Save").Click();
+        Frames.Step();
+        Assert.Equal("Lake  b ", camp.m_name);
+        Assert.Equal("Lake  b", CardName(mm));
+        Button(mm, "Track").Click();
+        Assert.Same(camp, CyriBex.Core.CompassPins.Tracked);
+        Frames.Step();
+        Button(mm, "Stop tracking").Click();
+        Assert.Null(CyriBex.Core.CompassPins.Tracked);
+        Button(mm, "Ping").Click();
+        Assert.Equal(camp.m_pos, Chat.instance.m_pings.Single());
+        host.Dispose(); Drop(mm, player);
+    }
+
+    [Fact]
+    public void RemovedPinComesBackOnlyWithinTheUndoWindow()
+    {
+        var (host, player, mm) = OpenMap();
+        Click(mm, mm.m_pins[1]);
+        Button(mm, "Remove").Click();
+        Frames.Step();
+        Assert.Single(mm.m_pins);
+        for (int i = 0; i < 100; i++) Frames.Step();
+        Button(mm, "Undo").Click();
+        Assert.Equal("Copper", mm.m_pins[1].m_name);
+        Assert.Equal(mm.m_pins[1].m_pos, new Vector3(-150f, 0f, -60f));
+
+        Button(mm, "Remove").Click();
+        Frames.Step(PinCardRules.UndoSeconds);
+        Frames.Step();
+        Assert.False(Card(mm).gameObject.activeSelf);
+        Assert.Single(mm.m_pins);
+        host.Dispose(); Drop(mm, player);
+    }
+
+    [Fact]
+    public void GoHereMovesThePlayerOnlyWhenTravelIsOnAndAllowed()
+    {
+        var (host, player, mm) = OpenMap();
+        Click(mm, mm.m_pins[0]);
+        Assert.Null(Button(mm, "Go here"));
+        host.Host.GetComponent<TravelPlugin>().Config.Bind("Travel", "map_pin_travel", false).Value = true;
+        Frames.Step();
+        ZoneSystem.instance.m_globalKeys[GlobalKeys.NoPortals] = 0f;
+        Button(mm, "Go here").Click();
+        Assert.Equal("$msg_blocked", player.m_lastMessage);
+        Assert.False(player.IsTeleporting());
+        ZoneSystem.instance.m_globalKeys.Clear();
+        Button(mm, "Go here").Click();
+        Assert.Equal(Minimap.MapMode.Small, mm.m_mode);
+        for (int i = 0; i < 6; i++) Frames.Step(0.5f);
+        Assert.Equal(new Vector3(120f, 0f, 80f), player.transform.position);
+        host.Dispose(); Drop(mm, player);
+    }
+
+    [Fact]
+    public void PinCardRulesGateEditsTrackingAndUndo()
+    {
+        Assert.False(PinCardRules.CanEdit(0, false));
+        Assert.False(PinCardRules.Apply(false, "x", 0, 0, false, 0L, null).Ok);
+        PinCardRules.Edit edit = PinCardRules.Apply(true, "$abcdef", 0, 4, true, 7L, null);
+        Assert.True(edit.Ok);
+        Assert.Equal(" abc", edit.Name);
+        Assert.Equal("", PinCardRules.Apply(true, "", 0, 0, false, 0L, null).Name);
+        Assert.False(PinCardRules.CanTrack(10));
+        var pin = new object();
+        var course = PinCardRules.Track(default, pin);
+        Assert.Same(pin, course.Destination);
+        Assert.Null(PinCardRules.Track(course, pin).Destination);
+        course = PinCardRules.Remember(course, new PinCardRules.Removed { Name = "a" }, 10f);
+        Assert.NotNull(PinCardRules.ExpireUndo(course, 17.9f, true).Undo);
+        Assert.Null(PinCardRules.ExpireUndo(course, 18f, true).Undo);
+        Assert.Null(PinCardRules.ExpireUndo(course, 11f, false).Undo);
+        course.Grave = true;
+        PinCardRules.Course cleared = PinCardRules.Clear(course);
+        Assert.True(cleared.Grave);
+        Assert.Null(cleared.Destination);
+        Assert.Null(cleared.Undo);
+    }
+
+    [Fact]
+    public void PinTravelModeAndRefusalsFollowTheirOrder()
+    {
+        Assert.Equal(MapPinTravelMode.None, MapPinTravelRules.Mode(true, true, true, false));
+        Assert.Equal(MapPinTravelMode.Player, MapPinTravelRules.Mode(true, false, false, false));
+        Assert.Equal(MapPinTravelMode.None, MapPinTravelRules.Mode(true, false, false, true));
+        Assert.Equal(MapPinTravelMode.Cheat, MapPinTravelRules.Mode(false, true, false, false));
+        Assert.Equal(MapPinTravelMode.None, MapPinTravelRules.Mode(false, false, false, false));
+        Assert.True(MapPinTravelRules.CanStart(true, false, false, false, false));
+        Assert.False(MapPinTravelRules.CanStart(false, false, false, false, false));
+        Assert.False(MapPinTravelRules.CanStart(true, false, true, false, false));
+        Assert.Equal("$msg_blocked", MapPinTravelRules.Refusal(true, true, true, false));
+        Assert.Equal("$msg_blockedbyboss", MapPinTravelRules.Refusal(false, true, true, false));
+        Assert.Equal("$msg_portal_blocked", MapPinTravelRules.Refusal(false, false, true, false));
+        Assert.Equal("$msg_noteleport", MapPinTravelRules.Refusal(false, false, false, false));
+        Assert.Null(MapPinTravelRules.Refusal(false, false, false, true));
+    }
+
     [Fact]
     public void PinClustersNeedTwoCloseGroupablePinsAboveMinZoom()
     {
