@@ -77,7 +77,12 @@ static class MapJobs
             for (int i = 0; i < 4; i++) Frames.Step();
             Console.WriteLine($"full map wheel in: zoom={mm.m_largeZoom:0.000}, clusters={Badges(mm)}");
         }
+        float zoom = mm.m_largeZoom;
+        ZInput.pointerPosition = mm.m_largeRoot.GetComponentsInChildren<KitList>(true).First().GetComponentInParent<KitPanel>(true).transform.position;
+        Frames.Step();
         ZInput.s_scroll = 0f;
+        ZInput.pointerPosition = Vector3.zero;
+        Console.WriteLine($"full map wheel over the side panel: zoom kept={mm.m_largeZoom == zoom}");
 
         mm.SetMapMode(Minimap.MapMode.Small);
         Frames.Step();

@@ -59,7 +59,11 @@ public class FullMapTests
 
         ZInput.s_scroll = 1f;
         for (int i = 0; i < 12; i++) Frames.Step();
-        ZInput.s_scroll = 0f;
+        float zoom = mm.m_largeZoom;
+        ZInput.pointerPosition = mm.m_largeRoot.GetComponentInChildren<KitList>(true).GetComponentInParent<KitPanel>(true).transform.position;
+        Frames.Step();
+        ZInput.s_scroll = 0f; ZInput.pointerPosition = Vector3.zero;
+        Assert.Equal(zoom, mm.m_largeZoom);
         Assert.True(mm.m_largeZoom < 0.03f);
         Assert.Empty(Badges(mm));
 
