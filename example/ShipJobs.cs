@@ -1,8 +1,12 @@
 // Ship jobs driven by the example host.
 using System;
+using System.Linq;
+using System.Threading;
 using BepInEx.Configuration;
 using CyriBex.Core;
 using CyriBex.Travel;
+using CyriBex.UI;
+using Object = UnityEngine.Object;
 using UnityEngine;
 
 static class ShipJobs
@@ -12,6 +16,8 @@ static class ShipJobs
         ShipTuning();
         TransportMarkers();
         ShipDeck();
+        GateCrossing();
+        ClientCrossing();
     }
 
     // The world the later jobs need: objects, network, scene, zones and the minimap.
@@ -204,5 +210,89 @@ static class ShipJobs
         ZDOID id = ship.m_nview.GetZDO().m_uid;
         Console.WriteLine("ship deck: ship gone while loading, native spawn " + Login(profile, () => ZDOMan.instance.HandleDestroyedZDO(id)));
         UnityEngine.Object.Destroy(prefab);
+    }
+
+    // Two signed berths of the route "Ferry", 200 apart; a ship with its rider crosses from the first to the second.
+    static void GateCrossing()
+    {
+        Object.FindObjectsOfType<TravelPlugin>()[0].Config.Bind("Travel", "ship_gates", false).Value = true;
+        World();
+        ZoneSystem zones = ZoneSystem.instance;
+        Signs((-5f, "1L"), (5f, "1R"), (195f, "2L"), (205f, "2R"));
+        Ship ship = Spawn<Ship>("Karve", new Vector3(0f, 29.5f, 0f));
+        Player rider = Player.m_localPlayer = Spawn<Player>("Player", new Vector3(1f, 30f, 0.5f), typeof(CapsuleCollider));
+        ship.m_players.Add(rider);
+        zones.PokeLocalZone(ZoneSystem.GetZone(Vector3.zero));
+
+        Console.WriteLine($"ship gate: cross {Cross(rider)}; ship at {ship.transform.position}, rider at {rider.transform.position}");
+
+        GameObject crate = Spawn<ItemDrop>("crate", new Vector3(199f, 30f, 1f), typeof(CapsuleCollider)).gameObject;
+        Console.WriteLine($"ship gate: loose object aboard: {Cross(rider)}; ship at {ship.transform.position}");
+        Object.Destroy(crate);
+
+        foreach (ZDO sign in ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetPosition().x < 50f && z.GetPrefab() == "sign".GetStableHashCode()).ToList())
+            ZDOMan.instance.HandleDestroyedZDO(sign.m_uid);
+        Console.WriteLine($"ship gate: paired berth gone: {Cross(rider)}; ship at {ship.transform.position}");
+
+        Object.Destroy(rider.gameObject);
+    }
+
+    static void Signs(params (float x, string label)[] signs)
+    {
+        foreach (var (x, label) in signs)
+            ZDOMan.instance.CreateNewZDO(new Vector3(x, 30f, 0f), "sign".GetStableHashCode()).Set(ZDOVars.s_text, "Ship gate: Ferry " + label);
+    }
+
+    // The same process now plays a client (peer 2) of the server (peer 1): the client on shore asks the server to
+    // send the ship at the second berth back to the first; the server runs its frames for the crossing.
+    static void ClientCrossing()
+    {
+        Signs((-5f, "1L"), (5f, "1R"));
+        ZNet net = ZNet.instance;
+        Ship ship = Object.FindObjectsOfType<Ship>()[0];
+        var server = new ZNetPeer(1) { m_refPos = new Vector3(5000f, 0f, 5000f) };
+        var client = new ZNetPeer(2) { m_socket = new ZSocket(), m_refPos = new Vector3(200f, 31f, 8f) };
+        server.m_rpc.m_remote = client.m_rpc; client.m_rpc.m_remote = server.m_rpc;
+        server.m_rpc.m_owner = client; client.m_rpc.m_owner = server;
+        net.m_isServer = false; net.m_serverID = 1; net.m_localID = 2; ZDOMan.SetSessionID(2);
+        var connect = typeof(ZNet).GetMethod("OnNewConnection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        ZNet.AsPeer(1, () => connect.Invoke(net, new object[] { client }));
+        connect.Invoke(net, new object[] { server });
+
+        var shore = new GameObject("shore");
+        shore.AddComponent<CapsuleCollider>().transform.position = new Vector3(200f, 30f, 8f);
+        Player player = Player.m_localPlayer = Spawn<Player>("Player", new Vector3(200f, 31f, 8f), typeof(CapsuleCollider));
+        client.m_characterID = player.GetZDOID();
+        CyriBex.Core.SettingsWindow.Press("ship_gate_crossing");
+        KitDialog dialog = Object.FindObjectsOfType<KitDialog>().LastOrDefault();
+        Console.WriteLine($"ship gate client: preview {(dialog != null ? "shown" : "missing")}");
+        dialog?.GetComponentsInChildren<KitButton>().Last().Click();
+        Console.WriteLine($"ship gate client: confirmed, notice {player.m_lastMessage}");
+        for (int i = 0; i < 100 && player.m_lastMessage?.StartsWith("Preparing") == true; i++) { ZNet.AsPeer(1, () => Frames.Step()); Thread.Sleep(30); }
+        Console.WriteLine($"ship gate client: {player.m_lastMessage}; ship at {ship.transform.position}");
+        Object.Destroy(player.gameObject); Object.Destroy(shore); Object.Destroy(ship.gameObject); Object.Destroy(net.gameObject);
+        ZDOMan.SetSessionID(1);
+    }
+
+    // Presses the page button, confirms the dialog and steps frames until the crossing reports; returns the last notice.
+    static string Cross(Player rider)
+    {
+        rider.m_lastMessage = null;
+        CyriBex.Core.SettingsWindow.Press("ship_gate_crossing");
+        KitDialog dialog = Object.FindObjectsOfType<KitDialog>().LastOrDefault();
+        if (dialog == null) return rider.m_lastMessage;
+        dialog.GetComponentsInChildren<KitButton>().Last().Click();
+        for (int i = 0; i < 100 && rider.m_lastMessage?.StartsWith("Preparing") != false; i++) { Frames.Step(); Thread.Sleep(30); }
+        return rider.m_lastMessage;
+    }
+
+    static T Spawn<T>(string prefab, Vector3 at, params Type[] parts) where T : Component
+    {
+        var go = new GameObject(prefab);
+        go.transform.position = at;
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        foreach (Type part in parts) go.AddComponent(part);
+        return go.AddComponent<T>();
     }
 }

@@ -393,7 +393,7 @@ namespace CyriBex.Travel
         {
             ZNet world = ZNet.instance;
             return GatesEnabled() && (world.IsServer() ||
-                CyriBex.Core.ModuleSetParity.Presence == Core.ServerPresence.ConfirmedAbsent) &&
+                CyriBex.Core.ModuleSetParity.Presence == Core.ServerPresence.Confirmed) &&
                 Player.m_localPlayer != null;
         }
 

@@ -412,5 +412,11 @@ namespace CyriBex.Core
         }
         static readonly List<Reader> Readers = new List<Reader>();
         public static void Register(Reader reader) { Readers.Add(reader); Ledger.Add("world save receipts " + reader.Prefix, () => Readers.Remove(reader)); }
+        /// <summary>A world save: each reader issues deliveries for the ZDOs it watches, then hears them committed.</summary>
+        public static void Save(IEnumerable<ZDO> zdos)
+        {
+            foreach (Reader r in Readers.ToArray())
+                r.Committed(zdos.Where(r.Eligible).SelectMany(z => r.Saved(z, r.Prefix, z.GetOwner())).ToArray());
+        }
     }
 }

@@ -92,7 +92,7 @@ public class ZDO
     public void Release() => m_owner = 0;
     public int GetPrefab() => m_prefab; public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) { InternalSetPosition(pos); DataRevision++; }
+    public void SetPosition(Vector3 pos) { InternalSetPosition(pos); DataRevision++; ZDOMan.instance?.MoveToSector(this); }
     public void InternalSetPosition(Vector3 pos) => m_position = pos;
     public void SetRotation(Quaternion rot) { m_rotation = rot.eulerAngles; DataRevision++; }
     public Vector2s GetSector() => new Vector2s((short)(m_sector.Sector & 0xffff), (short)(m_sector.Sector >> 16));
@@ -176,6 +176,9 @@ public class ZDOMan
     public void ForceSendZDO(ZDOID id) { foreach (var p in m_peers) p.m_forceSend.Add(id); }
     public void SetDirtyPortals() { } public void SetDirtySector(ZDO zdo) => zdo.SetSector(ZoneSystem.GetSectorIndex(zdo.GetPosition()), zdo.GetSectorIndex());
     [MethodImpl(MethodImplOptions.NoInlining)] void AddToSector(ZDO zdo, Vector2s sector) { int i = (int)zdo.GetSectorIndex().Sector; (m_objectsBySector[i] ?? (m_objectsBySector[i] = new List<ZDO>())).Add(zdo); }
+    // Re-files a ZDO whose position left its sector, as the object manager does when a ZDO moves.
+    internal void MoveToSector(ZDO zdo) { var s = ZoneSystem.GetSectorIndex(zdo.GetPosition()); if (s.Sector == zdo.GetSectorIndex().Sector || !m_objectsByID.ContainsKey(zdo.m_uid)) return;
+        m_objectsBySector[(int)zdo.GetSectorIndex().Sector]?.Remove(zdo); zdo.SetSector(s, zdo.GetSectorIndex()); AddToSector(zdo, zdo.GetSector()); }
     [MethodImpl(MethodImplOptions.NoInlining)] void InitialAddToSector(ZDO zdo) => AddToSector(zdo, zdo.GetSector());
     // Tells the scene of the destroyed ZDO before dropping it.
     [MethodImpl(MethodImplOptions.NoInlining)] public void HandleDestroyedZDO(ZDOID uid) { ZDO z = GetZDO(uid); if (z != null) ZNetScene.instance?.OnZDODestroyed(z); m_objectsByID.Remove(uid); }

@@ -126,7 +126,7 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] private void Awake() { instance = this; new ZRoutedRpc(); }
     [MethodImpl(MethodImplOptions.NoInlining)] private void Update() => ZRoutedRpc.instance?.Deliver();
     [MethodImpl(MethodImplOptions.NoInlining)] private void OnNewConnection(ZNetPeer peer) { m_peers.Add(peer); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveWorld(bool sync) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveWorld(bool sync) { if (ZDOMan.instance != null) CyriBex.Core.WorldSaveReceipts.Save(ZDOMan.instance.m_objectsByID.Values); }
     [MethodImpl(MethodImplOptions.NoInlining)] private void StopAll() { m_peers.Clear(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetCharacterID(ZDOID id) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_CharacterID(ZRpc rpc, ZDOID characterID) { ZNetPeer? p = GetPeer(rpc); if (p != null) p.m_characterID = characterID; }
@@ -200,7 +200,9 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Destroy(GameObject go) { var v = go.GetComponent<ZNetView>(); if (v != null) m_instances.Remove(v); UnityEngine.Object.Destroy(go); }
     [MethodImpl(MethodImplOptions.NoInlining)] internal void OnZDODestroyed(ZDO zdo) { var v = FindInstance(zdo); if (v != null) Destroy(v.gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)] private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] private void CreateDestroyObjects() { }
+    // Each frame the scene creates the objects near the player and destroys the distant ones.
+    private void Update() => CreateDestroyObjects();
+    [MethodImpl(MethodImplOptions.NoInlining)] private void CreateDestroyObjects() => CreateObjects(new List<ZDO>(), new List<ZDO>());
     [MethodImpl(MethodImplOptions.NoInlining)] public void Shutdown() { m_instances.Clear(); }
 }
 
