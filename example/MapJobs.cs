@@ -69,7 +69,7 @@ static class MapJobs
     }
 
     // A stand-in map with a large view: root 1920x1080, map image and pin roots inside it.
-    static Minimap MakeMap()
+    internal static Minimap MakeMap()
     {
         var go = new GameObject("minimap");
         go.SetActive(false);

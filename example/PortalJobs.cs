@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyriBex.Travel;
+using CyriBex.UI;
 using UnityEngine;
 
 static class PortalJobs
@@ -12,6 +13,7 @@ static class PortalJobs
         PortalEffects();
         QuickTrips();
         Companions();
+        Travel();
     }
 
     static T Part<T>(GameObject portal, string name) where T : Component
@@ -212,6 +214,75 @@ static class PortalJobs
             bool riding = PortalCompanionRules.Ridden(zdo.GetLong(ZDOVars.s_user, 0L), Vector3.Distance(ZDOMan.instance.GetZDO(other.m_characterID).GetPosition(), zdo.GetPosition()), c.GetComponentInChildren<Sadle>(true)?.m_maxUseRange ?? 0f);
             Console.WriteLine($"companions: {c.name} stayed at {zdo.GetPosition()}: {PortalCompanionRules.Animal(true, zdo.Persistent, c.IsTamed(), follows, riding)}");
         }
+
+        foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
+        ZNet.instance = null; ZRoutedRpc.instance = null; ZNetScene.instance = null; ZoneSystem.instance = null; ZDOMan.instance = null;
+        Frames.Step();
+    }
+
+    // A playing server with four portals: home, a tagged mine, a hut and a hall inside another
+    // player's ward. The player walks into home, picks the mine on the map, walks into the mine
+    // and picks the warded hall; its own calls go to its server side as routed calls.
+    static void Travel()
+    {
+        var made = new List<GameObject>();
+        GameObject Make(string name) { var go = new GameObject(name); made.Add(go); return go; }
+        new ZDOMan(1);
+        GameObject world = Make("world");
+        world.AddComponent<ZNet>(); ZNetScene scene = world.AddComponent<ZNetScene>(); world.AddComponent<ZoneSystem>();
+        Game game = world.AddComponent<Game>();
+        game.PortalPrefabHash.Add("portal_wood".GetStableHashCode());
+        GameObject wardKind = Make("guard_stone"); wardKind.SetActive(false); wardKind.AddComponent<PrivateArea>().m_radius = 8f;
+        scene.m_prefabs.Add(wardKind);
+        Minimap map = MapJobs.MakeMap();
+        made.Add(map.gameObject); made.Add(map.m_largeRoot); made.Add(map.m_smallRoot);
+
+        GameObject body = Make("Player"); body.transform.position = new Vector3(0f, 0f, -1f);
+        body.AddComponent<ZNetView>(); body.AddComponent<Rigidbody>(); Collider feet = body.AddComponent<CapsuleCollider>();
+        Player player = Player.m_localPlayer = body.AddComponent<Player>();
+        player.m_nview.GetZDO().Set(ZDOVars.s_playerID, 11L);
+
+        var portals = new Dictionary<string, TeleportWorld>();
+        foreach (var (name, at, tag) in new[] { ("home", new Vector3(0f, 0f, 0f), ""), ("mine", new Vector3(300f, 0f, 0f), "Mine"),
+            ("hut", new Vector3(-500f, 0f, 200f), "Hut"), ("hall", new Vector3(0f, 0f, 900f), "Hall") })
+        {
+            GameObject go = Make("portal_wood"); go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            if (tag.Length > 0) go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tag, tag);
+            portals[name] = go.AddComponent<TeleportWorld>();
+            GameObject arch = Make("trigger"); arch.transform.SetParent(go.transform, false);
+            arch.AddComponent<BoxCollider>().isTrigger = true; arch.AddComponent<TeleportWorldTrigger>();
+        }
+        // The server's file binding characters to accounts is corrupt (not UTF-8): it is refused whole
+        // when the host's character is set, and nothing is appended to it.
+        Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID = new Splatform.PlatformUserID("Steam", "1001");
+        string bindings = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "cyribex.travel.player-bindings.v1.tsv");
+        System.IO.File.WriteAllBytes(bindings, new byte[] { (byte)'7', (byte)'\t', 0xC3, 0x28, (byte)'\n' });
+        ZNet.instance.SetCharacterID(player.GetZDOID());
+        Console.WriteLine($"portal travel: corrupt creator file kept as it was ({System.IO.File.ReadAllBytes(bindings).Length} bytes), host not bound");
+        ZDO ward = ZDOMan.instance.CreateNewZDO(new Vector3(2f, 0f, 902f), "guard_stone".GetStableHashCode());
+        ward.Set(ZDOVars.s_enabled, true); ward.Set(ZDOVars.s_creator, 22L);
+        Frames.Step();
+
+        string Rows() => string.Join(", ", map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false).Select(r => $"{r.Label} {r.Meta}"));
+        void Walk(string name)
+        {
+            Frames.Enter(portals[name].GetComponentInChildren<Collider>(), feet);
+            for (int i = 0; i < 3; i++) Frames.Step();
+            Console.WriteLine($"portal travel: walked into {name}, map {map.m_mode}, rows: {Rows()}");
+        }
+        void Pick(string label)
+        {
+            player.m_lastMessage = null;
+            map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false).First(r => r.Label == label).Click();
+            for (int i = 0; i < 300 && (i < 3 || player.IsTeleporting()); i++) Frames.Step(0.1f);
+        }
+        Walk("home");
+        Pick("Mine");
+        Console.WriteLine($"portal travel: picked Mine, player at {player.transform.position}, map {map.m_mode}");
+        Walk("mine");
+        Pick("Hall");
+        Console.WriteLine($"portal travel: picked Hall, refused \"{player.m_lastMessage}\", player at {player.transform.position}, map {map.m_mode}");
 
         foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
         ZNet.instance = null; ZRoutedRpc.instance = null; ZNetScene.instance = null; ZoneSystem.instance = null; ZDOMan.instance = null;

@@ -155,7 +155,7 @@ public class ZDOMan
     public class SectorLists : Dictionary<int, List<ZDO>> { public new List<ZDO> this[int i] { get => TryGetValue(i, out var l) ? l : null; set => base[i] = value; } }
     public SectorLists m_objectsBySector = new SectorLists(); public HashSet<ZDOID> m_requested = new HashSet<ZDOID>();
     public void RequestZDO(ZDOID id) => m_requested.Add(id);
-    public Dictionary<ZoneSystem.SectorIndex, List<ZDO>> GetPortals() { var r = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>(); foreach (ZDO z in m_objectsByID.Values) if (z.GetInt(ZDOVars.s_tag, int.MinValue) != int.MinValue || z.GetString(ZDOVars.s_tag, null) != null) { if (!r.TryGetValue(z.GetSectorIndex(), out var l)) r[z.GetSectorIndex()] = l = new List<ZDO>(); l.Add(z); } return r; }
+    public Dictionary<ZoneSystem.SectorIndex, List<ZDO>> GetPortals() { var r = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>(); foreach (ZDO z in m_objectsByID.Values) if (Game.instance != null && Game.instance.PortalPrefabHash.Contains(z.GetPrefab())) { if (!r.TryGetValue(z.GetSectorIndex(), out var l)) r[z.GetSectorIndex()] = l = new List<ZDO>(); l.Add(z); } return r; }
     public ZDOMan(long sessionID) { s_sessionID = sessionID; instance = this; }
     public static long GetSessionID() => s_sessionID; public static void SetSessionID(long id) => s_sessionID = id;
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out var z) ? z : null;

@@ -338,6 +338,13 @@ namespace UnityEngine
             foreach (var b in live) if (b && b.gameObject.activeInHierarchy) b.RunDue();
             foreach (var b in live) if (b && b.enabled && b.m_started) GameObject.InvokeMessage(b, "LateUpdate");
         }
+
+        /// <summary>The physics step's report that a collider entered a trigger: OnTriggerEnter on the trigger object's behaviours.</summary>
+        public static void Enter(Collider trigger, Collider other)
+        {
+            foreach (var b in trigger.gameObject.m_components.OfType<MonoBehaviour>().ToArray())
+                if (b && b.enabled) b.GetType().GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(b, new object[] { other });
+        }
     }
 
     public enum Space { World, Self }
