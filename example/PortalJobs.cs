@@ -284,6 +284,59 @@ static class PortalJobs
         Pick("Hall");
         Console.WriteLine($"portal travel: picked Hall, refused \"{player.m_lastMessage}\", player at {player.transform.position}, map {map.m_mode}");
 
+        // The picker stays open at the mine: a search narrows the rows, two stars mark favourites,
+        // kept in the player's custom data for this world.
+        void Wait(float seconds) { for (float t = 0f; t < seconds; t += 0.1f) Frames.Step(0.1f); }
+        KitSearch search = map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentInChildren<KitSearch>();
+        search.Type("h");
+        Frames.Step();
+        Console.WriteLine($"portal favourites: search \"h\" leaves {Rows()}");
+        search.Type("");
+        foreach (string name in new[] { "Hut", "Hall" })
+            map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false).First(r => r.Label == name)
+                .GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star").Click();
+        Wait(1f);
+        string Starred() => string.Join(", ", map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false)
+            .Where(r => r.GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star").Selected).Select(r => r.Label));
+        Console.WriteLine($"portal favourites: starred {Starred()}, saved {player.m_customData.Count(kv => kv.Key.Contains("portal_favorites"))} world key");
+        var saved = new ZPackage();
+        player.Save(saved);
+        player.m_customData.Clear();
+        saved.SetPos(0);
+        player.Load(saved);
+        Wait(4.5f);
+        Console.WriteLine($"portal favourites: after the player is saved and loaded, starred {Starred()}");
+        // The hut is torn down and built again at the same place with the same name: a new portal,
+        // so the saved favourite no longer matches it.
+        ZDOMan.instance.HandleDestroyedZDO(portals["hut"].m_nview.GetZDO().m_uid);
+        GameObject rebuilt = Make("portal_wood"); rebuilt.transform.position = new Vector3(-500f, 0f, 200f);
+        rebuilt.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tag, "Hut");
+        rebuilt.AddComponent<TeleportWorld>();
+        Wait(4.5f);
+        Console.WriteLine($"portal favourites: hut rebuilt, rows {Rows()}, starred {Starred()}");
+
+        // An admin presses the page's "Portal management" button: the picker closes and the server's
+        // listing opens; the mine is made private and handed to another account.
+        CyriBex.Core.SettingsWindow.Press("portal_management");
+        Frames.Step();
+        KitDialog Dialog() => UnityEngine.Object.FindObjectsOfType<KitDialog>().Last();
+        string Listed() => string.Join(", ", Dialog().GetComponentsInChildren<KitRow>().Select(r => $"{r.Label} ({r.Meta})"));
+        Console.WriteLine($"portal management: map {map.m_mode}, listing {Listed()}");
+        Dialog().GetComponentsInChildren<KitRow>().First(r => r.Label == "Mine").Click();
+        string owner = portals["mine"].m_nview.GetZDO().GetString("mw.travel.portal_owner", "");
+        KitDialog edit = Dialog();
+        edit.GetComponentInChildren<KitSegmented>().Click((int)PortalAccess.Private);
+        edit.GetComponentInChildren<KitTextField>().Type("Steam_2002");
+        edit.GetComponentsInChildren<KitButton>().First(b => b.Label == "Save").Click();
+        Frames.Step();
+        ZDO mine = portals["mine"].m_nview.GetZDO();
+        Console.WriteLine($"portal management: saved, reply \"{player.m_lastMessage}\", mine's ZDO access {(PortalAccess)mine.GetInt("mw.travel.portal_access", 0)}, " +
+            $"owner changed={mine.GetString("mw.travel.portal_owner", "") != owner}");
+        CyriBex.Core.SettingsWindow.Press("portal_management");
+        Frames.Step();
+        Console.WriteLine($"portal management: listing again {Listed()}");
+        Dialog().Close();
+
         foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
         ZNet.instance = null; ZRoutedRpc.instance = null; ZNetScene.instance = null; ZoneSystem.instance = null; ZDOMan.instance = null;
         Frames.Step();
