@@ -151,7 +151,6 @@ static class PortalJobs
             go.transform.position = at;
             ZNetView v = go.AddComponent<ZNetView>();
             v.m_zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
-            scene.m_instances.Add(v);
             return v;
         }
         GameObject playerGo = Make("player"); playerGo.layer = character;

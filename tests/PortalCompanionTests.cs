@@ -26,7 +26,7 @@ public class PortalCompanionTests
         GameObject Thing(string name, string prefab, Vector3 at)
         {
             GameObject go = Make(name); go.transform.position = at;
-            var v = go.AddComponent<ZNetView>(); v.m_zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode()); scene.m_instances.Add(v);
+            var v = go.AddComponent<ZNetView>(); v.m_zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
             return go;
         }
         Player player = Thing("player", "Player", new Vector3(0f, 1f, 0f)).AddComponent<Player>();

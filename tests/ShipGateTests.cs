@@ -38,9 +38,7 @@ public class ShipGateTests
     {
         var go = new GameObject(prefab);
         go.transform.position = at;
-        ZNetView view = go.AddComponent<ZNetView>();
-        view.m_zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
-        ZNetScene.instance.m_instances.Add(view);
+        go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
         return go.AddComponent<T>();
     }
