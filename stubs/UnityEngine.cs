@@ -131,12 +131,13 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void InvokeMessage(object target, string method)
+        internal static void InvokeMessage(object target, string method, params object[] args)
         {
+            Type[] types = args.Select(a => a.GetType()).ToArray();
             for (var t = target.GetType(); t != null && t != typeof(Object); t = t.BaseType)
             {
-                var m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { m.Invoke(target, null); return; }
+                var m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, types, null);
+                if (m != null) { m.Invoke(target, args); return; }
             }
         }
 
@@ -343,7 +344,7 @@ namespace UnityEngine
         public static void Enter(Collider trigger, Collider other)
         {
             foreach (var b in trigger.gameObject.m_components.OfType<MonoBehaviour>().ToArray())
-                if (b && b.enabled) b.GetType().GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(b, new object[] { other });
+                if (b && b.enabled) GameObject.InvokeMessage(b, "OnTriggerEnter", other);
         }
     }
 

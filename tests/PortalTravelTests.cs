@@ -61,8 +61,8 @@ public class PortalTravelTests
     [Fact]
     public void WalkingIntoAPortalListsTheOthersAndAPickMovesThePlayerUnlessAWardShutsHimOut()
     {
-        // The creator file is not UTF-8: it is refused when the host's character is set, and left as it was.
         using var world = new PortalWorld();
+        // The creator file is not UTF-8: it is refused when the host's character is set, and left as it was.
         Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID = new Splatform.PlatformUserID("Steam", "1001");
         string bindings = Path.Combine(BepInEx.Paths.ConfigPath, "cyribex.travel.player-bindings.v1.tsv");
         File.WriteAllBytes(bindings, new byte[] { (byte)'7', (byte)'\t', 0xC3, 0x28, (byte)'\n' });
