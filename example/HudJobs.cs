@@ -9,10 +9,7 @@ static class HudJobs
     public static void Run()
     {
         // Roads: walk the local player onto a painted road and off it again.
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        Player player = go.AddComponent<Player>();
-        Player.m_localPlayer = player;
+        Player player = Program.SpawnPlayer();
         player.m_lastGroundHeightmap = new GameObject("ground").AddComponent<Heightmap>();
         player.m_lastGroundHeightmap.m_paint = new Color(0f, 0f, 1f, 1f);
         float onRoad = player.GetRunSpeedFactor();
@@ -20,7 +17,7 @@ static class HudJobs
         float swimming = player.GetRunSpeedFactor();
         player.m_swimming = false; player.m_lastGroundHeightmap.m_paint = Color.black;
         Console.WriteLine($"roads: run factor on road={onRoad:0.00}, swimming={swimming:0.00}, off road={player.GetRunSpeedFactor():0.00}");
-        UnityEngine.Object.Destroy(go);
+        UnityEngine.Object.Destroy(player.gameObject);
         WeatherBar();
         BedBook();
     }
@@ -54,11 +51,9 @@ static class HudJobs
 
     static Player SpawnPlayer(long id)
     {
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
-        go.GetComponent<ZNetView>().m_zdo.Set(ZDOVars.s_playerID, id);
-        go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        return Player.m_localPlayer = go.AddComponent<Player>();
+        Player player = Program.SpawnPlayer("Player");
+        player.m_nview.GetZDO().Set(ZDOVars.s_playerID, id);
+        return player;
     }
 
     // Places a bed (its view wakes with a ZDO in the scene) and gives it an owner.
@@ -88,9 +83,7 @@ static class HudJobs
         var world = new GameObject("world");
         world.AddComponent<ZNet>(); world.AddComponent<Hud>();
         EnvMan env = world.AddComponent<EnvMan>();
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        Player.m_localPlayer = go.AddComponent<Player>();
+        Player player = Program.SpawnPlayer();
         Localization.instance.AddWord("msg_newday", "Day $1");
         env.m_day = 3; env.m_dayFraction = 18.5f / 24f; env.m_weather = "Rain";
         Console.WriteLine($"weather bar: 24h \"{HudDock.Read("travel.weather")}\"");
@@ -106,6 +99,6 @@ static class HudJobs
         UnityEngine.Object.Destroy(plugin);
         Console.WriteLine($"weather bar: after unload line={HudDock.Read("travel.weather") ?? "(none)"}");
         host.AddComponent<TravelPlugin>();
-        UnityEngine.Object.Destroy(go); UnityEngine.Object.Destroy(world);
+        UnityEngine.Object.Destroy(player.gameObject); UnityEngine.Object.Destroy(world);
     }
 }

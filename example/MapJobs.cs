@@ -22,9 +22,7 @@ static class MapJobs
     {
         var chatGo = new GameObject("chat");
         Chat chat = chatGo.AddComponent<Chat>();
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        Player player = Player.m_localPlayer = go.AddComponent<Player>();
+        Player player = Program.SpawnPlayer();
         var rock = new GameObject("rock");
         rock.AddComponent<CapsuleCollider>();
         rock.transform.position = new Vector3(0f, 0f, 12f);
@@ -37,7 +35,7 @@ static class MapJobs
         Frames.Step();
         ZInput.ReleaseKey(KeyCode.Mouse2);
         Console.WriteLine($"crosshair ping: looking at empty space, pings sent={chat.m_pings.Count} (no new ping)");
-        UnityEngine.Object.Destroy(rock); UnityEngine.Object.Destroy(go); UnityEngine.Object.Destroy(chatGo);
+        UnityEngine.Object.Destroy(rock); UnityEngine.Object.Destroy(player.gameObject); UnityEngine.Object.Destroy(chatGo);
     }
 
     // Great drop stars: two announced drops show two stars on the small map; a drop whose ZDO is gone loses its star.
@@ -103,7 +101,7 @@ static class MapJobs
 
     static void FullMapOverlay()
     {
-        Player player = SpawnPlayer();
+        Player player = Program.SpawnPlayer();
         Minimap mm = MakeMap();
         Frames.Step();
         var pins = new (float x, float z, Minimap.PinType type, string name)[] {
@@ -172,7 +170,7 @@ static class MapJobs
     {
         new ZDOMan(1);
         var zones = new GameObject("zones").AddComponent<ZoneSystem>();
-        Player player = SpawnPlayer();
+        Player player = Program.SpawnPlayer();
         player.m_nview.m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
         var chat = new GameObject("chat").AddComponent<Chat>();
         Minimap mm = MakeMap();
@@ -231,12 +229,5 @@ static class MapJobs
         mm.SetMapMode(Minimap.MapMode.Small);
         Frames.Step();
         foreach (var c in new Component[] { mm, zones, chat, player }) UnityEngine.Object.Destroy(c.gameObject);
-    }
-
-    static Player SpawnPlayer()
-    {
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        return Player.m_localPlayer = go.AddComponent<Player>();
     }
 }

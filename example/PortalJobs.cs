@@ -75,9 +75,7 @@ static class PortalJobs
         var world = new GameObject("world");
         world.AddComponent<ZNet>(); world.AddComponent<ZNetScene>(); world.AddComponent<ZoneSystem>();
         var hud = new GameObject("hud").AddComponent<Hud>();
-        var body = new GameObject("traveller");
-        body.AddComponent<ZNetView>(); body.AddComponent<Rigidbody>(); body.AddComponent<CapsuleCollider>();
-        Player player = Player.m_localPlayer = body.AddComponent<Player>();
+        Player player = Program.SpawnPlayer("traveller");
         var go = new GameObject("portal");
         go.transform.position = new Vector3(10f, 0f, 10f);
         go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(go.transform.position, "portal_wood".GetStableHashCode());
@@ -105,7 +103,7 @@ static class PortalJobs
             }
         }
         quick.Value = true;
-        foreach (var o in new[] { go, body, hud.gameObject, world }) UnityEngine.Object.Destroy(o);
+        foreach (var o in new[] { go, player.gameObject, hud.gameObject, world }) UnityEngine.Object.Destroy(o);
     }
 
     // One frame as the game runs it: the world streams around the player.
@@ -236,9 +234,9 @@ static class PortalJobs
         Minimap map = MapJobs.MakeMap();
         made.Add(map.gameObject); made.Add(map.m_largeRoot); made.Add(map.m_smallRoot);
 
-        GameObject body = Make("Player"); body.transform.position = new Vector3(0f, 0f, -1f);
-        body.AddComponent<ZNetView>(); body.AddComponent<Rigidbody>(); Collider feet = body.AddComponent<CapsuleCollider>();
-        Player player = Player.m_localPlayer = body.AddComponent<Player>();
+        Player player = Program.SpawnPlayer("Player");
+        made.Add(player.gameObject); player.transform.position = new Vector3(0f, 0f, -1f);
+        Collider feet = player.GetComponent<Collider>();
         player.m_nview.GetZDO().Set(ZDOVars.s_playerID, 11L);
 
         var portals = new Dictionary<string, TeleportWorld>();
@@ -263,7 +261,9 @@ static class PortalJobs
         ward.Set(ZDOVars.s_enabled, true); ward.Set(ZDOVars.s_creator, 22L);
         Frames.Step();
 
-        string Rows() => string.Join(", ", map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false).Select(r => $"{r.Label} {r.Meta}"));
+        KitRow[] PickerRows() => map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false);
+        KitButton Star(KitRow row) => row.GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star");
+        string Rows() => string.Join(", ", PickerRows().Select(r => $"{r.Label} {r.Meta}"));
         void Walk(string name)
         {
             Frames.Enter(portals[name].GetComponentInChildren<Collider>(), feet);
@@ -273,7 +273,7 @@ static class PortalJobs
         void Pick(string label)
         {
             player.m_lastMessage = null;
-            map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false).First(r => r.Label == label).Click();
+            PickerRows().First(r => r.Label == label).Click();
             for (int i = 0; i < 300 && (i < 3 || player.IsTeleporting()); i++) Frames.Step(0.1f);
         }
         Walk("home");
@@ -292,11 +292,9 @@ static class PortalJobs
         Console.WriteLine($"portal favourites: search \"h\" leaves {Rows()}");
         search.Type("");
         foreach (string name in new[] { "Hut", "Hall" })
-            map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false).First(r => r.Label == name)
-                .GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star").Click();
+            Star(PickerRows().First(r => r.Label == name)).Click();
         Wait(1f);
-        string Starred() => string.Join(", ", map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false)
-            .Where(r => r.GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star").Selected).Select(r => r.Label));
+        string Starred() => string.Join(", ", PickerRows().Where(r => Star(r).Selected).Select(r => r.Label));
         Console.WriteLine($"portal favourites: starred {Starred()}, saved {player.m_customData.Count(kv => kv.Key.Contains("portal_favorites"))} world key");
         var saved = new ZPackage();
         player.Save(saved);

@@ -33,4 +33,12 @@ static class Program
         UnityEngine.Object.Destroy(host);
         Console.WriteLine($"stop: patched methods left={Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Any())}");
     }
+
+    // Spawns a player as the game does (view, body, collider) and makes it the local one.
+    internal static Player SpawnPlayer(string name = "player")
+    {
+        var go = new GameObject(name);
+        go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
+        return Player.m_localPlayer = go.AddComponent<Player>();
+    }
 }
