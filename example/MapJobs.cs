@@ -171,7 +171,6 @@ static class MapJobs
         new ZDOMan(1);
         var zones = new GameObject("zones").AddComponent<ZoneSystem>();
         Player player = Program.SpawnPlayer();
-        player.m_nview.m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
         var chat = new GameObject("chat").AddComponent<Chat>();
         Minimap mm = MakeMap();
         Frames.Step();

@@ -19,11 +19,8 @@ public class BedBookTests
 
     static Player Spawn(ZPackage saved = null, string book = null)
     {
-        var go = new GameObject("player");
-        go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 1);
-        go.GetComponent<ZNetView>().m_zdo.Set(ZDOVars.s_playerID, Me);
-        go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
-        Player player = Player.m_localPlayer = go.AddComponent<Player>();
+        Player player = PluginHost.SpawnLocalPlayer();
+        player.m_nview.GetZDO().Set(ZDOVars.s_playerID, Me);
         if (saved != null) player.Load(new ZPackage(saved.GetArray()));
         if (book != null) player.m_customData[Key] = book;
         player.OnSpawned();

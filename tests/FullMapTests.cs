@@ -84,7 +84,6 @@ public class FullMapTests
         var host = new PluginHost();
         new ZDOMan(1);
         Player player = PluginHost.SpawnLocalPlayer();
-        player.m_nview.m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
         player.gameObject.AddComponent<Chat>();
         player.gameObject.AddComponent<ZoneSystem>();
         Minimap mm = MakeMap((120, 80, Minimap.PinType.Icon0, "Camp"), (-150, -60, Minimap.PinType.Icon2, "Copper"));
