@@ -78,7 +78,7 @@ static class PortalJobs
         Player player = Program.SpawnPlayer("traveller");
         var go = new GameObject("portal");
         go.transform.position = new Vector3(10f, 0f, 10f);
-        go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(go.transform.position, "portal_wood".GetStableHashCode());
+        go.AddComponent<ZNetView>();
         var portal = go.AddComponent<TeleportWorld>();
         for (int i = 0; i < 300; i++) Step(player);
         var quick = UnityEngine.Object.FindObjectOfType<TravelPlugin>().Config.Bind("Travel", "quick_portals", true);

@@ -15,7 +15,7 @@ public class QuickPortalTests
         var hud = new GameObject("hud").AddComponent<Hud>();
         Player player = PluginHost.SpawnLocalPlayer();
         var go = new GameObject("portal");
-        go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 1);
+        go.AddComponent<ZNetView>();
         var portal = go.AddComponent<TeleportWorld>();
         for (int i = 0; i < 300; i++) Step(player);
 
