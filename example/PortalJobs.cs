@@ -14,6 +14,7 @@ static class PortalJobs
         QuickTrips();
         Companions();
         Travel();
+        ClientTravel();
     }
 
     static T Part<T>(GameObject portal, string name) where T : Component
@@ -217,12 +218,9 @@ static class PortalJobs
         Frames.Step();
     }
 
-    // A playing server with four portals: home, a tagged mine, a hut and a hall inside another
-    // player's ward. The player walks into home, picks the mine on the map, walks into the mine
-    // and picks the warded hall; its own calls go to its server side as routed calls.
-    static void Travel()
+    // A server with four portals: home, a tagged mine, a hut and a hall inside another player's ward.
+    static Dictionary<string, TeleportWorld> PortalWorld(List<GameObject> made, out Minimap map)
     {
-        var made = new List<GameObject>();
         GameObject Make(string name) { var go = new GameObject(name); made.Add(go); return go; }
         new ZDOMan(1);
         GameObject world = Make("world");
@@ -231,13 +229,8 @@ static class PortalJobs
         game.PortalPrefabHash.Add("portal_wood".GetStableHashCode());
         GameObject wardKind = Make("guard_stone"); wardKind.SetActive(false); wardKind.AddComponent<PrivateArea>().m_radius = 8f;
         scene.m_prefabs.Add(wardKind);
-        Minimap map = MapJobs.MakeMap();
+        map = MapJobs.MakeMap();
         made.Add(map.gameObject); made.Add(map.m_largeRoot); made.Add(map.m_smallRoot);
-
-        Player player = Program.SpawnPlayer("Player");
-        made.Add(player.gameObject); player.transform.position = new Vector3(0f, 0f, -1f);
-        Collider feet = player.GetComponent<Collider>();
-        player.m_nview.GetZDO().Set(ZDOVars.s_playerID, 11L);
 
         var portals = new Dictionary<string, TeleportWorld>();
         foreach (var (name, at, tag) in new[] { ("home", new Vector3(0f, 0f, 0f), ""), ("mine", new Vector3(300f, 0f, 0f), "Mine"),
@@ -250,6 +243,40 @@ static class PortalJobs
             GameObject arch = Make("trigger"); arch.transform.SetParent(go.transform, false);
             arch.AddComponent<BoxCollider>().isTrigger = true; arch.AddComponent<TeleportWorldTrigger>();
         }
+        ZDO ward = ZDOMan.instance.CreateNewZDO(new Vector3(2f, 0f, 902f), "guard_stone".GetStableHashCode());
+        ward.Set(ZDOVars.s_enabled, true); ward.Set(ZDOVars.s_creator, 22L);
+        return portals;
+    }
+
+    static KitRow[] PickerRows(Minimap map) => map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false);
+    static string Rows(Minimap map) => string.Join(", ", PickerRows(map).Select(r => $"{r.Label} {r.Meta}"));
+
+    // The player walks into the portal's arch; a few frames pass.
+    static void WalkInto(TeleportWorld portal, Player player, Action<float> step)
+    {
+        Frames.Enter(portal.GetComponentInChildren<Collider>(), player.GetComponent<Collider>());
+        for (int i = 0; i < 3; i++) step(0.02f);
+    }
+
+    // Clicks the listed portal and steps frames until the player is through.
+    static void PickRow(Minimap map, Player player, string label, Action<float> step)
+    {
+        player.m_lastMessage = null;
+        PickerRows(map).First(r => r.Label == label).Click();
+        for (int i = 0; i < 300 && (i < 3 || player.IsTeleporting()); i++) step(0.1f);
+    }
+
+    // A playing server with the portal world. The player walks into home, picks the mine on the map,
+    // walks into the mine and picks the warded hall; its own calls go to its server side as routed calls.
+    static void Travel()
+    {
+        var made = new List<GameObject>();
+        GameObject Make(string name) { var go = new GameObject(name); made.Add(go); return go; }
+        Dictionary<string, TeleportWorld> portals = PortalWorld(made, out Minimap map);
+        Player player = Program.SpawnPlayer("Player");
+        made.Add(player.gameObject); player.transform.position = new Vector3(0f, 0f, -1f);
+        player.m_nview.GetZDO().Set(ZDOVars.s_playerID, 11L);
+
         // The server's file binding characters to accounts is corrupt (not UTF-8): it is refused whole
         // when the host's character is set, and nothing is appended to it.
         Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID = new Splatform.PlatformUserID("Steam", "1001");
@@ -257,25 +284,17 @@ static class PortalJobs
         System.IO.File.WriteAllBytes(bindings, new byte[] { (byte)'7', (byte)'\t', 0xC3, 0x28, (byte)'\n' });
         ZNet.instance.SetCharacterID(player.GetZDOID());
         Console.WriteLine($"portal travel: corrupt creator file kept as it was ({System.IO.File.ReadAllBytes(bindings).Length} bytes), host not bound");
-        ZDO ward = ZDOMan.instance.CreateNewZDO(new Vector3(2f, 0f, 902f), "guard_stone".GetStableHashCode());
-        ward.Set(ZDOVars.s_enabled, true); ward.Set(ZDOVars.s_creator, 22L);
         Frames.Step();
 
-        KitRow[] PickerRows() => map.m_largeRoot.transform.Find("CyriBex.PortalPicker").GetComponentsInChildren<KitRow>(false);
+        KitRow[] PickerRows() => PortalJobs.PickerRows(map);
         KitButton Star(KitRow row) => row.GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star");
-        string Rows() => string.Join(", ", PickerRows().Select(r => $"{r.Label} {r.Meta}"));
+        string Rows() => PortalJobs.Rows(map);
         void Walk(string name)
         {
-            Frames.Enter(portals[name].GetComponentInChildren<Collider>(), feet);
-            for (int i = 0; i < 3; i++) Frames.Step();
+            WalkInto(portals[name], player, Frames.Step);
             Console.WriteLine($"portal travel: walked into {name}, map {map.m_mode}, rows: {Rows()}");
         }
-        void Pick(string label)
-        {
-            player.m_lastMessage = null;
-            PickerRows().First(r => r.Label == label).Click();
-            for (int i = 0; i < 300 && (i < 3 || player.IsTeleporting()); i++) Frames.Step(0.1f);
-        }
+        void Pick(string label) => PickRow(map, player, label, Frames.Step);
         Walk("home");
         Pick("Mine");
         Console.WriteLine($"portal travel: picked Mine, player at {player.transform.position}, map {map.m_mode}");
@@ -336,6 +355,44 @@ static class PortalJobs
 
         foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
         ZNet.instance = null; ZRoutedRpc.instance = null; ZNetScene.instance = null; ZoneSystem.instance = null; ZDOMan.instance = null;
+        Frames.Step();
+    }
+
+    // The same process plays a client (peer 2) of a server (peer 1) whose handshake reports travel as
+    // supported. The client walks into home, picks the mine, walks into the mine and picks the warded hall;
+    // its calls reach the server's side as routed calls from peer 2 and the answers come back to it.
+    static void ClientTravel()
+    {
+        var made = new List<GameObject>();
+        Dictionary<string, TeleportWorld> portals = PortalWorld(made, out Minimap map);
+        ZNetPeer client = Program.JoinServer();
+        CyriBex.Core.ModuleSetParity.Report("travel", CyriBex.Core.ModulePresence.Supported);
+
+        Player player = Program.SpawnPlayer("Player");
+        made.Add(player.gameObject); player.transform.position = new Vector3(0f, 0f, -1f);
+        client.m_characterID = player.GetZDOID();
+        // Each frame the client sends the server its reference position, the player's place.
+        void Step(float dt) { client.m_refPos = player.transform.position; Frames.Step(dt); }
+        Step(0.02f);
+        WalkInto(portals["home"], player, Step);
+        Console.WriteLine($"portal client: walked into home, map {map.m_mode}, rows: {Rows(map)}");
+        PickRow(map, player, "Mine", Step);
+        Console.WriteLine($"portal client: picked Mine, player at {player.transform.position}, map {map.m_mode}");
+        WalkInto(portals["mine"], player, Step);
+        Console.WriteLine($"portal client: walked into mine, map {map.m_mode}, rows: {Rows(map)}");
+        // The hut is torn down on the server while the client's picker still lists it: the server refuses the pick.
+        ZDOMan.instance.HandleDestroyedZDO(portals["hut"].m_nview.GetZDO().m_uid);
+        PickRow(map, player, "Hut", Step);
+        for (int i = 0; i < 10; i++) Step(0.1f);
+        Console.WriteLine($"portal client: picked Hut, refused \"{player.m_lastMessage}\", player at {player.transform.position}, map {map.m_mode}, rows now: {Rows(map)}");
+        // The server checks wards only on the host's own journey, so the client is sent into the warded hall.
+        PickRow(map, player, "Hall", Step);
+        Console.WriteLine($"portal client: picked Hall inside another player's ward, player at {player.transform.position}, map {map.m_mode}");
+
+        CyriBex.Core.ModuleSetParity.Report("travel", CyriBex.Core.ModulePresence.Present);
+        foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
+        ZNet.instance = null; ZRoutedRpc.instance = null; ZNetScene.instance = null; ZoneSystem.instance = null; ZDOMan.instance = null;
+        ZDOMan.SetSessionID(1);
         Frames.Step();
     }
 }

@@ -250,14 +250,8 @@ static class ShipJobs
         Signs((-5f, "1L"), (5f, "1R"));
         ZNet net = ZNet.instance;
         Ship ship = Object.FindObjectsOfType<Ship>()[0];
-        var server = new ZNetPeer(1) { m_refPos = new Vector3(5000f, 0f, 5000f) };
-        var client = new ZNetPeer(2) { m_socket = new ZSocket(), m_refPos = new Vector3(200f, 31f, 8f) };
-        server.m_rpc.m_remote = client.m_rpc; client.m_rpc.m_remote = server.m_rpc;
-        server.m_rpc.m_owner = client; client.m_rpc.m_owner = server;
-        net.m_isServer = false; net.m_serverID = 1; net.m_localID = 2; ZDOMan.SetSessionID(2);
-        var connect = typeof(ZNet).GetMethod("OnNewConnection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        ZNet.AsPeer(1, () => connect.Invoke(net, new object[] { client }));
-        connect.Invoke(net, new object[] { server });
+        ZNetPeer client = Program.JoinServer();
+        client.m_refPos = new Vector3(200f, 31f, 8f); net.GetPeer(1).m_refPos = new Vector3(5000f, 0f, 5000f);
 
         var shore = new GameObject("shore");
         shore.AddComponent<CapsuleCollider>().transform.position = new Vector3(200f, 30f, 8f);

@@ -274,10 +274,13 @@ namespace CyriBex.Core
     public enum ModulePresence { Unknown, Present, Supported, RequiredRelevant, Absent }
     public enum ServerPresence { Unknown, Confirmed, ConfirmedAbsent }
 
-    /// <summary>What the server runs; the host runs this same module set.</summary>
+    /// <summary>What the server runs; the host runs this same module set unless the handshake reported otherwise.</summary>
     public static class ModuleSetParity
     {
-        public static ModulePresence ServerModule(string module) => ModulePresence.Present;
+        static readonly Dictionary<string, ModulePresence> Reported = new Dictionary<string, ModulePresence>();
+        /// <summary>The handshake: the server tells this client how it runs one of its modules.</summary>
+        public static void Report(string module, ModulePresence presence) => Reported[module] = presence;
+        public static ModulePresence ServerModule(string module) => Reported.TryGetValue(module, out var p) ? p : ModulePresence.Present;
         public static ServerPresence Presence => ServerPresence.Confirmed;
         public static bool ServerLacksCyriBex => Presence == ServerPresence.ConfirmedAbsent;
     }

@@ -9,8 +9,9 @@ using Xunit;
 
 public class PortalTravelTests
 {
-    /// <summary>A playing server with portals home, mine and a hall inside another player's ward; the
-    /// player has walked into home and the picker is open on the large map.</summary>
+    /// <summary>A playing server with portals home, mine and a hall inside another player's ward, or with
+    /// client set the same process playing peer 2 of that server; the player has walked into home and the
+    /// picker is open on the large map.</summary>
     sealed class PortalWorld : System.IDisposable
     {
         readonly PluginHost _host = new PluginHost();
@@ -19,7 +20,7 @@ public class PortalTravelTests
         public readonly Player Player;
         public readonly Dictionary<string, TeleportWorld> Portals = new Dictionary<string, TeleportWorld>();
 
-        public PortalWorld()
+        public PortalWorld(bool client = false)
         {
             new ZDOMan(1);
             GameObject world = Make("world");
@@ -27,8 +28,6 @@ public class PortalTravelTests
             world.AddComponent<Game>().PortalPrefabHash.Add("portal_wood".GetStableHashCode());
             GameObject wardKind = Make("guard_stone"); wardKind.SetActive(false); wardKind.AddComponent<PrivateArea>(); scene.m_prefabs.Add(wardKind);
             Map = FullMapTests.MakeMap();
-            Player = PluginHost.SpawnLocalPlayer();
-            Player.m_nview.GetZDO().Set(ZDOVars.s_playerID, 11L);
             foreach (var (tag, at) in new[] { ("Home", Vector3.zero), ("Mine", new Vector3(300f, 0f, 0f)), ("Hall", new Vector3(0f, 0f, 900f)) })
             {
                 GameObject go = Make("portal_wood"); go.transform.position = at;
@@ -39,12 +38,30 @@ public class PortalTravelTests
             }
             ZDO ward = ZDOMan.instance.CreateNewZDO(new Vector3(2f, 0f, 902f), "guard_stone".GetStableHashCode());
             ward.Set(ZDOVars.s_enabled, true); ward.Set(ZDOVars.s_creator, 22L);
+            if (client) JoinServer();
+            Player = PluginHost.SpawnLocalPlayer();
+            Player.m_nview.GetZDO().Set(ZDOVars.s_playerID, 11L);
             Frames.Step();
             Frames.Enter(Portals["Home"].GetComponentInChildren<Collider>(), Player.GetComponent<Collider>());
             Wait(0.3f);
         }
 
         GameObject Make(string name) { var go = new GameObject(name); _made.Add(go); return go; }
+
+        // Connects peer 2 (this process, its player at home) to server peer 1, whose handshake reports travel as supported.
+        static void JoinServer()
+        {
+            ZNet net = ZNet.instance;
+            var server = new ZNetPeer(1);
+            var client = new ZNetPeer(2) { m_socket = new ZSocket() };
+            server.m_rpc.m_remote = client.m_rpc; client.m_rpc.m_remote = server.m_rpc;
+            server.m_rpc.m_owner = client; client.m_rpc.m_owner = server;
+            net.m_isServer = false; net.m_serverID = 1; net.m_localID = 2; ZDOMan.SetSessionID(2);
+            var connect = typeof(ZNet).GetMethod("OnNewConnection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            ZNet.AsPeer(1, () => connect.Invoke(net, new object[] { client }));
+            connect.Invoke(net, new object[] { server });
+            CyriBex.Core.ModuleSetParity.Report("travel", CyriBex.Core.ModulePresence.Supported);
+        }
         public static void Wait(float seconds) { for (float t = 0f; t < seconds; t += 0.1f) Frames.Step(0.1f); }
         public KitRow[] Rows => Map.m_largeRoot.GetComponentsInChildren<KitRow>(false);
         public static KitButton Star(KitRow row) => row.GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star");
@@ -54,6 +71,8 @@ public class PortalTravelTests
             foreach (GameObject go in _made) Object.Destroy(go);
             FullMapTests.Drop(Map, Player);
             ZNet.instance = null; ZRoutedRpc.instance = null; ZNetScene.instance = null; ZDOMan.instance = null;
+            CyriBex.Core.ModuleSetParity.Report("travel", CyriBex.Core.ModulePresence.Present);
+            ZDOMan.SetSessionID(1);
             _host.Dispose();
         }
     }
@@ -79,6 +98,25 @@ public class PortalTravelTests
         Assert.Equal(Minimap.MapMode.Large, world.Map.m_mode);
 
         rows[0].Click();
+        for (int i = 0; i < 100 && (i < 3 || world.Player.IsTeleporting()); i++) Frames.Step(0.1f);
+        Assert.Equal(new Vector3(300f, 1f, 1f), world.Player.transform.position);
+        Assert.Equal(Minimap.MapMode.Small, world.Map.m_mode);
+    }
+
+    [Fact]
+    public void AClientOfAServerRunningTravelPicksFromTheServersListAndIsRefusedAPortalTheServerNoLongerHas()
+    {
+        using var world = new PortalWorld(client: true);
+        Assert.Equal(Minimap.MapMode.Large, world.Map.m_mode);
+        Assert.Equal(new[] { "Mine", "Hall" }, world.Rows.Select(r => r.Label));
+
+        ZDOMan.instance.HandleDestroyedZDO(world.Portals["Hall"].m_nview.GetZDO().m_uid);
+        world.Rows[1].Click();
+        PortalWorld.Wait(1f);
+        Assert.Equal("That portal is gone", world.Player.m_lastMessage);
+        Assert.Equal(new[] { "Mine" }, world.Rows.Select(r => r.Label));
+
+        world.Rows[0].Click();
         for (int i = 0; i < 100 && (i < 3 || world.Player.IsTeleporting()); i++) Frames.Step(0.1f);
         Assert.Equal(new Vector3(300f, 1f, 1f), world.Player.transform.position);
         Assert.Equal(Minimap.MapMode.Small, world.Map.m_mode);
