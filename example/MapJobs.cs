@@ -227,6 +227,23 @@ static class MapJobs
         travel.Value = false;
         mm.SetMapMode(Minimap.MapMode.Small);
         Frames.Step();
+
+        // Pin travel stays off; the game's cheats are switched on at its console, then off again.
+        for (int i = 0; i < 40 && player.IsTeleporting(); i++) Frames.Step(0.5f);
+        foreach (bool cheats in new[] { true, false })
+        {
+            Terminal.m_cheat = cheats;
+            Vector3 before = player.transform.position;
+            mm.SetMapMode(Minimap.MapMode.Large);
+            Frames.Step();
+            Click(mm, mm.m_pins.First(p => p.m_name == "Copper"));
+            bool shown = Card(mm).GetComponentsInChildren<KitButton>(false).Any(b => b.Label == "Go here");
+            if (shown) Press(mm, "Go here");
+            for (int i = 0; i < 40 && (i < 6 || player.IsTeleporting()); i++) Frames.Step(0.5f);
+            Console.WriteLine($"go here, travel off, cheats {(cheats ? "on" : "off")}: Go shown={shown}, player at {player.transform.position}, moved={player.transform.position != before}, map={mm.m_mode}");
+        }
+        mm.SetMapMode(Minimap.MapMode.Small);
+        Frames.Step();
         foreach (var c in new Component[] { mm, zones, chat, player }) UnityEngine.Object.Destroy(c.gameObject);
     }
 }

@@ -349,8 +349,8 @@ namespace CyriBex.Core
 
     public static class CheatTravel
     {
-        /// <summary>Cheat travel is off: no console module grants it here.</summary>
-        public static bool Available => false;
+        /// <summary>Cheat travel follows the game's cheat switch, which its console turns on and off.</summary>
+        public static bool Available => Terminal.m_cheat;
         public static bool GoHere(Vector3 target) => Available && PinTeleport.TryGo(Player.m_localPlayer, target);
     }
 

@@ -164,6 +164,28 @@ public class FullMapTests
     }
 
     [Fact]
+    public void GoHereWithTravelOffMovesThePlayerOnlyWhileTheGamesCheatsAreOn()
+    {
+        var (host, player, mm) = OpenMap();
+        try
+        {
+            Terminal.m_cheat = true;
+            Click(mm, mm.m_pins[1]);
+            Button(mm, "Go here").Click();
+            Assert.Equal(Minimap.MapMode.Small, mm.m_mode);
+            for (int i = 0; i < 6; i++) Frames.Step(0.5f);
+            Assert.Equal(new Vector3(-150f, 0f, -60f), player.transform.position);
+
+            Terminal.m_cheat = false;
+            mm.SetMapMode(Minimap.MapMode.Large);
+            Frames.Step();
+            Click(mm, mm.m_pins[0]);
+            Assert.Null(Button(mm, "Go here"));
+        }
+        finally { Terminal.m_cheat = false; host.Dispose(); Drop(mm, player); }
+    }
+
+    [Fact]
     public void PinCardRulesGateEditsTrackingAndUndo()
     {
         Assert.False(PinCardRules.CanEdit(0, false));
