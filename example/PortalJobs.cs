@@ -365,7 +365,7 @@ static class PortalJobs
     {
         var made = new List<GameObject>();
         Dictionary<string, TeleportWorld> portals = PortalWorld(made, out Minimap map);
-        ZNetPeer client = Program.JoinServer();
+        ZNetPeer client = ZNet.instance.JoinAsClient(1, 2);
         CyriBex.Core.ModuleSetParity.Report("travel", CyriBex.Core.ModulePresence.Supported);
 
         Player player = Program.SpawnPlayer("Player");

@@ -41,19 +41,4 @@ static class Program
         go.AddComponent<ZNetView>(); go.AddComponent<Rigidbody>(); go.AddComponent<CapsuleCollider>();
         return Player.m_localPlayer = go.AddComponent<Player>();
     }
-
-    // Makes this process peer 2, a client of server peer 1, with each side's connection to the other; returns the client's peer.
-    internal static ZNetPeer JoinServer()
-    {
-        ZNet net = ZNet.instance;
-        var server = new ZNetPeer(1);
-        var client = new ZNetPeer(2) { m_socket = new ZSocket() };
-        server.m_rpc.m_remote = client.m_rpc; client.m_rpc.m_remote = server.m_rpc;
-        server.m_rpc.m_owner = client; client.m_rpc.m_owner = server;
-        net.m_isServer = false; net.m_serverID = 1; net.m_localID = 2; ZDOMan.SetSessionID(2);
-        var connect = typeof(ZNet).GetMethod("OnNewConnection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        ZNet.AsPeer(1, () => connect.Invoke(net, new object[] { client }));
-        connect.Invoke(net, new object[] { server });
-        return client;
-    }
 }

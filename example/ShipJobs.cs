@@ -250,7 +250,7 @@ static class ShipJobs
         Signs((-5f, "1L"), (5f, "1R"));
         ZNet net = ZNet.instance;
         Ship ship = Object.FindObjectsOfType<Ship>()[0];
-        ZNetPeer client = Program.JoinServer();
+        ZNetPeer client = net.JoinAsClient(1, 2);
         client.m_refPos = new Vector3(200f, 31f, 8f); net.GetPeer(1).m_refPos = new Vector3(5000f, 0f, 5000f);
 
         var shore = new GameObject("shore");

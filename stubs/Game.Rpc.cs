@@ -152,6 +152,19 @@ public class ZNet : MonoBehaviour
         .Select(p => new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = p.GetZDOID(), m_position = p.transform.position })
         .Concat(m_peers.Select(p => new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID, m_position = p.m_refPos })).ToList();
     public List<ZDO> GetAllCharacterZDOS() => m_peers.Select(p => ZDOMan.instance?.GetZDO(p.m_characterID)).Where(z => z != null).Select(z => z!).ToList();
+    // Makes this process peer localID, a client of server peer serverID, each side holding its connection
+    // to the other as the game's handshake leaves them; returns the client's peer as the server sees it.
+    public ZNetPeer JoinAsClient(long serverID, long localID)
+    {
+        var server = new ZNetPeer(serverID);
+        var client = new ZNetPeer(localID) { m_socket = new ZSocket() };
+        server.m_rpc.m_remote = client.m_rpc; client.m_rpc.m_remote = server.m_rpc;
+        server.m_rpc.m_owner = client; client.m_rpc.m_owner = server;
+        m_isServer = false; m_serverID = serverID; m_localID = localID; ZDOMan.SetSessionID(localID);
+        AsPeer(serverID, () => OnNewConnection(client));
+        OnNewConnection(server);
+        return client;
+    }
     // Runs action as the given peer: as the server when uid is the server's id, then restores the local view.
     public static void AsPeer(long uid, Action action)
     {

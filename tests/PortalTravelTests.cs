@@ -38,7 +38,8 @@ public class PortalTravelTests
             }
             ZDO ward = ZDOMan.instance.CreateNewZDO(new Vector3(2f, 0f, 902f), "guard_stone".GetStableHashCode());
             ward.Set(ZDOVars.s_enabled, true); ward.Set(ZDOVars.s_creator, 22L);
-            if (client) JoinServer();
+            // As peer 2 of server peer 1, whose handshake reports travel as supported.
+            if (client) { ZNet.instance.JoinAsClient(1, 2); CyriBex.Core.ModuleSetParity.Report("travel", CyriBex.Core.ModulePresence.Supported); }
             Player = PluginHost.SpawnLocalPlayer();
             Player.m_nview.GetZDO().Set(ZDOVars.s_playerID, 11L);
             Frames.Step();
@@ -48,20 +49,6 @@ public class PortalTravelTests
 
         GameObject Make(string name) { var go = new GameObject(name); _made.Add(go); return go; }
 
-        // Connects peer 2 (this process, its player at home) to server peer 1, whose handshake reports travel as supported.
-        static void JoinServer()
-        {
-            ZNet net = ZNet.instance;
-            var server = new ZNetPeer(1);
-            var client = new ZNetPeer(2) { m_socket = new ZSocket() };
-            server.m_rpc.m_remote = client.m_rpc; client.m_rpc.m_remote = server.m_rpc;
-            server.m_rpc.m_owner = client; client.m_rpc.m_owner = server;
-            net.m_isServer = false; net.m_serverID = 1; net.m_localID = 2; ZDOMan.SetSessionID(2);
-            var connect = typeof(ZNet).GetMethod("OnNewConnection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            ZNet.AsPeer(1, () => connect.Invoke(net, new object[] { client }));
-            connect.Invoke(net, new object[] { server });
-            CyriBex.Core.ModuleSetParity.Report("travel", CyriBex.Core.ModulePresence.Supported);
-        }
         public static void Wait(float seconds) { for (float t = 0f; t < seconds; t += 0.1f) Frames.Step(0.1f); }
         public KitRow[] Rows => Map.m_largeRoot.GetComponentsInChildren<KitRow>(false);
         public static KitButton Star(KitRow row) => row.GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star");
