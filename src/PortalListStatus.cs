@@ -1,5 +1,5 @@
 /*
- * Portal list states, with Full as the zero default.
+ * Portal list states, with Ok as the zero default.
  */
 namespace CyriBex.Travel;
 

@@ -105,10 +105,11 @@ namespace CyriBex.Travel
         public static void Init(SettingsPage page)
         {
             _mode = page.Choice("portal_travel", "Portal travel", "Pick on map", PortalRules.Modes);
-            // Opening management closes any open picker first, so the two are never up together.
+            // Opening management closes any open or awaited picker first, so the two are never up
+            // together.
             page.Button("portal_management", "Portal management", "Manage", delegate
             {
-                if (_active) CloseMap();
+                if (_active || _waiting) CloseMap();
                 PortalManagement.Open();
             }, PortalManagement.Available);
             _mode.Changed += OnMode;
