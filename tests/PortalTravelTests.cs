@@ -48,7 +48,6 @@ public class PortalTravelTests
         }
 
         GameObject Make(string name) { var go = new GameObject(name); _made.Add(go); return go; }
-
         public static void Wait(float seconds) { for (float t = 0f; t < seconds; t += 0.1f) Frames.Step(0.1f); }
         public KitRow[] Rows => Map.m_largeRoot.GetComponentsInChildren<KitRow>(false);
         public static KitButton Star(KitRow row) => row.GetComponentsInChildren<KitButton>().First(b => b.Glyph == "star");
