@@ -350,8 +350,7 @@ namespace CyriBex.Travel
                 __instance.SetLookDir(rotation * Vector3.forward);
 
                 // Carry the deck's velocity so the player moves with the ship.
-                var deckVelocity = deck.m_body.GetPointVelocity(__instance.transform.position);
-                __instance.m_body.linearVelocity = deckVelocity;
+                __instance.m_body.linearVelocity = deck.m_body.GetPointVelocity(__instance.transform.position);
 
                 // Reset the fall height so the spawn does not count as a fall.
                 __instance.m_maxAirAltitude = __instance.transform.position.y;

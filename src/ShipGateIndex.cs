@@ -9,8 +9,6 @@
 using System;
 using System.Collections.Generic;
 
-using HarmonyLib;
-
 using CyriBex.Core;
 
 using UnityEngine;

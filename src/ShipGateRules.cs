@@ -99,7 +99,7 @@ public static class ShipGateRules
     }
 
     static bool MarkedEndNear(System.Collections.Generic.IEnumerable<ShipGateIndex.Marker> left,
-        System.Collections.Generic.IEnumerable<ShipGateIndex.Marker> right, Vector3 ship, bool signIssue)
+        System.Collections.Generic.IEnumerable<ShipGateIndex.Marker> right, Vector3 ship, bool ambiguous)
     {
         const float signRange = 24;
         // With only one side marked, a single sign within 24 units counts as near.
@@ -109,10 +109,10 @@ public static class ShipGateRules
         // an ambiguous group, the left sign must also be within 24 units and the pair must form a
         // valid berth.
         foreach (var first in left)
-            if (!signIssue || NearXZ(first.Position, ship, signRange))
+            if (!ambiguous || NearXZ(first.Position, ship, signRange))
                 foreach (var second in right)
                     if (NearXZ((first.Position + second.Position) * 0.5f, ship, Reach(Distance(first.Position, second.Position))) &&
-                        (!signIssue || TryBerth(first.Position, second.Position, out _))) return true;
+                        (!ambiguous || TryBerth(first.Position, second.Position, out _))) return true;
         return false;
     }
 
@@ -132,10 +132,10 @@ public static class ShipGateRules
         // The end letter is upper-cased, so "2r" is accepted like "2R".
         var end = char.ToUpperInvariant(text[text.Length - 1]);
         if (gate is not ('1' or '2') || end is not ('L' or 'R')) return false;
-        var text0 = text.Substring(Prefix.Length, nameLength);
+        var gateName = text.Substring(Prefix.Length, nameLength);
         // The name may hold only ASCII letters, digits, hyphen and underscore.
-        foreach (var c in text0) if (!(c is >= 'A' and <= 'Z' or >= 'a' and <= 'z' or >= '0' and <= '9' or '-' or '_')) return false;
-        name = text0;
+        foreach (var c in gateName) if (!(c is >= 'A' and <= 'Z' or >= 'a' and <= 'z' or >= '0' and <= '9' or '-' or '_')) return false;
+        name = gateName;
         // 1L gives 0, 1R gives 1, 2L gives 2 and 2R gives 3; "Ferry 2R" maps to slot 3.
         slot = (gate - '1') * 2 + (end == 'R' ? 1 : 0);
         return true;
@@ -164,7 +164,7 @@ public static class ShipGateRules
         public bool Near(Vector3 point) => NearXZ(Center, point, Reach(Span));
     }
 
-    const float MinAreaSpan = 5;
+    const float MinBerthSpan = 5;
 
     public static bool TryBerth(Vector3 left, Vector3 right, out Berth berth)
     {
@@ -176,7 +176,7 @@ public static class ShipGateRules
         var dz = right.z - left.z;
         var span = (float)Math.Sqrt(dx * dx + dz * dz);
         // Spacing must lie from 5 to 36 units inclusive.
-        if (span < MinAreaSpan || span > MaxBerthSpan) return false;
+        if (span < MinBerthSpan || span > MaxBerthSpan) return false;
         // Rotating (dx, dz) by 90 degrees gives the normal. Signs at (0,0,0) and (10,0,0) give
         // center (5,0,0), forward (0,0,1) and span 10.
         berth = new((left + right) * 0.5f, new(-dz / span, 0, dx / span), span);
@@ -237,12 +237,8 @@ public static class ShipGateRules
         advertisedOwner == server && ownerRevision > currentOwnerRevision &&
         dataRevision > currentDataRevision;
 
-    /// <summary>Client ZDO deserialization assigned being the reliable acknowledgment for its server-owned handoff;
-    /// an older advertisement of the same sender revision is kept as one direct R+W attempt.</summary>
     public static bool AppliedReleaseData(uint applied, uint sent) => applied == sent || applied == sent + 1;
 
-    /// <summary>Command relay may name spawned crew without publishing a stranger's whole earlier journey. A nearby
-    /// unresolved assignment is still final before the hull may leave.</summary>
     public static bool CanIgnoreUnspawnedCrew(bool requester, bool ready, Vector3 reference,
         Vector3 hull, float range) =>
         !requester && (!ready || Finite(reference) && Utils.DistanceXZ(reference, hull) > range *2);
@@ -253,15 +249,11 @@ public static class ShipGateRules
     public static bool CanLeaveCrew(bool aboard, bool nearHull, bool dryGround) =>
         !aboard && (!nearHull || dryGround);
 
-    /// <summary>A controlled departure may minimize remount damage once its unpresent journey has stopped; a Valheim
-    /// keel/waves stay active until the destination completes its first sampled transform.</summary>
     public static bool Stopped(float forwardSpeed, float horizontalSpeedSquared,
         float angularSpeedSquared, float upright) =>
         forwardSpeed == 0 && horizontalSpeedSquared is >= 0 and <= .5625f &&
         angularSpeedSquared is >= 0 and <= .0625f && upright >= .94f;
 
-    /// <summary>Reserves the planar outline before the Westlands guard inspects the water-sampled itinerary.
-    /// Reused berths may have different contextual sea bottoms; the mass footprint is only a constant.</summary>
     public static bool Fits(float span, float halfWidth) =>
         halfWidth > 0 && halfWidth *2 +1f <= span;
 
@@ -348,7 +340,7 @@ public sealed class ShipGateMove
         return false;
     }
 
-    /// <summary>Always leaves both logical and tracker references restored before Startup.Save can observe them.</summary>
+    /// <summary>Always leaves both logical and tracker references restored before the deferred save runs.</summary>
     public void Apply(Action moveHull, Action moveRider, Action restoreHull, Action restoreRider, Action<bool> save)
     {
         // Nested or overlapping crossings on one instance are refused before any state changes.

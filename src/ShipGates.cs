@@ -14,15 +14,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
-using System.Text;
 using BepInEx;
 using HarmonyLib;
 using CyriBex.Core;
 using CyriBex.UI;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace CyriBex.Travel
 {
@@ -391,8 +388,7 @@ namespace CyriBex.Travel
 
         private static bool Available()
         {
-            ZNet world = ZNet.instance;
-            return GatesEnabled() && (world.IsServer() ||
+            return GatesEnabled() && (ZNet.instance.IsServer() ||
                 CyriBex.Core.ModuleSetParity.Presence == Core.ServerPresence.Confirmed) &&
                 Player.m_localPlayer != null;
         }
@@ -553,9 +549,8 @@ namespace CyriBex.Travel
             to = from = new ShipGateRules.Berth();
             if (ZDOMan.instance == null) return false;
             var routes = new Dictionary<string, Route>(StringComparer.OrdinalIgnoreCase);
-            foreach (ShipGateIndex.Marker entry in SignIndex.Markers)
+            foreach (ShipGateIndex.Marker marker in SignIndex.Markers)
             {
-                ShipGateIndex.Marker marker = entry;
                 Route item;
                 if (!routes.TryGetValue(marker.Name, out item)) routes.Add(marker.Name, item = new Route(marker.Name));
                 if (!item.Markers[marker.Slot].IsNone()) item.Ambiguous = true;
@@ -568,10 +563,10 @@ namespace CyriBex.Travel
             foreach (Route item in routes.Values)
             {
                 if (item.Ambiguous || Array.Exists(item.Markers, id => id.IsNone())) continue;
-                Vector3[] point = item.Points;
+                Vector3[] points = item.Points;
                 ShipGateRules.Berth first, second;
-                if (!ShipGateRules.TryBerth(point[0], point[1], out first) ||
-                    !ShipGateRules.TryBerth(point[2], point[3], out second)) continue;
+                if (!ShipGateRules.TryBerth(points[0], points[1], out first) ||
+                    !ShipGateRules.TryBerth(points[2], points[3], out second)) continue;
                 int departure = ShipGateRules.Departure(first, second, position);
                 if (departure == -1) continue;
                 if (route != null) return false;
@@ -622,7 +617,7 @@ namespace CyriBex.Travel
             // queries in CheckDestination see the current placement.
             Physics.SyncTransforms();
             Pose oldHull = new Pose(hull.m_body), oldRider = rider == null
-                ? new Pose() : new Pose((Rigidbody)rider.m_body);
+                ? new Pose() : new Pose(rider.m_body);
             Pose newHull, newRider;
             ShipGateRefusal? issue = CheckDestination(
                 hull, rider, route, from, to, oldHull, oldRider, out newHull, out newRider);
@@ -826,8 +821,7 @@ namespace CyriBex.Travel
                 return ShipGateRefusal.BerthObstructed;
             // The ward radius is the diagonal of half-width and half-length. Example: extents x 2
             // and z 6 give a radius of about 6.32.
-            Vector2 geometry = new Vector2(local.extents.x, local.extents.z);
-            float radius = geometry.magnitude;
+            float radius = new Vector2(local.extents.x, local.extents.z).magnitude;
             // The hull will face the far berth's Forward. local.center is rotated into world space
             // so each box sits on the colliders' centre rather than on the pivot.
             Quaternion rotation = Quaternion.LookRotation(to.Forward);
@@ -1086,9 +1080,8 @@ namespace CyriBex.Travel
         /// </summary>
         private static ZNetPeer RequestingPeer(ZRpc rpc)
         {
-            ZNet world = ZNet.instance;
             if (!ServerEnabled()) return null;
-            ZNetPeer peer = world.GetPeer(rpc);
+            ZNetPeer peer = ZNet.instance.GetPeer(rpc);
             return peer?.IsReady() == true && peer.m_socket?.IsConnected() == true ? peer : null;
         }
 
@@ -1486,7 +1479,7 @@ namespace CyriBex.Travel
                     peer.m_rpc.Register<int, ZPackage>(HullSyncRpc, SyncHull);
                     // Notices are shown only when they arrive from the server;
                     // ShipGateRules.DecodeNotice turns the sent integer back into a notice.
-                    peer.m_rpc.Register<int>(NoticeRpc, (_, notice) => { if (FromServer(_)) TellClient(ShipGateRules.DecodeNotice(notice)); });
+                    peer.m_rpc.Register<int>(NoticeRpc, (rpc, notice) => { if (FromServer(rpc)) TellClient(ShipGateRules.DecodeNotice(notice)); });
                 }
             }
         }
@@ -1521,12 +1514,12 @@ namespace CyriBex.Travel
                 try
                 {
                     bool spawned = false;
-                    bool radiusLoaded = crossing.Peer == null ||
+                    bool sourceLoaded = crossing.Peer == null ||
                         KeepTerrain(__instance, crossing.Source, ref spawned);
                     crossing.TerrainReady = KeepTerrain(__instance, crossing.Destination, ref spawned) &&
-                        radiusLoaded;
+                        sourceLoaded;
                 }
-                catch (Exception ex) { CancelLoading(crossing, ex); return; }
+                catch (Exception ex) { CancelLoading(crossing, ex); }
             }
 
             /// <summary>

@@ -37,7 +37,7 @@ internal static class ShipTuning
         public float Paddle;
         public float Rudder;
         public float Steer;
-        public float Velocity;
+        public float SteerVelocity;
     }
 
     public static void Init(SettingsPage page)
@@ -50,9 +50,9 @@ internal static class ShipTuning
         _steering.Changed += ApplyAll;
 
         HudDock.SetLine("travel.ship", -1, Read);
-        Harmony h = new("miteren.cyribex.travel.ships");
-        LedgerTrack.Patch(h, "travel ship tuning");
-        h.PatchAll(typeof(Patches));
+        Harmony harmony = new("miteren.cyribex.travel.ships");
+        LedgerTrack.Patch(harmony, "travel ship tuning");
+        harmony.PatchAll(typeof(Patches));
 
         // Multiplier 1 makes Scale return the baseline unchanged, which restores surviving ships
         // to stock before the table is cleared.
@@ -82,8 +82,8 @@ internal static class ShipTuning
     {
         // The keys are copied first because removing from a dictionary while enumerating it
         // throws.
-        List<Ship> dead = new(Ships.Keys);
-        foreach (Ship item in dead)
+        List<Ship> tracked = new(Ships.Keys);
+        foreach (Ship item in tracked)
         {
             if (item == null)
                 Ships.Remove(item);
@@ -100,7 +100,7 @@ internal static class ShipTuning
             Paddle = ship.m_backwardForce,
             Rudder = ship.m_rudderSpeed,
             Steer = ship.m_stearForce,
-            Velocity = ship.m_stearVelForceFactor,
+            SteerVelocity = ship.m_stearVelForceFactor,
         };
         Ships[ship] = baseline;
         Apply(ship, baseline, _drive.Value, _steering.Value);
@@ -125,7 +125,7 @@ internal static class ShipTuning
         ship.m_stearForce =
             ShipTuningRules.Scale(baseline.Steer, steering);
         ship.m_stearVelForceFactor =
-            ShipTuningRules.Scale(baseline.Velocity, steering);
+            ShipTuningRules.Scale(baseline.SteerVelocity, steering);
     }
 
     private static void ApplyAll()
