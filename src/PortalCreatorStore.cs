@@ -32,11 +32,10 @@ namespace CyriBex.Travel
             _opened = true;
             try
             {
-                var path = PathOnServer;
                 string text;
                 try
                 {
-                    using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (var stream = new FileStream(PathOnServer, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         // The 16 MiB cap (16777216 bytes) is shared with Append.
                         if (stream.Length > 16777216) throw new InvalidDataException("Portal creator bindings exceed the file limit");

@@ -49,7 +49,7 @@ namespace CyriBex.Travel
             try
             {
                 var parsed = JsonConvert.DeserializeObject<List<Entry>>(text);
-                if (parsed == null || parsed.Count > 64 || parsed.Any(e => e == null || (e.Token == 0 && (e.Tag == null || e.Tag.Length > 64 || !PortalRules.FinitePosition(e.X, e.Y, e.Z))))) return false;
+                if (parsed == null || parsed.Count > PortalRules.MaxFavorites || parsed.Any(e => e == null || (e.Token == 0 && (e.Tag == null || e.Tag.Length > PortalRules.MaxTag || !PortalRules.FinitePosition(e.X, e.Y, e.Z))))) return false;
                 // A repeated token, or two position entries at one place, rejects the whole text.
                 if (parsed.Where(e => e.Token != 0).GroupBy(e => e.Token).Any(g => g.Count() > 1) || parsed.Where(e => e.Token == 0).GroupBy(Location).Any(g => g.Count() > 1)) return false;
                 entries = parsed;
@@ -95,7 +95,7 @@ namespace CyriBex.Travel
             if (portal.Token == 0 && !portal.UniqueLocation) return false;
             if (entries.RemoveAll(e => Matches(e, portal)) > 0) return true;
             // At the 64 cap, the oldest entry at the front makes room.
-            if (entries.Count == 64) entries.RemoveAt(0);
+            if (entries.Count == PortalRules.MaxFavorites) entries.RemoveAt(0);
             entries.Add(portal.Token == 0 ? new Entry { Tag = portal.Tag, X = portal.X, Y = portal.Y, Z = portal.Z } : new Entry { Token = portal.Token });
             return true;
         }

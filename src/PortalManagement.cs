@@ -48,7 +48,7 @@ namespace CyriBex.Travel
             // reopens shows no message.
             Close();
             var dialog = _dialog = Kit.Dialog(Lang.T("travel.portals", "Portals"), 420);
-            var player = Player.m_localPlayer.transform.position;
+            var position = Player.m_localPlayer.transform.position;
             var query = "";
             var page = 0;
             KitList list = null;
@@ -59,7 +59,7 @@ namespace CyriBex.Travel
                 if (list == null || previous == null || next == null) return;
                 // Rows are rebuilt from the query on every refresh, and distances use the position
                 // taken when the dialog opened.
-                var rows = PortalRules.Rows(listing.Portals, default, player.x, player.z, null, query);
+                var rows = PortalRules.Rows(listing.Portals, default, position.x, position.z, null, query);
                 list.Clear();
                 // With 130 rows, page 2 starts at row 128 and shows two rows, and Next is disabled
                 // there.

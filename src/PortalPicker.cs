@@ -421,12 +421,12 @@ namespace CyriBex.Travel
 
         private static MarkUI NewMark()
         {
-            RectTransform go = FullMap.Child("CyriBex.PortalMark", _layer);
-            go.anchorMin = go.anchorMax = Vector2.zero;
-            go.pivot = new Vector2(0.5f, 0.5f);
-            go.sizeDelta = new Vector2(MarkSize, MarkSize);
+            RectTransform rect = FullMap.Child("CyriBex.PortalMark", _layer);
+            rect.anchorMin = rect.anchorMax = Vector2.zero;
+            rect.pivot = new Vector2(0.5f, 0.5f);
+            rect.sizeDelta = new Vector2(MarkSize, MarkSize);
 
-            Image ring = FullMap.Child("Ring", go).gameObject.AddComponent<Image>();
+            Image ring = FullMap.Child("Ring", rect).gameObject.AddComponent<Image>();
             // The ring reaches 4 past each edge: a 34 mark gets a 42 ring.
             FullMap.Stretch(ring.rectTransform, -4f, -4f, -4f, -4f);
             ring.sprite = Shapes.Ring(64f, 4f);
@@ -434,12 +434,12 @@ namespace CyriBex.Travel
             ring.raycastTarget = false;
 
             // The icon on the mark's root is what takes the pointer; the ring does not.
-            Image icon = go.gameObject.AddComponent<Image>();
+            Image icon = rect.gameObject.AddComponent<Image>();
             icon.preserveAspect = true;
             icon.raycastTarget = true;
 
             // The portal's name, to the right of its mark.
-            TextMeshProUGUI name = FullMap.Label(go, "Name", "", 13f, Theme.Text);
+            TextMeshProUGUI name = FullMap.Label(rect, "Name", "", 13f, Theme.Text);
             name.textWrappingMode = TextWrappingModes.NoWrap;
             name.overflowMode = TextOverflowModes.Overflow;
             // Anchored to the mark's right edge with a 4 gap. With no wrap and overflow, names
@@ -450,10 +450,10 @@ namespace CyriBex.Travel
             name.rectTransform.sizeDelta = new Vector2(160f, 18f);
 
             MarkUI m = new MarkUI();
-            m.Rect = go;
+            m.Rect = rect;
             m.Ring = ring;
             m.Name = name;
-            m.Hit = go.gameObject.AddComponent<PortalMark>();
+            m.Hit = rect.gameObject.AddComponent<PortalMark>();
             m.Hit.Icon = icon;
             m.Hit.Owner = m;
             // Keeps the tip drawn over marks created after it.
@@ -527,10 +527,10 @@ namespace CyriBex.Travel
 
         private static void RefreshAccess()
         {
-            string source;
+            string tag;
             PortalAccess access;
             PortalAccess[] choices;
-            if (!Portals.SourceInfo(out source, out access, out choices))
+            if (!Portals.SourceInfo(out tag, out access, out choices))
             {
                 // With no source portal, the section shows no name and the choices are hidden.
                 _here.SetMeta("");
@@ -538,7 +538,7 @@ namespace CyriBex.Travel
                 return;
             }
 
-            string name = TransportRules.PortalName(source);
+            string name = TransportRules.PortalName(tag);
             // The access label is added only when the user has no choice and the portal is not
             // public.
             _here.SetMeta(choices.Length == 0 && access != PortalAccess.Public

@@ -472,7 +472,7 @@ namespace CyriBex.Travel
         {
             float dx = portal.X - px, dz = portal.Z - pz;
             // Height is ignored; the distance is measured in the horizontal plane only.
-            return (float)Math.Sqrt((double)(dx * dx + dz * dz));
+            return (float)Math.Sqrt(dx * dx + dz * dz);
         }
 
         /// <summary>Whether the periodic pass is due.</summary>
@@ -621,7 +621,7 @@ namespace CyriBex.Travel
                 using (var reader = new BinaryReader(stream, Encoding.UTF8))
                 {
                     byte version = reader.ReadByte();
-                    if (version != 2 && version != 3)
+                    if (version != 2 && version != WireVersion)
                     {
                         return false;
                     }
@@ -640,7 +640,7 @@ namespace CyriBex.Travel
                         entry.Tag = reader.ReadString();
                         // Version 2 entries carry neither token nor uniqueness byte, so they keep
                         // the entry defaults.
-                        if (version == 3)
+                        if (version == WireVersion)
                         {
                             entry.Token = reader.ReadInt64();
                             byte unique = reader.ReadByte();

@@ -104,7 +104,7 @@ namespace CyriBex.Travel
         /// <summary>Set up the setting, protocol, and one picker for this session.</summary>
         public static void Init(SettingsPage page)
         {
-            _mode = page.Choice("portal_travel", "Portal travel", "Pick on map", PortalRules.Modes);
+            _mode = page.Choice("portal_travel", "Portal travel", PortalRules.PickOnMap, PortalRules.Modes);
             // Opening management closes any open or awaited picker first, so the two are never up
             // together.
             page.Button("portal_management", "Portal management", "Manage", delegate
@@ -199,7 +199,7 @@ namespace CyriBex.Travel
             // host and offline play are passed separately.
             bool client = hasNet && !host && ModuleSetParity.ServerModule("travel") == ModulePresence.Supported;
             // Falls back to "Tag pairing" when the setting isn't set up.
-            string mode = _mode != null ? _mode.Value : "Tag pairing";
+            string mode = _mode != null ? _mode.Value : PortalRules.TagPairing;
             _picking = PortalRules.PickActive(mode, hasNet, host, client,
                     Game.m_noMap);
             _guarding = PortalRules.GuardsPairs(mode, _mode != null && _mode.ServerInEffect,
@@ -318,7 +318,7 @@ namespace CyriBex.Travel
         {
             // The 4-second refresh is scheduled only once the picker is open; while waiting, only
             // a Busy answer schedules a retry.
-            _askAt = _active ? Time.unscaledTime + 4f : float.PositiveInfinity;
+            _askAt = _active ? Time.unscaledTime + PortalRules.RefreshEvery : float.PositiveInfinity;
             // Stamp 0 is sent while still waiting for the first list of the session.
             PortalNet.RequestList(_sourceId, _active ? _stamp : 0L);
         }
@@ -381,7 +381,7 @@ namespace CyriBex.Travel
             {
                 // Busy: retry in 0.6 s through the ticker; the list and the wait deadline stay as
                 // they are.
-                _askAt = Time.unscaledTime + 0.5f + 0.1f;
+                _askAt = Time.unscaledTime + PortalRules.ListGap + 0.1f;
                 return;
             }
             if (listing.Status == PortalListStatus.Same)
@@ -412,7 +412,7 @@ namespace CyriBex.Travel
                     return;
                 }
                 // First refresh 4 s after opening, since Begin schedules none.
-                _askAt = Time.unscaledTime + 4f;
+                _askAt = Time.unscaledTime + PortalRules.RefreshEvery;
             }
             else if (!listing.Serving || !listing.SourceUsable)
             {
@@ -491,12 +491,12 @@ namespace CyriBex.Travel
             out bool left)
         {
             left = false;
-            bool feasible = source != null;
+            bool hasSource = source != null;
             // The rules get: alive, source present, flat distance to the source (NaN without one),
             // activation range and whether the player may carry the inventory through.
-            PortalDeparture departure = PortalRules.Departure(player != null && !player.IsDead(), feasible,
-                feasible && player != null ? Utils.DistanceXZ(player.transform.position, source.transform.position) : float.NaN,
-                feasible ? source.m_activationRange : 0f, feasible && player != null && player.IsTeleportable(source.m_allowAllItems));
+            PortalDeparture departure = PortalRules.Departure(player != null && !player.IsDead(), hasSource,
+                hasSource && player != null ? Utils.DistanceXZ(player.transform.position, source.transform.position) : float.NaN,
+                hasSource ? source.m_activationRange : 0f, hasSource && player != null && player.IsTeleportable(source.m_allowAllItems));
             if (departure == PortalDeparture.CannotCarry) Say(player, "$msg_noteleport");
             if (departure != PortalDeparture.Go) return departure;
             // A ward check at the source runs here only for map picks on a client; pair travel and
@@ -586,11 +586,11 @@ namespace CyriBex.Travel
             if (!ReadFavorites(player, out key, out saved))
                 return new HashSet<PortalKey>();
 
-            bool kept;
-            // When Resolve sets kept, the changed saved entries are written back so storage
+            bool changed;
+            // When Resolve sets changed, the changed saved entries are written back so storage
             // follows the list.
-            HashSet<PortalKey> favorites = PortalFavoriteRules.Resolve(saved, Listed, out kept);
-            if (kept) SaveFavorites(player, key, saved);
+            HashSet<PortalKey> favorites = PortalFavoriteRules.Resolve(saved, Listed, out changed);
+            if (changed) SaveFavorites(player, key, saved);
             return favorites;
         }
 
@@ -617,7 +617,7 @@ namespace CyriBex.Travel
             if (portal.Token != 0L) return;
 
             PortalNet.RequestFavorite(_sourceId, portal.Key);
-            _askAt = Mathf.Min(_askAt, Time.unscaledTime + 0.5f + 0.1f);
+            _askAt = Mathf.Min(_askAt, Time.unscaledTime + PortalRules.ListGap + 0.1f);
         }
 
         /// <summary>Read this client's stable names for the active world.</summary>
@@ -650,9 +650,9 @@ namespace CyriBex.Travel
             string key;
             List<PortalFavoriteRules.Entry> saved;
             if (!ReadFavorites(player, out key, out saved) || saved.Count == 0) return;
-            bool kept;
-            HashSet<PortalKey> favorites = PortalFavoriteRules.Resolve(saved, Listed, out kept);
-            if (kept) SaveFavorites(player, key, saved);
+            bool changed;
+            HashSet<PortalKey> favorites = PortalFavoriteRules.Resolve(saved, Listed, out changed);
+            if (changed) SaveFavorites(player, key, saved);
             // Only favourites still lacking a token are requested.
             foreach (PortalEntry portal in Listed)
                 if (portal.Token == 0L && favorites.Contains(portal.Key))

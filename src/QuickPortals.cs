@@ -119,12 +119,12 @@ public static class QuickPortals
         // TrackResidence. Then all nine zones of the 3x3 block around it must be loaded and inside
         // the active area around the player.
         if (!Residence.Settled(destination.x, destination.y, Time.time)) return false;
-        Vector3 player = ZNet.instance.GetReferencePosition();
+        Vector3 reference = ZNet.instance.GetReferencePosition();
         for (int yy = -1; yy <= 1; yy++)
             for (int xx = -1; xx <= 1; xx++)
             {
                 Vector2s zone = new Vector2s(destination.x + xx, destination.y + yy);
-                if (!ZNetScene.InActiveArea(ZoneSystem.GetZonePos(zone), player) ||
+                if (!ZNetScene.InActiveArea(ZoneSystem.GetZonePos(zone), reference) ||
                     !ZoneSystem.instance.IsZoneLoaded(zone))
                     return false;
             }
