@@ -169,7 +169,7 @@ namespace CyriBex.Travel
                 RectTransform root = large ? __instance.m_pinRootLarge
                                    : small ? __instance.m_pinRootSmall
                                    : null;
-                RawImage map = large ? __instance.m_mapImageLarge : __instance.m_mapImageSmall;
+                RawImage image = large ? __instance.m_mapImageLarge : __instance.m_mapImageSmall;
 
                 // Walks backwards so RemoveAt does not shift entries not yet visited.
                 for (int i = Markers.Count - 1; i >= 0; i--)
@@ -189,7 +189,7 @@ namespace CyriBex.Travel
                         continue;
                     }
 
-                    Draw(marker, __instance, zdo.GetPosition(), map, root, large ? 17f : 13f);
+                    Draw(marker, __instance, zdo.GetPosition(), image, root, large ? 17f : 13f);
                 }
             }
         }

@@ -17,10 +17,10 @@ namespace CyriBex.Travel
         {
             // OrphanedEntries is read by reflection; if it is missing or not this dictionary type,
             // nothing is removed and false is returned.
-            var field = typeof(ConfigFile).GetProperty(
+            var property = typeof(ConfigFile).GetProperty(
                 "OrphanedEntries",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            var orphans = field == null ? null : field.GetValue(config, null)
+            var orphans = property == null ? null : property.GetValue(config, null)
                 as Dictionary<ConfigDefinition, string>;
             if (orphans == null) return false;
 

@@ -95,7 +95,7 @@ namespace CyriBex.Travel
         }
 
         /// <summary>
-        /// The order Kind sets out: a layout function must read Kind.All rather than its own
+        /// The order Kind sets out: a layout function must read All rather than its own
         /// order, so it cannot disagree on which slot holds which kind.
         /// </summary>
         public static readonly Kind[] All = new Kind[]
@@ -121,11 +121,11 @@ namespace CyriBex.Travel
         /// <summary>
         /// The kind a listed pin takes: its role where one was decided, otherwise its type's own.
         /// </summary>
-        public static Kind Of(int pinType, Role mark)
+        public static Kind Of(int pinType, Role role)
         {
             // A decided role wins, and Role.None falls through to the type switch. For example,
             // type 6 with Role.Portal lists as Portals, while plain type 6 lists as Mine.
-            switch (mark)
+            switch (role)
             {
                 case Role.Portal: return Kind.Portals;
                 case Role.Vehicle: return Kind.Vehicles;

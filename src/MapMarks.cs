@@ -133,11 +133,11 @@ namespace CyriBex.Travel
                 _localizedBound = true;
                 // Type.GetType returns null when the assembly or type cannot be found, which
                 // leaves the delegate unbound rather than throwing.
-                MethodInfo guess = Type.GetType("CyriBex.Equipment.ChartmakerPins, cyribex.equipment")
+                MethodInfo savedPrefab = Type.GetType("CyriBex.Equipment.ChartmakerPins, cyribex.equipment")
                     ?.GetMethod("SavedPrefab");
-                if (guess != null)
+                if (savedPrefab != null)
                     _localizedPrefab = (Func<int, string, string>)
-                        Delegate.CreateDelegate(typeof(Func<int, string, string>), guess);
+                        Delegate.CreateDelegate(typeof(Func<int, string, string>), savedPrefab);
             }
             // When the delegate is unbound, Prefab receives null.
             return MapKindRules.Prefab(_localizedPrefab?.Invoke(type, name));

@@ -8,8 +8,7 @@ using CyriBex.UI;
 
 namespace CyriBex.Travel
 {
-    // Geometry for the full map's side panel. The frame, body and buttons are
-    // the registry's now.
+    // Geometry for the full map's side panel.
     public static class MapPanelRules
     {
         public const float Margin = 40f, PanelWidth = 320f, Gutter = 12f, Inset = 16f;

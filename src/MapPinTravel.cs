@@ -45,9 +45,9 @@ namespace CyriBex.Travel
             if (player == null || zones == null) return false;
             ZNetView nview = player.m_nview;
             // Counts as owner only when the view exists, is valid and is owned locally.
-            bool client = nview != null && nview.IsValid() && nview.IsOwner();
+            bool owner = nview != null && nview.IsValid() && nview.IsOwner();
             if (!MapPinTravelRules.CanStart(
-                    client, player.IsDead(), player.IsTeleporting(), player.m_isLoading, player.InIntro()))
+                    owner, player.IsDead(), player.IsTeleporting(), player.m_isLoading, player.InIntro()))
                 return false;
             // The inventory check is passed as teleportable, and a false value yields the
             // no-teleport message.
