@@ -218,10 +218,10 @@ namespace CyriBex.Travel
 
             // On the first call only, a refusal or worn counters end the job at once. Otherwise
             // Wait begins, with Since set one step back so the first Ask is not held off by the
-            // once-per-1 limit below.
-            if (job.Phase == default(MovePhase))
+            // AskEvery limit below.
+            if (job.Phase == MovePhase.Start)
             {
-                if (sight.Refusal != default(Stay))
+                if (sight.Refusal != Stay.None)
                 {
                     return End(ref job, sight.Refusal);
                 }
@@ -231,7 +231,7 @@ namespace CyriBex.Travel
                 }
                 job.Phase = MovePhase.Wait;
                 job.Started = now;
-                job.Since = now - 1f;
+                job.Since = now - AskEvery;
             }
 
             if (job.Phase == MovePhase.Wait)
@@ -246,7 +246,7 @@ namespace CyriBex.Travel
                 }
                 // Any runner clears Idle to zero, which marks the quiet timer below as not
                 // running.
-                if (sight.Runner != default(Runner))
+                if (sight.Runner != Runner.None)
                 {
                     job.Idle = 0f;
                 }
@@ -260,7 +260,7 @@ namespace CyriBex.Travel
                     {
                         return MoveAct.GiveBack;
                     }
-                    if (sight.Refusal != default(Stay))
+                    if (sight.Refusal != Stay.None)
                     {
                         return End(ref job, sight.Refusal);
                     }
@@ -269,17 +269,17 @@ namespace CyriBex.Travel
                     return MoveAct.Place;
                 }
 
-                // Ends as Busy once more than 5 passes since Started. This check follows the
+                // Ends as Busy once more than WaitFor passes since Started. This check follows the
                 // authority branch, so authority that arrives at the limit still counts.
-                if (now - job.Started > 5f)
+                if (now - job.Started > WaitFor)
                 {
                     return End(ref job, Stay.Busy);
                 }
 
-                if (sight.Runner == default(Runner))
+                if (sight.Runner == Runner.None)
                 {
                     // With no runner and no others, the object is taken at once. With others
-                    // present, it is taken only after Data stays unchanged for 0.5, and a change
+                    // present, it is taken only after Data stays unchanged for Quiet, and a change
                     // in Data restarts that wait.
                     if (!sight.Others)
                     {
@@ -290,16 +290,16 @@ namespace CyriBex.Travel
                         job.Idle = now;
                         job.IdleData = sight.Data;
                     }
-                    return now - job.Idle >= 0.5f ? MoveAct.Take : MoveAct.None;
+                    return now - job.Idle >= Quiet ? MoveAct.Take : MoveAct.None;
                 }
 
                 // A runner that does not answer ends the job; one that answers is asked at most
-                // once per 1.
+                // once per AskEvery.
                 if (!sight.RunnerAnswers)
                 {
                     return End(ref job, Stay.OtherOwner);
                 }
-                if (now - job.Since < 1f)
+                if (now - job.Since < AskEvery)
                 {
                     return MoveAct.None;
                 }
@@ -307,16 +307,16 @@ namespace CyriBex.Travel
                 return MoveAct.Ask;
             }
 
-            // Look phase: after 0.5 from Place the job ends. Within 4 of the pose, authority gives
+            // Look phase: after Look from Place the job ends. Within Drift of the pose, authority gives
             // Give, and a sender runner or a runner at the pose gives Moved; anything else is put
             // back.
-            if (now - job.Since < 0.5f)
+            if (now - job.Since < Look)
             {
                 return MoveAct.None;
             }
 
             job.Phase = MovePhase.Over;
-            if (sight.FromPose <= 4f)
+            if (sight.FromPose <= Drift)
             {
                 if (sight.Runner == Runner.Authority)
                 {

@@ -43,7 +43,7 @@ namespace CyriBex.Travel
         /// more than its size plus this. For example, an animal of size 0.6 must stand more than
         /// 2.8 away.
         /// </summary>
-        private const float CartClear = 2.2f;       // where a second cart may stand besides the first
+        private const float CartClear = 2.2f;
 
         /// <summary>
         /// Set in Init and cleared by the teardown registered in the Ledger, so On reads false
@@ -276,9 +276,9 @@ namespace CyriBex.Travel
             // name.
             int namesake = Named(who);
             Found.Clear();
-            // Gathers candidates within ten metres. PortalCompanionRules.InReach then decides the
+            // Gathers candidates within Reach. PortalCompanionRules.InReach then decides the
             // actual reach.
-            Character.GetCharactersInRange(from, 10f, Found);
+            Character.GetCharactersInRange(from, PortalCompanionRules.Reach, Found);
             foreach (Character c in Found)
             {
                 ZNetView view = c == null ? null : c.m_nview;
@@ -518,8 +518,8 @@ namespace CyriBex.Travel
             // directions that animal tries.
             for (int i = 0; i < trip.Animals.Count; i++)
             {
-                ZDO prefabZdo = zdos.GetZDO(trip.Animals[i]);
-                GameObject kind = prefabZdo == null ? null : scene.GetPrefab(prefabZdo.GetPrefab());
+                ZDO animal = zdos.GetZDO(trip.Animals[i]);
+                GameObject kind = animal == null ? null : scene.GetPrefab(animal.GetPrefab());
                 if (kind == null)             // unknown in this world
                 {
                     trip.PetsStayed++;
@@ -574,7 +574,7 @@ namespace CyriBex.Travel
             {
                 // Bounded in case an answer is lost, in which case what
                 // has not answered stays where it is.
-                if (now - trip.Asked <= 8f) return true;
+                if (now - trip.Asked <= PortalCompanionRules.AnswerWait) return true;
                 // A cart that never answered is as good as one that said no.
                 if (!trip.Cart.IsNone() && !trip.CartCame && !trip.CartStayed)
                 {
@@ -599,12 +599,12 @@ namespace CyriBex.Travel
             }
             // The cart is only re-hitched once it is here, and for no more
             // than a moment afterwards.
-            if (!trip.CartCame || now - trip.Asked > 5f) return false;
+            if (!trip.CartCame || now - trip.Asked > PortalCompanionRules.HitchWait) return false;
 
             // Looks for the loaded instance of the cart that came. Until it loads, the client
             // keeps waiting.
-            GameObject prefab = ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(trip.Cart);
-            Vagon cart = prefab == null ? null : prefab.GetComponent<Vagon>();
+            GameObject instance = ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(trip.Cart);
+            Vagon cart = instance == null ? null : instance.GetComponent<Vagon>();
             if (cart == null || !cart.m_nview.IsValid()) return true;   // not here yet
 
             // TransportMarkers.Moved runs once per trip, even if hitching takes several frames.

@@ -52,15 +52,15 @@ namespace CyriBex.Travel
         private static string? _localToken;
         private static long _localTokenWorld;
         private static ZNetScene? _scannedScene;
-        private static int _scannedPrefabs;
+        private static int _scannedPrefabCount;
 
         // Server state. Per-network records live in the book, survive
         // sessions, and are mirrored onto the ZDO so clients can name the
         // owner.
         internal static readonly int AccessKey = "mw.travel.portal_access".GetStableHashCode();
         internal static readonly int OwnerKey = "mw.travel.portal_owner".GetStableHashCode();
-        // Portal Settings supplies this at its apply seam; fail closed if a
-        // packet arrives before that owner has called Apply.
+        // Portals.Init supplies this; fail closed if a packet arrives
+        // before it has.
         internal static Func<bool> Serving = () => false;
         /// <summary>
         /// While this stays false, paired jumps are trusted.
@@ -189,7 +189,7 @@ namespace CyriBex.Travel
                 ListArrived = null;
                 GoAnswered = null;
                 AccessAnswered = null;
-                // Reset to fail closed until the settings owner applies again.
+                // Reset to fail closed until Portals.Init supplies them again.
                 Serving = () => false;
                 AccessOn = () => false;
                 ExtraPrefabs.Clear();
@@ -420,9 +420,7 @@ namespace CyriBex.Travel
             _listToken = 0;
             // An empty identity clears a stale answer.
             if (you != null) _you = PortalRules.CleanToken(you);
-            // The delegate is copied first so a teardown that nulls it cannot race the invoke.
-            System.Action<PortalListing>? arrived = ListArrived;
-            arrived?.Invoke(listing);
+            ListArrived?.Invoke(listing);
         }
 
         private static void OnGoReply(long sender, ZPackage pkg)
@@ -444,8 +442,7 @@ namespace CyriBex.Travel
             _goToken = 0;
             // An unknown verdict still ends the wait because the token is already cleared.
             if (!Enum.IsDefined(typeof(PortalVerdict), verdict)) return;
-            System.Action<PortalVerdict, Vector3, Quaternion>? answered = GoAnswered;
-            answered?.Invoke((PortalVerdict)verdict, target, rotation);
+            GoAnswered?.Invoke((PortalVerdict)verdict, target, rotation);
         }
 
         private static void OnAccessReply(long sender, ZPackage pkg)
@@ -463,8 +460,7 @@ namespace CyriBex.Travel
             }
             catch (Exception) { return; }
             _accessToken = 0;
-            System.Action<ZDOID, bool, PortalAccess>? answered = AccessAnswered;
-            answered?.Invoke(portal, allowed, PortalRules.Access(access));
+            AccessAnswered?.Invoke(portal, allowed, PortalRules.Access(access));
         }
 
         // ---- server ----
@@ -703,8 +699,8 @@ namespace CyriBex.Travel
             // Rescanning also happens when another mod adds prefabs later in the same scene, since
             // that changes the count.
             if (ReferenceEquals(scene, _scannedScene)
-                && scene.m_prefabs.Count == _scannedPrefabs) return;
-            _scannedScene = scene; _scannedPrefabs = scene.m_prefabs.Count;
+                && scene.m_prefabs.Count == _scannedPrefabCount) return;
+            _scannedScene = scene; _scannedPrefabCount = scene.m_prefabs.Count;
             // Clearing the cached ids with the prefabs forces a full object rescan on the next
             // lookup.
             ExtraPrefabs.Clear();
@@ -846,8 +842,8 @@ namespace CyriBex.Travel
             bool allowed = record != null
                 && PortalRules.MayUse(access, owned, asker.Admin);
             // A portal with a saved creator may be claimed by that player.
-            bool claimable = record?.SavedCreator is long _saved
-                && _saved != 0L && PortalRules.CanClaim(record,
+            bool claimable = record?.SavedCreator is long savedCreator
+                && savedCreator != 0L && PortalRules.CanClaim(record,
                     ClaimantId(sender, asker.Account), asker.Token);
             int mask = record != null ? PortalRules.ChoiceMask(
                 PortalRules.Choices(access, owned || claimable, asker.Admin)) : 0;
@@ -930,16 +926,16 @@ namespace CyriBex.Travel
                 && sender == _rpc!.m_id)
                 verdict = PortalWards.CheckLocal(source, target,
                     Player.m_localPlayer);
-            ZPackage dest = new();
-            dest.Write(token);
-            dest.Write((int)verdict);
+            ZPackage pkg = new();
+            pkg.Write(token);
+            pkg.Write((int)verdict);
             // Position and rotation are read only for an Ok verdict, which must imply a found
             // target; any other verdict sends zero and identity.
-            dest.Write(verdict == PortalVerdict.Ok
+            pkg.Write(verdict == PortalVerdict.Ok
                 ? target!.GetPosition() : Vector3.zero);
-            dest.Write(verdict == PortalVerdict.Ok
+            pkg.Write(verdict == PortalVerdict.Ok
                 ? target!.GetRotation() : Quaternion.identity);
-            _rpc!.InvokeRoutedRPC(sender, GoReplyRpc, dest);
+            _rpc!.InvokeRoutedRPC(sender, GoReplyRpc, pkg);
         }
 
         private static void OnAccess(long sender, int token, ZDOID portalId,
@@ -985,9 +981,9 @@ namespace CyriBex.Travel
                 || sourceId == targetId) return;
             ZDO? source = Portal(sourceId);
             ZDO? target = Portal(targetId);
-            // Only from within 40 m of the source portal.
+            // Only from within ServerReach of the source portal.
             if (source == null || target == null
-                || Utils.DistanceXZ(asker.Position, source.GetPosition()) > 40f)
+                || Utils.DistanceXZ(asker.Position, source.GetPosition()) > PortalRules.ServerReach)
                 return;
             PortalRecord sourceRecord = Record(source);
             PortalRecord targetRecord = Record(target);
