@@ -242,7 +242,7 @@ namespace CyriBex.Travel
             _pinSize.Changed += ApplyPinLook;
             page.ShowOn("hud");
             page.Group("Map");
-            _hideZoom = page.Slider("map_pin_hide_zoom", "Hide pins beyond zoom", 0.15f, 0.01f, 1f, 0.01f, SettingPolicy.Personal, false);
+            _hideZoom = page.Slider("map_pin_hide_zoom", "Hide pins beyond zoom", MapRules.DefaultHideZoom, 0.01f, 1f, 0.01f, SettingPolicy.Personal, false);
             page.Group(null);
             page.ShowOn(null);
             // The hide-zoom threshold is read by HiddenAtZoom during the pin pass, so a change
@@ -930,7 +930,7 @@ namespace CyriBex.Travel
             kinds.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
             kinds.constraintCount = MapPanelRules.FilterColumns;
             kinds.spacing = new Vector2(6, 6);
-            kinds.cellSize = new Vector2(MapPanelRules.FilterCell(6f), 44f);
+            kinds.cellSize = new Vector2(MapPanelRules.FilterCell(MapPanelRules.FilterGap), MapPanelRules.FilterCellHeight);
             kinds.childAlignment = TextAnchor.MiddleLeft;
             NoMinWidth(_chipHost.gameObject);
             foreach (MapKindRules.Kind k in MapKindRules.All) {
@@ -954,13 +954,13 @@ namespace CyriBex.Travel
 
             Kit.Section(body, Lang.T("travel.jump_to", "Jump to"), null, false);
             RectTransform jumps = Child("Jumps", body);
-            RowLayout(jumps.gameObject, 6f).childForceExpandWidth = false;
+            RowLayout(jumps.gameObject, MapPanelRules.JumpGap).childForceExpandWidth = false;
             NoMinWidth(jumps.gameObject);
             // Me clears the map offset; Home and Grave jump to pins resolved in RefreshJumps;
             // Tracked jumps to the course destination.
-            Jump(jumps, Lang.T("travel.me", "Me"), 49f, delegate { CentreOnPlayer(); });
-            _jumpHome = Jump(jumps, Lang.T("travel.home", "Home"), 69f, delegate { JumpToPin(_homePin); });
-            _jumpGrave = Jump(jumps, Lang.T("travel.grave", "Grave"), 68f, delegate { JumpToPin(_gravePin); });
+            Jump(jumps, Lang.T("travel.me", "Me"), MapPanelRules.JumpMeWidth, delegate { CentreOnPlayer(); });
+            _jumpHome = Jump(jumps, Lang.T("travel.home", "Home"), MapPanelRules.JumpHomeWidth, delegate { JumpToPin(_homePin); });
+            _jumpGrave = Jump(jumps, Lang.T("travel.grave", "Grave"), MapPanelRules.JumpGraveWidth, delegate { JumpToPin(_gravePin); });
             _jumpTracked = Jump(jumps, Lang.T("travel.tracked", "Tracked"), MapPanelRules.JumpTrackedWidth, delegate { JumpToPin(_course.Destination as Minimap.PinData); });
 
             // The list takes the flexible height left between the sections above and the options
@@ -1054,7 +1054,7 @@ namespace CyriBex.Travel
         {
             // Same arguments as the list, including the limit of 20; the result is the sum of the
             // Count of each header line.
-            List<MapKindRules.Line> lines = MapKindRules.Lines(Marks, KindMasks, query, _tab, 20);
+            List<MapKindRules.Line> lines = MapKindRules.Lines(Marks, KindMasks, query, _tab, MapKindRules.PerKindCap);
             int n = 0;
             for (int i = 0; i < lines.Count; i++)
                 if (lines[i].Header) n += lines[i].Count;
@@ -2059,7 +2059,7 @@ namespace CyriBex.Travel
             // Large, animated or world-sized pins are flagged to the rule; the threshold defaults
             // to 0.15 without the setting.
             return MapRules.HidePinAtZoom((int)pin.m_type, pin.m_checked, pin.m_doubleSize || pin.m_animate || pin.m_worldSize > 0f,
-                mm.m_mode == Minimap.MapMode.Large, mm.LargeZoom, _hideZoom != null ? _hideZoom.Value : 0.15f);
+                mm.m_mode == Minimap.MapMode.Large, mm.LargeZoom, _hideZoom != null ? _hideZoom.Value : MapRules.DefaultHideZoom);
         }
         public static void RefreshPins()
         {
@@ -2316,7 +2316,7 @@ namespace CyriBex.Travel
             if (_search.Placeholder != placeholder) _search.Placeholder = placeholder;
 
             // Lines for the current tab and query, with 20 passed as the limit.
-            List<MapKindRules.Line> lines = MapKindRules.Lines(Marks, KindMasks, _query, _tab, 20);
+            List<MapKindRules.Line> lines = MapKindRules.Lines(Marks, KindMasks, _query, _tab, MapKindRules.PerKindCap);
             // On the Players tab with counts[8] at zero, a single faint message replaces the list.
             bool players = _tab == MapKindRules.Tab.Players && counts[8] == 0;
             string key = players ? "Players empty" : ListKey(lines);
