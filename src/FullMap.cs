@@ -100,7 +100,7 @@ namespace CyriBex.Travel
         /// Gap kept on every side of the screen: the side panel starts here, Fit leaves it round
         /// the map, and PlaceCard keeps cards inside it.
         /// </summary>
-        internal const float Margin = 40f;           // both ends of the map's axis
+        internal const float Margin = 40f;
         /// <summary>
         /// The layout last copied onto _mapFrame. UpdateMapFrame compares the map's current values
         /// with these and writes only on a difference; clearing _frameLayoutValid forces the next
@@ -402,10 +402,10 @@ namespace CyriBex.Travel
             // the flag array, are skipped.
             foreach (KeyValuePair<Minimap.PinType, Image> entry in mm.m_selectedIcons) {
                 if (entry.Value == null || entry.Value.transform.parent == null) continue;
-                Image base_ = entry.Value.transform.parent.GetComponent<Image>();
+                Image buttonImage = entry.Value.transform.parent.GetComponent<Image>();
                 int type = (int)entry.Key;
-                if (base_ != null && type >= 0 && type < mm.m_visibleIconTypes.Length)
-                    base_.color = mm.m_visibleIconTypes[type] ? Color.white : Color.gray;
+                if (buttonImage != null && type >= 0 && type < mm.m_visibleIconTypes.Length)
+                    buttonImage.color = mm.m_visibleIconTypes[type] ? Color.white : Color.gray;
             }
         }
 
@@ -505,12 +505,12 @@ namespace CyriBex.Travel
             Veil(mm, "SharedPanel");
             // The two icon panels are kept so ShowPickers can bring them back while a gamepad is
             // active; the other panels stay hidden.
-            CanvasGroup pA = Veil(mm, "IconPanel");
-            CanvasGroup pB = Veil(mm, "IconPanel2");
-            List<CanvasGroup> pl = new List<CanvasGroup>();
-            if (pA != null) pl.Add(pA);
-            if (pB != null) pl.Add(pB);
-            _pickers = pl.ToArray();
+            CanvasGroup iconPanel = Veil(mm, "IconPanel");
+            CanvasGroup iconPanel2 = Veil(mm, "IconPanel2");
+            List<CanvasGroup> pickers = new List<CanvasGroup>();
+            if (iconPanel != null) pickers.Add(iconPanel);
+            if (iconPanel2 != null) pickers.Add(iconPanel2);
+            _pickers = pickers.ToArray();
             _pickersShown = false;
             // An empty array rather than null, since ShowPickers loops over it directly.
             Undo.Add(delegate { _pickers = new CanvasGroup[0]; });
@@ -548,7 +548,7 @@ namespace CyriBex.Travel
         {
             // All four values are saved before the change so the undo can put the rect back
             // exactly.
-            Vector2 am = rt.anchorMin, ax = rt.anchorMax, os = rt.offsetMin, ox = rt.offsetMax;
+            Vector2 anchorMin = rt.anchorMin, anchorMax = rt.anchorMax, offsetMin = rt.offsetMin, offsetMax = rt.offsetMax;
             rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one;
             // Left inset is MapLeft, 40 + 320 + 12 = 372 px, clearing the side panel; bottom,
             // right and top keep Margin, 40 px.
@@ -556,7 +556,7 @@ namespace CyriBex.Travel
             rt.offsetMax = new Vector2(-Margin, -Margin);
             Undo.Add(delegate {
                 if (rt == null) return;
-                rt.anchorMin = am; rt.anchorMax = ax; rt.offsetMin = os; rt.offsetMax = ox;
+                rt.anchorMin = anchorMin; rt.anchorMax = anchorMax; rt.offsetMin = offsetMin; rt.offsetMax = offsetMax;
             });
         }
 
@@ -572,11 +572,11 @@ namespace CyriBex.Travel
             // clicks fall through to the map. The undo restores both values and removes an added
             // group.
             if (added) g = t.gameObject.AddComponent<CanvasGroup>();
-            float a = g.alpha; bool b = g.blocksRaycasts;
+            float alpha = g.alpha; bool blocksRaycasts = g.blocksRaycasts;
             g.alpha = 0f; g.blocksRaycasts = false;
             Undo.Add(delegate {
                 if (g == null) return;
-                g.alpha = a; g.blocksRaycasts = b;
+                g.alpha = alpha; g.blocksRaycasts = blocksRaycasts;
                 if (added) UnityEngine.Object.Destroy(g);
             });
             return g;
@@ -654,9 +654,9 @@ namespace CyriBex.Travel
             // The frame rect, inset through MapFrameRules.CloseRect, is what the Watcher tests
             // clicks against when deciding whether a click closes the map.
             _frame = Child("Frame", _overlay.transform);
-            float left, right, bottom, top;
-            MapFrameRules.CloseRect(Margin, out left, out right, out bottom, out top);
-            Stretch(_frame, left, right, bottom, top);
+            float left, bottom, right, top;
+            MapFrameRules.CloseRect(Margin, out left, out bottom, out right, out top);
+            Stretch(_frame, left, bottom, right, top);
 
             if (mm.m_mapImageLarge != null) {
                 // Badges, the wisp trail and marker timers are parented to the map image itself so
@@ -676,7 +676,7 @@ namespace CyriBex.Travel
             BuildPinCard();
             // Dirty plus zeroed timestamps make the next Tick redraw the panel and timers at once.
             _dirty = true;
-            _refreshAt = _timerAt = 0f;    // first pass runs this frame, not in half a second
+            _refreshAt = _timerAt = 0f;    // first pass runs this frame, not after RefreshEvery
         }
 
         // ----- small helpers -----
@@ -929,7 +929,7 @@ namespace CyriBex.Travel
             GridLayoutGroup kinds = _chipHost.gameObject.AddComponent<GridLayoutGroup>();
             kinds.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
             kinds.constraintCount = MapPanelRules.FilterColumns;
-            kinds.spacing = new Vector2(6, 6);
+            kinds.spacing = new Vector2(MapPanelRules.FilterGap, MapPanelRules.FilterGap);
             kinds.cellSize = new Vector2(MapPanelRules.FilterCell(MapPanelRules.FilterGap), MapPanelRules.FilterCellHeight);
             kinds.childAlignment = TextAnchor.MiddleLeft;
             NoMinWidth(_chipHost.gameObject);
@@ -1064,14 +1064,14 @@ namespace CyriBex.Travel
         // ----- options -----
         static void BuildOptions(Minimap mm, Transform body)
         {
-            RectTransform w = Child("Options", body);
-            ColumnLayout(w.gameObject, 2f);
+            RectTransform options = Child("Options", body);
+            ColumnLayout(options.gameObject, 2f);
 
             // Mirrors the native public-position toggle: our switch writes the native one, and
             // PositionToggleSync copies the native state back every frame.
             Toggle pub = mm.m_publicPosition;
             if (pub != null) {
-                KitToggle t = Kit.Toggle(w, Lang.T("travel.visible_to_other_players", "Visible to other players"), pub.isOn, delegate(bool v) {
+                KitToggle t = Kit.Toggle(options, Lang.T("travel.visible_to_other_players", "Visible to other players"), pub.isOn, delegate(bool v) {
                     if (pub != null) pub.isOn = v;
                 });
                 Kit.HoverName(t, Lang.T("travel.tip_public_position", "Shows your position on other players' maps."));
@@ -1081,15 +1081,15 @@ namespace CyriBex.Travel
             // The shared-map toggle is found inside the native SharedPanel; its own text is reused
             // as the label when present.
             Transform shared = mm.m_largeRoot.transform.Find("SharedPanel");
-            Toggle sh = shared != null ? shared.GetComponentInChildren<Toggle>(true) : null;
-            if (sh != null) {
-                TextMeshProUGUI lab = sh.GetComponentInChildren<TextMeshProUGUI>(true);
-                KitToggle t = Kit.Toggle(w, lab != null && !string.IsNullOrEmpty(lab.text) ? lab.text : Lang.T("travel.shared_map", "Shared map"), sh.isOn, delegate(bool v) {
-                    if (sh != null) sh.isOn = v;
+            Toggle sharedToggle = shared != null ? shared.GetComponentInChildren<Toggle>(true) : null;
+            if (sharedToggle != null) {
+                TextMeshProUGUI sharedLabel = sharedToggle.GetComponentInChildren<TextMeshProUGUI>(true);
+                KitToggle t = Kit.Toggle(options, sharedLabel != null && !string.IsNullOrEmpty(sharedLabel.text) ? sharedLabel.text : Lang.T("travel.shared_map", "Shared map"), sharedToggle.isOn, delegate(bool v) {
+                    if (sharedToggle != null) sharedToggle.isOn = v;
                 });
                 Kit.HoverName(t, Lang.T("travel.tip_shared_map", "Shows pins received from a cartography table."));
                 PositionToggleSync sync = t.gameObject.AddComponent<PositionToggleSync>();
-                sync.Original = sh; sync.Switch = t;
+                sync.Original = sharedToggle; sync.Switch = t;
                 // The row is shown only while the native panel is active; RefreshClock keeps it in
                 // step.
                 _sharedRow = t.gameObject; _sharedPanel = shared.gameObject;
@@ -1098,15 +1098,15 @@ namespace CyriBex.Travel
 
             // Pin names and size write their settings rather than the map, so the Changed handlers
             // apply them and the values are stored.
-            KitToggle names = Kit.Toggle(w, Lang.T("travel.pin_names", "Pin names"), _pinNames == null || _pinNames.Value, delegate(bool v) {
+            KitToggle names = Kit.Toggle(options, Lang.T("travel.pin_names", "Pin names"), _pinNames == null || _pinNames.Value, delegate(bool v) {
                 if (_pinNames != null) SettingsWindow.Write(_pinNames, v ? "true" : "false");
             });
             // Disabled when the setting is missing or not editable.
             names.Interactable = _pinNames != null && _pinNames.Editable;
             Kit.HoverName(names, SettingTips.Shown("travel.map_pin_names"));
 
-            Kit.Section(w, Lang.T("travel.pin_size", "Pin size"), null, false);
-            KitSlider size = Kit.Slider(w, 32f, 64f, _pinSize != null ? _pinSize.Value : 48f, 4f, delegate(float v) {
+            Kit.Section(options, Lang.T("travel.pin_size", "Pin size"), null, false);
+            KitSlider size = Kit.Slider(options, 32f, 64f, _pinSize != null ? _pinSize.Value : 48f, 4f, delegate(float v) {
                 // Stored in invariant culture so the value parses the same under any locale.
                 if (_pinSize != null) SettingsWindow.Write(_pinSize, v.ToString(CultureInfo.InvariantCulture));
             });
@@ -1239,7 +1239,7 @@ namespace CyriBex.Travel
         /// The cluster card row under the pointer; UpdateClusterCard re-highlights its pin after
         /// rebinding.
         /// </summary>
-        static FullMap.RowUI _highlightRow;
+        static RowUI _highlightRow;
         const float BadgeSize = 40f;
         /// <summary>
         /// A card opened by a click stays until closed; one opened by hover closes after the exit
@@ -1276,7 +1276,7 @@ namespace CyriBex.Travel
         /// Forces the next Tick to redraw the panel even when the signature is unchanged.
         /// </summary>
         static bool _dirty;
-        const float RefreshEvery = 0.25f;     // while open: player position, distance, owner hole, world pins
+        const float RefreshEvery = 0.25f;
         /// <summary>
         /// Rows counted for the cluster list's height; longer lists keep that height.
         /// </summary>
@@ -1642,7 +1642,7 @@ namespace CyriBex.Travel
                 Author = pin.m_author.IsValid ? pin.m_author.ToString() : "" }, Time.unscaledTime);
             // Removing the tracked pin releases tracking, and any transport marker attached to it
             // is detached.
-            if (_course.Destination == (object)pin) _course = PinCardRules.Track(_course, pin);
+            if (_course.Destination == pin) _course = PinCardRules.Track(_course, pin);
             SyncTracked();
             TransportMarkers.Detach(pin);
             _editing = false; _dirty = true;
@@ -1651,7 +1651,7 @@ namespace CyriBex.Travel
         internal static void ReleaseIfTracked(Minimap.PinData pin)
         {
             // Called from other files; SyncTracked runs whether or not the pin was tracked.
-            if (pin != null && _course.Destination == (object)pin) _course = PinCardRules.Track(_course, pin);
+            if (pin != null && _course.Destination == pin) _course = PinCardRules.Track(_course, pin);
             SyncTracked();
         }
         internal static void RewritePinText(Minimap mm, Minimap.PinData pin)
@@ -1794,7 +1794,7 @@ namespace CyriBex.Travel
 
             bool canTrack = PinCardRules.CanTrack((int)_selectedPin.m_type);
             if (_trackButton.gameObject.activeSelf != canTrack) _trackButton.gameObject.SetActive(canTrack);
-            string trackLabel = _course.Destination == (object)_selectedPin ? Lang.T("travel.stop_tracking", "Stop tracking") : Lang.T("travel.track", "Track");
+            string trackLabel = _course.Destination == _selectedPin ? Lang.T("travel.stop_tracking", "Stop tracking") : Lang.T("travel.track", "Track");
             if (_trackButton.Label != trackLabel) _trackButton.Label = trackLabel;
 
             int selectedType = (int)_selectedPin.m_type;
@@ -1845,11 +1845,11 @@ namespace CyriBex.Travel
             // Bounds in overlay space: left past the panel, the rest inside the margin, each with
             // a 16 px inset. Example, a 1920 by 1080 overlay centred on its pivot: left -960 + 372
             // + 16 = -572, bottom -540 + 56 = -484, right 904, top 484.
-            Rect world = ((RectTransform)_overlay.transform).rect;
-            float left = world.xMin + MapLeft + Inset;
-            float bottom = world.yMin + Margin + Inset;
-            float right = world.xMax - Margin - Inset;
-            float top = world.yMax - Margin - Inset;
+            Rect overlay = ((RectTransform)_overlay.transform).rect;
+            float left = overlay.xMin + MapLeft + Inset;
+            float bottom = overlay.yMin + Margin + Inset;
+            float right = overlay.xMax - Margin - Inset;
+            float top = overlay.yMax - Margin - Inset;
             float x, y;
             // MapRules.PlaceCard works out the anchored position from the card size and the 18 px
             // gap; it is written only when it differs.
@@ -2115,7 +2115,7 @@ namespace CyriBex.Travel
                 GameObject nameObject = data != null ? data.PinNameGameObject : null;
                 TMP_Text text = data != null ? data.PinNameText : null;
                 // Only active names with an enabled text component are measured.
-                if (nameObject == null || !nameObject.activeInHierarchy || text == null || !((Behaviour)text).enabled) continue;
+                if (nameObject == null || !nameObject.activeInHierarchy || text == null || !text.enabled) continue;
                 RectTransform rect = text.rectTransform;
                 Rect local = rect.rect;
                 // Half extents come from the text's preferred width and the larger of rect and
@@ -2293,8 +2293,7 @@ namespace CyriBex.Travel
             // Marks add each pin's role, x/z and whether it is the course destination.
             for (int i = 0; i < Entries.Count; i++) {
                 MapRules.PinEntry entry = Entries[i]; Minimap.PinData p = ListPins[entry.Index];
-                MapKindRules.Role tag = RoleOf(p);
-                Marks.Add(new MapKindRules.Mark { Index = entry.Index, Type = entry.Type, Tag = tag,
+                Marks.Add(new MapKindRules.Mark { Index = entry.Index, Type = entry.Type, Tag = RoleOf(p),
                     Name = entry.Name, Distance = entry.Distance, CrossedOff = entry.CrossedOff,
                     X = p.m_pos.x, Z = p.m_pos.z, Tracked = p == _course.Destination });
             }
@@ -2305,7 +2304,7 @@ namespace CyriBex.Travel
             // Chips show every kind's count even when filtered off, in fainter colours.
             foreach (ChipUI chip in Chips) {
                 bool on = GetFilter(chip.Filter);
-                SetText(chip.Count, CyriBex.UI.ChipMath.Count(counts[(int)chip.Filter]));
+                SetText(chip.Count, ChipMath.Count(counts[(int)chip.Filter]));
                 chip.Chip.On = on;
                 chip.Glyph.color = on ? Theme.Text : Theme.Faint;
                 chip.Count.color = on ? Theme.TextDim : Theme.Faint;
@@ -2317,16 +2316,16 @@ namespace CyriBex.Travel
 
             // Lines for the current tab and query, with 20 passed as the limit.
             List<MapKindRules.Line> lines = MapKindRules.Lines(Marks, KindMasks, _query, _tab, MapKindRules.PerKindCap);
-            // On the Players tab with counts[8] at zero, a single faint message replaces the list.
-            bool players = _tab == MapKindRules.Tab.Players && counts[8] == 0;
-            string key = players ? "Players empty" : ListKey(lines);
+            // On the Players tab with no players counted, a single faint message replaces the list.
+            bool noPlayers = _tab == MapKindRules.Tab.Players && counts[(int)MapKindRules.Kind.Players] == 0;
+            string key = noPlayers ? "Players empty" : ListKey(lines);
             // A new line signature rebuilds the rows from scratch; an unchanged one only rebinds
             // existing rows, in order, to the possibly changed marks.
             if (key != _listKey) {
                 _listKey = key;
                 _list.Clear();
                 Rows.Clear();
-                if (players) _list.AddRow(Lang.T("travel.no_players", "No other players on the map")).Faint = true;
+                if (noPlayers) _list.AddRow(Lang.T("travel.no_players", "No other players on the map")).Faint = true;
                 for (int i = 0; i < lines.Count; i++) {
                     MapKindRules.Line line = lines[i];
                     if (line.Header) _list.AddGroup(MapKindRules.Label(line.Kind), line.Count, true);
@@ -2480,7 +2479,7 @@ namespace CyriBex.Travel
         /// <summary>
         /// Buffer for the wisp points, each a world position and an alpha.
         /// </summary>
-        static readonly List<ValueTuple<UnityEngine.Vector3, float>> WispPoints = new List<ValueTuple<UnityEngine.Vector3, float>>();
+        static readonly List<ValueTuple<Vector3, float>> WispPoints = new List<ValueTuple<Vector3, float>>();
         static void RefreshTimers(Minimap mm)
         {
             // Rebuilt every 0.25 s from the pins listed on the last panel refresh, skipping
@@ -2515,9 +2514,9 @@ namespace CyriBex.Travel
             // -1.
             if (!_secondsBound) {
                 _secondsBound = true;
-                Type tm = Type.GetType("CyriBex.Equipment.TimedMarks, cyribex.equipment");
-                MethodInfo mi = tm != null ? tm.GetMethod("SecondsLeft") : null;
-                if (mi != null) _seconds = (Func<object, float>)Delegate.CreateDelegate(typeof(Func<object, float>), mi);
+                Type timedMarks = Type.GetType("CyriBex.Equipment.TimedMarks, cyribex.equipment");
+                MethodInfo secondsLeft = timedMarks != null ? timedMarks.GetMethod("SecondsLeft") : null;
+                if (secondsLeft != null) _seconds = (Func<object, float>)Delegate.CreateDelegate(typeof(Func<object, float>), secondsLeft);
             }
             return _seconds != null ? _seconds(pin) : -1f;
         }
@@ -2598,7 +2597,7 @@ namespace CyriBex.Travel
             if (_cursorBiome != null && _cursorBiome.gameObject.activeSelf == string.IsNullOrEmpty(biome))
                 _cursorBiome.gameObject.SetActive(!string.IsNullOrEmpty(biome));
             // Rounded to whole units; the text is rewritten only when the rounded position moves.
-            int x = (int)Math.Round((double)at.x), z = (int)Math.Round((double)at.z);
+            int x = (int)Math.Round(at.x), z = (int)Math.Round(at.z);
             if (x != _cursorX || z != _cursorZ) {
                 _cursorX = x; _cursorZ = z;
                 SetText(_cursorPos, MapRules.FormatCursor(at.x, at.z));
@@ -2629,7 +2628,7 @@ namespace CyriBex.Travel
             // Example: uv window from 0.4 with width 0.2, texture 2048, pixel size 12, pointer at
             // the rect's centre: normalised 0.5, u 0.5, world x (0.5 × 2048 - 1024) × 12 = 0; at
             // the right edge u 0.6 gives 2457.6.
-            Vector2 mousePosition = (Vector2)mousePos;
+            Vector2 mousePosition = mousePos;
             RectTransform rectTransform = mm.m_mapImageLarge.transform as RectTransform;
             Vector2 localPoint;
             // A point that cannot be mapped into the rect's plane returns the origin.
@@ -2659,7 +2658,7 @@ namespace CyriBex.Travel
                 Vector2 p = pin.m_uiElement.anchoredPosition;
                 VisiblePins.Add(pin);
                 // Icon identity uses the sprite's instance id, or int.MinValue without one.
-                ClusterInput.Add(new PinClusters.Pin(p.x, p.y, (int)pin.m_type, pin.m_worldSize, ProtectedPin(mm, pin), new int?(pin.m_icon != null ? pin.m_icon.GetInstanceID() : int.MinValue)));
+                ClusterInput.Add(new PinClusters.Pin(p.x, p.y, (int)pin.m_type, pin.m_worldSize, ProtectedPin(mm, pin), pin.m_icon != null ? pin.m_icon.GetInstanceID() : int.MinValue));
             }
             // MapPins.Build groups them from the zoom and pin size, reusing Clusters; member
             // indices point into VisiblePins and ClusterInput alike.
@@ -2716,7 +2715,7 @@ namespace CyriBex.Travel
             ClusterBadgeHover hover = b.gameObject.AddComponent<ClusterBadgeHover>();
             hover.CountText = count; hover.CountTag = tag; hover.Icon = icon;
             // Clicking opens the card pinned at the badge's position.
-            b.OnClick = delegate { OpenClusterCard(hover.Cluster, ((Transform)rt).position, true); };
+            b.OnClick = delegate { OpenClusterCard(hover.Cluster, rt.position, true); };
             return b;
         }
 
@@ -3259,16 +3258,15 @@ namespace CyriBex.Travel
             // attempt 1 above, shifted up 9 px. A position must fit the viewport and miss names,
             // chrome and earlier timers.
             for (int attempt = 0; attempt < 2; attempt++) {
-                Vector3 local = marker.TransformPoint(new Vector3(marker.rect.center.x, attempt == 0 ? marker.rect.yMin - bottomGap : marker.rect.yMax + 2f, 0f));
-                Vector3 position = _timerLayer.InverseTransformPoint(local); position.y += attempt == 0 ? -9f : 9f;
+                Vector3 world = marker.TransformPoint(new Vector3(marker.rect.center.x, attempt == 0 ? marker.rect.yMin - bottomGap : marker.rect.yMax + 2f, 0f));
+                Vector3 position = _timerLayer.InverseTransformPoint(world); position.y += attempt == 0 ? -9f : 9f;
                 backing.localPosition = position;
                 MapRules.PinName placed = ScreenBounds(backing);
                 if (MapTimerRules.Fits(placed, viewport, PinNames, ChromeBounds, TimerBounds)) {
                     // Accepted boxes become obstacles for later timers.
                     TimerBounds.Add(placed);
                     // Only a keyed local entrance is eligible for shared countdown aggregation.
-                    ValueTuple<long, uint> key = entrance;
-                    if (key.Item1 != 0L || key.Item2 != 0u) ShownEntrances.Add(entrance);
+                    if (entrance.Item1 != 0L || entrance.Item2 != 0u) ShownEntrances.Add(entrance);
                     // When neither attempt fits, the slot is not counted and the next timer reuses
                     // it; RefreshMarkerTimers hides unused slots at the end.
                     _markerTimersUsed++;
@@ -3569,7 +3567,7 @@ namespace CyriBex.Travel
         /// </summary>
         sealed class RowUI
         {
-            public CyriBex.UI.KitRow Row;
+            public KitRow Row;
             public Image Glyph;
             public Minimap.PinData Pin;
             public TMP_Text Timer;
@@ -3582,7 +3580,7 @@ namespace CyriBex.Travel
         sealed class ChipUI
         {
             public MapKindRules.Kind Filter;
-            public CyriBex.UI.KitChip Chip;
+            public KitChip Chip;
             public Image Glyph;
             public TMP_Text Count;
         }
@@ -3593,7 +3591,7 @@ namespace CyriBex.Travel
         sealed class PositionToggleSync : MonoBehaviour
         {
             public Toggle Original;
-            public CyriBex.UI.KitToggle Switch;
+            public KitToggle Switch;
 
             void LateUpdate()
             {
