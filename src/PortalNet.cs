@@ -75,7 +75,7 @@ namespace CyriBex.Travel
         private static readonly List<ZDOID> ExtraPortals = new();
         private static float _extraScannedAt = float.NegativeInfinity;
         private const float ExtraScanEvery = 10f;
-        private const float ListCooldown = 0.5f;
+        private const float ListCooldown = PortalRules.ListGap;
         private static readonly List<ZDO> Found = new();
 
         /// <summary>
